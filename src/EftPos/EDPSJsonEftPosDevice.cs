@@ -1,0 +1,240 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using IxviRo.EDPSService;
+using Settings = IxviRo.Properties.Settings;
+
+namespace IxviRo.EftPos
+{
+    public class EDPSJsonEftPosDevice : EftPosDevice
+    {
+        private TcpClient _tcpClient;
+
+        public EDPSJsonEftPosDevice(EftPosSettings EftPosSettings, bool IsDemo) : base(EftPosSettings, IsDemo)
+        {
+
+        }
+
+        public override bool CheckHealth(string Message)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override void Initialize()
+        {
+            _tcpClient = new TcpClient();
+            _tcpClient.Connect(EftPosSettings.IpAddress, EftPosSettings.Port);
+        }
+
+        public string Pair(Provider provider)
+        {
+            dynamic pairing = new JObject();
+
+            pairing.msgType = "PairingRequest";
+            if (provider.Id == 1) pairing.isProvider = "019";
+            else pairing.isProvider = "004";
+
+
+            var json = JsonConvert.SerializeObject(pairing);
+            MessageBox.Show(json);
+            var message = Encoding.Default.GetBytes(json);
+
+
+            _tcpClient.Client.Send(message);
+
+            var data = RetrieveData();
+
+            MessageBox.Show(data);
+
+            dynamic mess = JsonConvert.DeserializeObject(data);
+
+
+            return mess.tid;
+        }
+
+        private string RetrieveData()
+        {
+            var data = string.Empty;
+
+            NetworkStream stream = _tcpClient.GetStream();
+
+            StringBuilder sb = new StringBuilder();
+            byte[] buffer = new byte[1024];
+            int bytesRead;
+
+
+            int timeout = 600;
+
+            while (!stream.DataAvailable && timeout != 0)
+            {
+                Thread.Sleep(200);
+                timeout--;
+            }
+            while (stream.DataAvailable)
+            {
+                bytesRead = stream.Read(buffer, 0, buffer.Length);
+                if (bytesRead > 0)
+                {
+                    sb.Append(Encoding.ASCII.GetString(buffer, 0, bytesRead));
+                }
+            }
+
+            // Read the response as a string
+            if (sb.Length > 0)
+            {
+                data = sb.ToString();
+                sb.Clear();
+            }
+            Thread.Sleep(100);
+            return data;
+
+
+        }
+
+        public override SaleResponse Refund(SaleRequest Request)
+        {
+            EDPSSAleRequest request = new EDPSSAleRequest();
+            string amount = Request.amount.Replace(",", "").Replace(".", "").Replace("-", "");
+
+            request.amount = Convert.ToInt32(amount);
+            request.msgType = "TransactionRequest";
+            request.ecrRefNo = Request.sessionNo;
+            request.txnType = TxnType.PreAuth.ToString();
+            request.tipAmount = 0;
+            request.installments = "00";
+            request.cashier = Request.operNo;
+
+            if (EftPosSettings.TerminalPrintReceipt)
+            {
+                request.lpr = "T";
+            }
+            else
+            {
+                request.lpr = "F";
+            }
+
+            request.providerId = Request.providerId;
+            request.input = Request.providerClearText;
+            request.signature = Request.aadeSignaturProvider;
+
+            string req = JsonConvert.SerializeObject(request);
+            byte[] message = Encoding.Default.GetBytes(req);
+            _tcpClient.Client.Send(message);
+
+
+            EDPSSaleResponse response = JsonConvert.DeserializeObject<EDPSSaleResponse>(RetrieveData());
+
+            SaleResponse ret = new SaleResponse();
+
+            if (response.txn.rc == "00" || response.txn.rc == "91")
+            {
+                ret.authCode = response.emv.aid;
+                ret.TID = response.eid;
+                ret.RRN = response.txn.rrno;
+                ret.timestamp = response.txn.ts;
+                ret.authCode = response.emv.aid;
+                ret.STAN = response.txn.bid;
+                ret.bankId = response.txn.bid;
+                ret.amount = Request.amount;
+                ret.cardType = response.txn.cardType;
+                ret.PAN = response.txn.cardNo;
+                ret.sessionNo = response.ecrRefNo;
+                ret.status = "00";
+                ret.procCode = "00";
+                ret.refundReference = response.txn.receipt;
+                ret.aadeTransactionId = response.emv.tc;
+            }
+            else
+            {
+                ret.status = response.txn.rc;
+                ret.procCode = response.txn.rc;
+            }
+
+            return ret;
+        }
+
+        public override SaleResponse Sale(SaleRequest Request)
+        {
+            EDPSSAleRequest request = new EDPSSAleRequest();
+            string amount = Request.amount.Replace(",", "").Replace(".", "");
+
+            request.amount = Convert.ToInt32(amount);
+            request.msgType = "TransactionRequest";
+            request.ecrRefNo = Request.sessionNo;
+            request.txnType = TxnType.Sales.ToString();
+            request.tipAmount = 0;
+            request.installments = "00";
+            request.cashier = Request.operNo;
+
+            if (EftPosSettings.TerminalPrintReceipt)
+            {
+                request.lpr = "T";
+            }
+            else
+            {
+                request.lpr = "F";
+            }
+
+            request.providerId = Request.providerId;
+            request.input = Request.providerClearText;
+            request.signature = Request.aadeSignaturProvider;
+
+            string req = JsonConvert.SerializeObject(request);
+            Logger.Debug("Edps sale request: " + req);
+            byte[] message = Encoding.Default.GetBytes(req);
+            _tcpClient.Client.Send(message);
+
+            var rec = RetrieveData();
+            Logger.Debug("Edps sale response: " + rec);
+            EDPSSaleResponse response = JsonConvert.DeserializeObject<EDPSSaleResponse>(rec);
+
+            SaleResponse ret = new SaleResponse();
+
+            if (response.txn.rc == "00" || response.txn.rc == "91")
+            {
+                ret.authCode = response.emv.aid;
+                ret.TID = response.eid;
+                ret.RRN = response.txn.rrno;
+                ret.timestamp = response.txn.ts;
+                ret.authCode = response.emv.aid;
+                ret.STAN = response.txn.bid;
+                ret.bankId = response.txn.bid;
+                ret.amount = Request.amount;
+                ret.cardType = response.txn.cardType;
+                ret.PAN = response.txn.cardNo;
+                ret.sessionNo = response.ecrRefNo;
+                ret.status = "00";
+                ret.procCode = "00";
+                ret.refundReference = response.txn.receipt;
+                ret.aadeTransactionId = response.emv.tc;
+            }
+            else
+            {
+                ret.status = response.txn.rc;
+                ret.procCode = response.txn.rc;
+            }
+
+            return ret;
+        }
+
+        public override bool RedeemApiKey()
+        {
+            return false;
+        }
+
+        public override List<WebEcr.WebEcrTerminal> GetTerminals()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SaleResponse GetPreloaded(string Reference)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+using System.Threading;
+using Devices.Notifications.IoC.SelvatroCommands;
+using Newtonsoft.Json;
+
+namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
+{
+    /// <summary>
+    /// Android WebECR Credentials.
+    /// </summary>
+    public class MellonWebEcrPosDevice : BaseWebEcrPosDevice
+    {
+        /// <summary>
+        /// The live host differs from the one used by the ProCredit, JCC and MyPos devices.
+        /// UseV21Endpoints is left at its base value.
+        /// </summary>
+        public MellonWebEcrPosDevice(EftPosSettings settings, bool isDemo) : base(settings, isDemo)
+        {
+            if (IsDemo)
+            {
+                url = "https://uat.mreceipts.com/api/";
+                username = "user@vendor.example";
+                password = "<DEMO_PASSWORD>";
+            }
+            else
+            {
+                url = "https://www.mreceipts.com/api/";
+                username = "ExampleInitiator";
+                password = "<PASSWORD>";
+            }
+        }
+
+        public override SelvatroCommands.SaleResponse Sale(SelvatroCommands.SaleRequest request, CancellationToken ct)
+        {
+            // The text needs at least seven ';'-separated fields: 0 Uid, 1 Mark, 2 timestamp, 3
+            // net, 4 VAT, 5 total, 6 amount. Fewer throw IndexOutOfRangeException, and
+            // non-integers throw FormatException.
+            var providerParts = request.providerClearText.Split(';');
+
+            // The session number is the reference for sale and refund alike.
+            WebEcrSaleRequest body = new WebEcrSaleRequest
+            {
+                TxnType = 0,
+                Amount = Convert.ToInt32(providerParts[6]),
+                CustomerReference = request.sessionNo, //AADE
+                ProviderData = new ProviderData
+                {
+                    NetAmount = Convert.ToInt32(providerParts[3]),
+                    VatAmount = Convert.ToInt32(providerParts[4]),
+                    TotalAmount = Convert.ToInt32(providerParts[5]),
+                    SignatureTimestamp = providerParts[2], //AADE
+                    Signature = request.aadeSignaturProvider, //AADE
+                    Uid = providerParts[0], //AADE
+                    ProviderId = int.Parse(request.providerId)
+                }
+            };
+
+            // An empty field 1 leaves Mark unset.
+            if (!String.IsNullOrEmpty(providerParts[1]))
+                body.ProviderData.Mark = providerParts[1];
+
+            // Preloads use the fixed expiration 1440 and keep the session-number reference.
+            if (request.isPreloaded)
+            {
+                body.PreloadTransaction = true;
+                body.PreloadExpiration = 1440;
+            }
+
+            // Separators and the minus sign are stripped: "12,50" gives 1250, "-3.00" gives 300
+            // and "12.5" gives 125.
+            if (!String.IsNullOrEmpty(request.tipAmount))
+                body.TipAmount = Convert.ToInt32(request.tipAmount.Replace(",", "").Replace(".", "").Replace("-", ""));
+
+            return ExecuteTransaction(body, ct, false, false);
+        }
+
+        public override SelvatroCommands.SaleResponse Refund(SelvatroCommands.SaleRequest request, CancellationToken ct)
+        {
+            var providerParts = request.providerClearText.Split(';');
+            // This is logged before any field is parsed, so the raw text reaches the log even when
+            // parsing then throws.
+            Logger.Debug("Refund provider clear text: {0}", request.providerClearText);
+
+            // InitialTransaction carries refundReference.
+            WebEcrSaleRequest body = new WebEcrSaleRequest
+            {
+                TxnType = 1,
+                Amount = Convert.ToInt32(providerParts[6]),
+                InitialTransaction = request.refundReference, //AADE
+                CustomerReference = request.sessionNo, //AADE
+                ProviderData = new ProviderData
+                {
+                    NetAmount = Convert.ToInt32(providerParts[3]),
+                    VatAmount = Convert.ToInt32(providerParts[4]),
+                    TotalAmount = Convert.ToInt32(providerParts[5]),
+                    SignatureTimestamp = providerParts[2], //AADE
+                    Signature = request.aadeSignaturProvider, //AADE
+                    Uid = providerParts[0], //AADE
+                    ProviderId = int.Parse(request.providerId)
+                }
+            };
+
+            if (!String.IsNullOrEmpty(providerParts[1]))
+                body.ProviderData.Mark = providerParts[1];
+
+            if (request.isPreloaded)
+            {
+                body.PreloadTransaction = true;
+                body.PreloadExpiration = 1440;
+            }
+
+            if (!String.IsNullOrEmpty(request.tipAmount))
+                body.TipAmount = Convert.ToInt32(request.tipAmount.Replace(",", "").Replace(".", "").Replace("-", ""));
+
+            return ExecuteTransaction(body, ct, false, false);
+        }
+    }
+}

@@ -1,0 +1,136 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using IxviRo.EftPos;
+using IxviRo.ICG;
+using IxviRo.Parochos;
+using IxviRo.Services;
+
+namespace IxviRo
+{
+    public static class PreloadedHandler
+    {
+        /// <summary>
+        /// Brackets the whole run with EftActivity Begin/End so the end call still runs when
+        /// processing throws.
+        /// </summary>
+        public static void HandlePreloaded(string FileName)
+        {
+            EftActivity.Begin();
+            try
+            {
+                HandlePreloadedCore(FileName);
+            }
+            finally
+            {
+                EftActivity.End();
+            }
+        }
+
+        private static void HandlePreloadedCore(string FileName)
+        {
+            try
+            {
+                Logger.Debug($"Handling preloaded transactions from {FileName}");
+
+                Settings settings = Settings.Load();
+
+                // The request file holds a JSON array; each element is updated in place and the
+                // same list is written back as the response.
+                var preloadedObjects = JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(FileName));
+
+                foreach (var preloadedTransaction in preloadedObjects)
+                {
+                    // Transactions whose terminal has no configured settings are not sent to any
+                    // device and are returned with COMPLETED false.
+                    var settingsTerminal = settings.EftPosSettings.FirstOrDefault(x => x.TerminalId == preloadedTransaction.IDTERMINAL);
+                    if (settingsTerminal != null)
+                    {
+                        Logger.Debug($"Processing preloaded transaction for terminal {preloadedTransaction.IDTERMINAL}");
+
+
+
+                        // Queries the terminal for the outcome of the preloaded request identified
+                        // by UIDREQPAYMENT.
+                        SaleResponse sr = EftPosFactory
+                            .CreateEftPosDevice(settingsTerminal, settings.IsDemo)
+                            .GetPreloaded(preloadedTransaction.UIDREQPAYMENT);
+
+
+                        // 9999 terminal null response, preloaded has been done already
+                        if (sr.status == "9999")
+                        {
+                            preloadedTransaction.COMPLETED = true;
+                        }
+                        else if (sr.status == "00")
+                        {
+                            preloadedTransaction.COMPLETED = true;
+                            preloadedTransaction.TRANSACTIONID = sr.aadeTransactionId;
+                            preloadedTransaction.REFUNDREFERENCE = sr.refundReference;
+                            // Terminal amounts use a dot as the decimal separator, so parsing is
+                            // pinned to en-US whatever the machine culture is.
+                            IFormatProvider culture = new CultureInfo("en-US", true);
+                            preloadedTransaction.AMOUNT = decimal.Parse(sr.amount, culture);
+                            // TIPAMOUNT is stored unscaled, while the tip written to the ticket is
+                            // divided by 100; for example tipAmount 250 gives 2.50.
+                            preloadedTransaction.TIPAMOUNT = Convert.ToDecimal(sr.tipAmount);
+                            decimal tip = (Convert.ToDecimal(sr.tipAmount) / 100);
+
+                            // Add tip to the Paper ticket - Front Restaurant - TIQUETDET
+                            if (sr.tipAmount > 0)
+                            {
+                                try
+                                {
+                                    // EXTERNALSYSTEMID is expected as GUIDVENTA_CODART; without an
+                                    // underscore the index throws and the empty catch skips the
+                                    // tip update.
+                                    string[] externalIdSplit = preloadedTransaction.EXTERNALSYSTEMID.Split('_');
+                                    string GUIDVENTA = externalIdSplit[0];
+                                    string CODART = externalIdSplit[1];
+                                    var dataService = new DbService(settings.DbServer, settings.DbName, settings.DbUsername, settings.DbPassword);
+                                    dataService.UpdateFrontRestTips(tip, GUIDVENTA, CODART);
+                                }
+                                catch { }
+                            }
+
+                        }
+                        else
+                        {
+                            // Any status other than 00 or 9999 leaves the transaction open so the
+                            // payment can be retried.
+                            preloadedTransaction.COMPLETED = false; // user can try again
+                        }
+                    }
+                    else
+                    {
+                        preloadedTransaction.COMPLETED = false;
+                        Logger.Debug($"No settings found for terminal {preloadedTransaction.IDTERMINAL}");
+                    }
+
+                }
+
+                // Serialize the updated object to JSON
+                string outFileName = FileName.Replace("REQUEST", "RESPONSE");
+                // The response file is named after the request file with REQUEST replaced by
+                // RESPONSE, and the request file is deleted only after the write succeeds.
+                string jsonString = JsonConvert.SerializeObject(preloadedObjects, Formatting.Indented);
+                Logger.Debug($"Writing preloaded response: {jsonString}");
+
+                File.WriteAllText(outFileName, jsonString);
+                if (File.Exists(FileName))
+                {
+                    File.Delete(FileName);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any failure, including a malformed request file, is only logged; the request
+                // file is then left in place.
+                Logger.Error(ex);
+            }
+        }
+    }
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using IxviRo.EftPos;
+using IxviRo.Parochos;
+
+namespace IxviRo
+{
+    public class Server
+    {
+        private Socket _sockerServer;
+        private byte[] _buffer = new byte[1024];
+        private Settings _settings;
+        public Server(Settings Settings)
+        {
+            _settings = Settings;
+            _sockerServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            _sockerServer.Bind(new IPEndPoint(IPAddress.Any, _settings.ServerPort));
+            _sockerServer.Listen(50);
+            _sockerServer.BeginAccept(new AsyncCallback(AcceptCallback), null);
+        }
+        private void AcceptCallback(IAsyncResult AR)
+        {
+            try
+            {
+                //It is essential to do this, for some reason its not the same on all PC's
+                System.Threading.Thread.Sleep(100);
+                Socket accepted = _sockerServer.EndAccept(AR);
+                Logger.Info("Client connected: " + accepted.RemoteEndPoint.ToString());
+                accepted.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), accepted);
+                _sockerServer.BeginAccept(new AsyncCallback(AcceptCallback), null);
+            }
+            catch (Exception Ex)
+            {
+                Logger.Error(Ex);
+            }
+        }
+        private void ReceiveCallback(IAsyncResult AR)
+        {
+            try
+            {
+                var socket = (Socket)AR.AsyncState;
+                int received = socket.EndReceive(AR);
+                var Data = new byte[received];
+                Array.Copy(_buffer, Data, received);
+                string Text = Encoding.Default.GetString(Data);
+                Logger.Info("Received message: " + Text);                
+                EftActivity.Begin();
+                try
+                {
+                    ResponseToClient(Text, socket);
+                }
+                catch
+                {
+                    
+                }
+                finally
+                {
+                    EftActivity.End();
+                }
+            }
+            catch (Exception Ex)
+            {
+                Logger.Error(Ex);
+            }
+        }
+        private void ResponseToClient(string Message, Socket Socket)
+        {
+            if (string.IsNullOrEmpty(Message))
+            {
+                return;
+            }
+            frmProgressBar frm = null;
+            try
+            {
+                var array = Message.Split('|');
+                var paymentKeyword = array[1];    
+                Logger.Info(paymentKeyword + " " + array[2]);
+                decimal amount = 0; 
+                try
+                {
+
+                    if (array[2].Contains("."))
+                    {
+                        array[2] = array[2].Replace(".", ",");
+                    }
+                    Logger.Info("Parse string amount to decimal: " + decimal.TryParse(array[2], out amount).ToString());
+                    
+                }
+                catch (Exception Ex)
+                {
+                    Logger.Info(amount.ToString());
+                    Logger.Error(Ex);
+                }                
+                Logger.Info(amount.ToString());
+                Logger.Info("Έναρξη δημιουργίας Transaction request");
+                TransactionRequest Request = new TransactionRequest();
+                Request.PaymentKeyWord = paymentKeyword;
+                Request.Amount = amount;
+                Request.ClearText = array[3];
+                Request.Signature = array[4];
+                Request.RefundReference = array[5];
+                int Type = Convert.ToInt32(array[0]);
+                Request.TransactionType = (TransactionType)Type;
+                Logger.Debug("TransactionRequest.Amount: " + Request.Amount.ToString());
+                frm?.UpdateMessage("Ανάγνωση ρυθμίσεων...");
+                Logger.Info("Ανάγνωση ρυθμίσεων");
+                var EftPosSettings = GetPosSettings(Request);
+                if (EftPosSettings == null)
+                {
+                    Logger.Info("Δεν βρέθηκε εγκατεστημένο τερματικό Pos");
+                    var error = new TransactionResponce()
+                    {
+                        Success = false,
+                        ErrorMessage = "Δεν βρέθηκε εγκατεστημένο τερματικό Pos."
+                    };
+                    frm?.ThreadSafeClose();
+                    Socket.Send(Encoding.Default.GetBytes(error.Serialize()));
+                    return;
+                }
+                frm?.UpdateMessage("Προετοιμασία συναλλαγής...");
+                Logger.Info("Προετοιμασία συναλλαγής...");
+                SaleRequest saleRequest = EFTPosParser.CreateSaleRequest(Request, (EftPosType)Enum.Parse(typeof(EftPosType), EftPosSettings.Type));
+                string DeviceIp = Dns.GetHostAddresses(EftPosSettings.IpAddress).FirstOrDefault().ToString();
+                Logger.Info("Δημιουργία υπηρεσίας τερματικού...");
+                Logger.Info("Ip:" + DeviceIp + " - Port:" + EftPosSettings.Port.ToString() + " - Type:" + EftPosSettings.Type + " - LogLevel:" + EftPosSettings.LogLevel);
+
+                var EftDevice = EftPosFactory.CreateEftPosDevice(EftPosSettings, _settings.IsDemo);
+                Logger.Info("Επικοινωνία με τερματικό σε εξέλιξη...");
+                frm?.UpdateMessage("Επικοινωνία με τερματικό σε εξέλιξη...");
+                EftDevice.Initialize();
+                SaleResponse response = default(SaleResponse);
+                if (Request.TransactionType == TransactionType.Sale)
+                {
+                    response = EftDevice.Sale(saleRequest);
+                }
+                else if (Request.TransactionType == TransactionType.Refund)
+                {
+                    response = EftDevice.Refund(saleRequest);
+                }
+
+                Logger.Info("Ανάγνωση δεδομένων απο τερματικό...");
+                frm?.UpdateMessage("Ανάγνωση δεδομένων απο τερματικό...");
+                var TransactionResponce = EFTPosParser.CreateTransactionResponce(response, (EftPosType)Enum.Parse(typeof(EftPosType), EftPosSettings.Type));
+                Logger.Info("Ολοκλήρωση διαδικασίας...");
+                Logger.Info(TransactionResponce.Serialize());
+                Socket.Send(Encoding.Default.GetBytes(TransactionResponce.Serialize()));
+            }
+            catch (Exception Ex)
+            {
+                Logger.Error(Ex);
+            }
+            frm?.ThreadSafeClose();
+        }
+
+        private EftPosSettings GetPosSettings(TransactionRequest Request)
+        {
+            EftPosSettings result = null; ;
+            var keyword = Request.PaymentKeyWord;
+            try
+            {
+                result = _settings.EftPosSettings.Where(a => a.Keyword.Equals(keyword)).FirstOrDefault();
+                if (result == null)
+                {
+                    result = _settings.EftPosSettings.Where(a => a.Default == true).FirstOrDefault();
+                }
+                if (result == null)
+                {
+                    result = _settings.EftPosSettings.FirstOrDefault();
+                }
+            }
+            catch(Exception Ex)
+            {
+                Logger.Error(Ex);
+            }
+            return result;         
+        }
+    }
+}
