@@ -42,7 +42,7 @@ namespace IxviRo
                 refundReference = ICGRequest.RefundReference                
             };
             //Propina
-            saleRequest.tipAmount = ICGRequest.Propina.ToString("N2").Replace(",", ".");
+            saleRequest.tipAmount = ICGRequest.Propina.ToStringWithDot();
             if (string.IsNullOrEmpty(ICGRequest.SignatureClearText))
             {
                 if (!string.IsNullOrEmpty(ICGRequest.ProvidersSignature))
@@ -70,9 +70,10 @@ namespace IxviRo
                 case EftPosType.JccWebEcr:
                 case EftPosType.MyPosWebEcr:
                 case EftPosType.EdpsWebEcr:
+                case EftPosType.ProCreditWebEcr:
                     {
                         saleRequest.sessionNo = ICGRequest.SignatureClearText.Split(';')[0];
-                        var stringAmount = ICGRequest.Importe.ToString("N2");
+                        var stringAmount = ICGRequest.Importe.ToStringWithDot();
                         if (stringAmount.Contains('.'))
                         {
                             saleRequest.amount = stringAmount.Replace(".", "");
@@ -89,7 +90,7 @@ namespace IxviRo
                 case EftPosType.INSS:
                     {
                         saleRequest.sessionNo = Guid.NewGuid().ToString();
-                        var stringAmount = ICGRequest.Importe.ToString("N2");
+                        var stringAmount = ICGRequest.Importe.ToStringWithDot();
                         if (stringAmount.Contains('.'))
                         {
                             saleRequest.amount = stringAmount.Replace(".", "");
@@ -107,9 +108,9 @@ namespace IxviRo
                 case EftPosType.VivaCloud:
                     {
                         saleRequest.sessionNo = Guid.NewGuid().ToString();
-                        var stringAmount = ICGRequest.Importe.ToString("N2");
-                        var fixednetAmount = ICGRequest.NetAmount.ToString("N2");
-                        var fixedvatAmount = ICGRequest.VatAmount.ToString("N2");
+                        var stringAmount = ICGRequest.Importe.ToStringWithDot();
+                        var fixednetAmount = ICGRequest.NetAmount.ToStringWithDot();
+                        var fixedvatAmount = ICGRequest.VatAmount.ToStringWithDot();
 
                         if (stringAmount.Contains('.'))
                         {
@@ -135,7 +136,7 @@ namespace IxviRo
                 case EftPosType.EDPS:
                     {
                         saleRequest.sessionNo = "000000";
-                        var stringAmount = ICGRequest.Importe.ToString("N");
+                        var stringAmount = ICGRequest.Importe.ToStringWithDot();
                         var amount = string.Empty;
                         if (stringAmount.Contains(','))
                         {
@@ -154,9 +155,10 @@ namespace IxviRo
                         break;
                     }
                 case EftPosType.EDPSJson:
+                case EftPosType.EpayTcp:
                     {
                         saleRequest.sessionNo = EftPosExtentionMethods.GetRandomSession();
-                        var stringAmount = ICGRequest.Importe.ToString("N");
+                        var stringAmount = ICGRequest.Importe.ToStringWithDot();
                         var amount = string.Empty;
                         if (stringAmount.Contains(','))
                         {
@@ -176,7 +178,7 @@ namespace IxviRo
                 case EftPosType.Euronet:
                     {
                         saleRequest.sessionNo = "000000";
-                        var stringAmount = ICGRequest.Importe.ToString("N");
+                        var stringAmount = ICGRequest.Importe.ToStringWithDot();
                         var amount = string.Empty;
                         if (stringAmount.Contains(','))
                         {
@@ -242,7 +244,7 @@ namespace IxviRo
                 case EftPosType.Mellon:
                     {
                         saleRequest.sessionNo = EftPosExtentionMethods.GetRandomSession();
-                        var stringAmount = TransactionRequest.Amount.ToString("N2");
+                        var stringAmount = TransactionRequest.Amount.ToStringWithDot();
                         if (stringAmount.Contains('.'))
                         {
                             saleRequest.amount = stringAmount.Replace(".", "");
@@ -262,7 +264,7 @@ namespace IxviRo
                 case EftPosType.EDPS:
                     {
                         saleRequest.sessionNo = "000000";
-                        var stringAmount = TransactionRequest.Amount.ToString("N");
+                        var stringAmount = TransactionRequest.Amount.ToStringWithDot();
                         var amount = string.Empty;
                         if (stringAmount.Contains(','))
                         {
@@ -289,7 +291,7 @@ namespace IxviRo
                     {
                         saleRequest.sessionNo = "000000";
                         Logger.Debug("Request amount: " + TransactionRequest.Amount.ToString("N"));
-                        var stringAmount = TransactionRequest.Amount.ToString("N");
+                        var stringAmount = TransactionRequest.Amount.ToStringWithDot();
                         var amount = string.Empty;
                         if (stringAmount.Contains(','))
                         {
@@ -430,6 +432,7 @@ namespace IxviRo
                 case EftPosType.INSS:
                 case EftPosType.EpayTcp:
                 case EftPosType.EdpsWebEcr:
+                case EftPosType.ProCreditWebEcr:
                     {
                         if (SaleResponse.status == "00")
                         {

@@ -1179,6 +1179,11 @@ namespace IxviRo.EftPos
             return false;
         }
 
+        public override System.Collections.Generic.List<WebEcrTerminal> GetTerminals()
+        {
+            return new System.Collections.Generic.List<WebEcrTerminal>();
+        }
+
         /// <summary>
         /// Looks up an earlier transaction with getTransactionDetails10, using message type 600 and
         /// code 20. Reference is used as both refNum and uniqueTxnId.

@@ -104,7 +104,7 @@ namespace IxviRo.EftPos
             request.amount = Convert.ToInt32(amount);
             request.msgType = "TransactionRequest";
             request.ecrRefNo = Request.sessionNo;
-            request.txnType = TxnType.PreAuth.ToString();
+            request.txnType = TxnType.Refund.ToString();
             request.tipAmount = 0;
             request.installments = "00";
             request.cashier = Request.operNo;
@@ -166,7 +166,7 @@ namespace IxviRo.EftPos
             request.amount = Convert.ToInt32(amount);
             request.msgType = "TransactionRequest";
             request.ecrRefNo = Request.sessionNo;
-            request.txnType = TxnType.Sales.ToString();
+            request.txnType = TxnType.Sale.ToString();
             request.tipAmount = 0;
             request.installments = "00";
             request.cashier = Request.operNo;

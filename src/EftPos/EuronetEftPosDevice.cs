@@ -4,8 +4,6 @@ using System.Drawing.Printing;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using DevComponents.DotNetBar;
-using DevExpress.XtraEditors;
 using System.ServiceModel;
 using Newtonsoft.Json;
 using IxviRo.EftPos.WebEcr;

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.IO;
-using DevComponents.DotNetBar;
 using System.Windows.Forms;
-using DevExpress.XtraEditors;
 using Newtonsoft.Json;
 using IxviRo.EftPos.WebEcr;
 
@@ -280,6 +278,40 @@ namespace IxviRo.EftPos
                 throw new Exception($"Error in Sale: {ex.Message}");
             }
         }
+    }
+
+    public class INNSSaleRequest
+    {
+        public string SessionID { get; set; }
+        public string Amount { get; set; }
+        public string PurchaseAmount { get; set; }
+        public string TipAmount { get; set; }
+        public TransType TransType { get; set; } = TransType.Purchase;
+        public string SignatureInput { get; set; }
+        public string Signature { get; set; }
+        public bool isNeedPrint { get; set; }
+        public string TID { get; set; }
+        public string status { get; set; }
+    }
+
+    public class INNSSaleResponse
+    {
+        public bool TransStatus { get; set; }
+        public string ResponseCode { get; set; }
+        public string SessionID { get; set; }
+        public string Amount { get; set; }
+        public string PurchaseAmount { get; set; }
+        public TransType TransType { get; set; }
+        public string CardNo { get; set; }
+        public string MerchantId { get; set; }
+        public string TerminalId { get; set; }
+        public string BatchNumber { get; set; }
+        public string SequenceNumber { get; set; }
+        public string ReferenceNumber { get; set; }
+        public string ApprovalCode { get; set; }
+        public string transactionId { get; set; }
+        public string Msg { get; set; }
+        public string ErrorMsg { get; set; }
     }
 
     public class INSSTerminal

@@ -128,8 +128,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return ExecuteTransaction(
                 body,
                 ct,
-                ecrEntryMethod: false,
-                keyboardEntryMethod: false
+                false,
+                false
             );
         }
 

@@ -75,8 +75,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return ExecuteTransaction(
                 body,
                 ct,
-                ecrEntryMethod: false,
-                keyboardEntryMethod: false
+                false,
+                false
             );
         }
 
@@ -119,8 +119,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return ExecuteTransaction(
                 body,
                 ct,
-                ecrEntryMethod: false,
-                keyboardEntryMethod: false
+                false,
+                false
             );
         }
     }

@@ -1,0 +1,41 @@
+using IxviRo.EftPos;
+using IxviRo.EftPos.WebEcr;
+
+namespace IxviRo
+{
+    /// <summary>
+    /// One terminal row of Settings.EftPosSettings. Plain get/set properties, so that both
+    /// JavaScriptSerializer (Settings.json) and Json.NET (SettingsServer) round-trip it.
+    /// </summary>
+    public class EftPosSettings
+    {
+        public string Keyword { get; set; }
+
+        /// <summary>
+        /// An EftPosType name, parsed case-sensitively by the factory.
+        /// </summary>
+        public string Type { get; set; }
+
+        public string IpAddress { get; set; }
+
+        public int Port { get; set; }
+
+        public string LogLevel { get; set; }
+
+        public bool Default { get; set; }
+
+        public string TerminalId { get; set; }
+
+        public bool TerminalPrintReceipt { get; set; }
+
+        public string WebEcrAuthenticationCode { get; set; }
+
+        public string WebEcrApiKey { get; set; }
+
+        public WebEcrLoginResponse WebEcrLoginResponse { get; set; }
+
+        public WebEcrTerminal WebEcrTerminal { get; set; }
+
+        public INSSLoginResponse INSSLoginResponse { get; set; }
+    }
+}

@@ -1,0 +1,43 @@
+// Runs the server stand-ins named on the command line, each on its own fixed port on 127.0.0.1,
+// until standard input closes or the process is stopped.
+// Usage: dotnet StandIns.dll <data folder> <name> [<name> ...]
+using System.Net;
+using System.Net.Sockets;
+
+var dataDir = Path.GetFullPath(args.Length > 0 ? args[0] : ".");
+Directory.CreateDirectory(dataDir);
+foreach (var name in args.Skip(1))
+{
+    switch (name)
+    {
+        case "epay": EpayTcpStandIn.Start(dataDir); break;
+        default: Console.Error.WriteLine("unknown stand-in: " + name); return 2;
+    }
+    Console.WriteLine("started " + name);
+}
+Console.WriteLine("ready");
+if (Console.IsInputRedirected) { while (Console.In.ReadLine() != null) { } }
+else Thread.Sleep(Timeout.Infinite);
+return 0;
+
+static class Listen
+{
+    /// <summary>Accepts TCP clients on 127.0.0.1:port, each handled on its own thread.</summary>
+    public static void Tcp(int port, Action<TcpClient> handle)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        new Thread(() =>
+        {
+            while (true)
+            {
+                var client = listener.AcceptTcpClient();
+                new Thread(() =>
+                {
+                    try { using (client) handle(client); }
+                    catch (Exception ex) { Console.Error.WriteLine($"{port}: {ex.Message}"); }
+                }) { IsBackground = true }.Start();
+            }
+        }) { IsBackground = true }.Start();
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Xml.Linq;
+using System.Linq;
+using System.Windows.Forms;
+using IxviRo;
+using Xunit;
+
+/// <summary>Finds the program's own controls, and writes the Settings.json the program reads.</summary>
+static class Ui
+{
+    public static T Find<T>(Control root, Func<T, bool> match) where T : Control
+    {
+        foreach (Control c in root.Controls)
+        {
+            if (c is T t && match(t)) return t;
+            var inner = Find(c, match);
+            if (inner != null) return inner;
+        }
+        return null;
+    }
+
+    public static void Click(Control root, string text) => Find<Button>(root, b => b.Text == text).PerformClick();
+
+    public static Settings WriteSettings(Action<Settings> change)
+    {
+        var settings = new Settings { FrontRestEnabled = false, ShowProgressBar = false };
+        change(settings);
+        settings.Save();
+        return settings;
+    }
+
+    /// <summary>
+    /// Writes a REQUEST.TXT as the POS does, hands it to the form (or, with handler null, to the
+    /// form's folder watcher) and returns the RESPONSE.txt written for it.
+    /// </summary>
+    public static XElement Pay(string folder, string importe, string clearText, Action<string, string> handler = null, string extra = "")
+    {
+        var request = Path.Combine(folder, "REQUEST.TXT");
+        var response = Path.Combine(folder, "RESPONSE.txt");
+        File.Delete(response);
+        File.WriteAllText(request, $"<Request><Importe>{importe}</Importe><SerieTicket>A</SerieTicket><NumTicket>7</NumTicket>" +
+            $"<CodCajera>1</CodCajera><ProvidersSignature>{(clearText == "" ? "" : "SIG")}</ProvidersSignature><SignatureClearText>{clearText}</SignatureClearText>{extra}</Request>");
+        handler?.Invoke(folder, request);
+        for (int i = 0; i < 600 && (File.Exists(request) || !File.Exists(response)); i++) Thread.Sleep(100);
+        Assert.False(File.Exists(request), "REQUEST.TXT is still there");
+        return XElement.Load(response);
+    }
+
+    public static string TempFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "ixviro-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+}
