@@ -37,5 +37,10 @@ namespace IxviRo
         public WebEcrTerminal WebEcrTerminal { get; set; }
 
         public INSSLoginResponse INSSLoginResponse { get; set; }
+
+        /// <summary>
+        /// When set, replaces the base address the device's code names; empty keeps the code's own.
+        /// </summary>
+        public string BaseUrl { get; set; }
     }
 }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
 using IxviRo.EftPos;
+using IxviRo.EftPos.WebEcr;
 using IxviRo.ICG;
 using IxviRo.Parochos;
 
@@ -74,6 +75,9 @@ namespace IxviRo
             buttons.Controls.Add(MakeButton("Προσθήκη", 8, 6, (s, e) => _rows.Add(new EftPosSettings { Type = EftPosType.Cardlink.ToString(), LogLevel = LogLevel.Error.ToString() })));
             buttons.Controls.Add(MakeButton("Διαγραφή", 128, 6, (s, e) => { if (SelectedRow() != null) _rows.Remove(SelectedRow()); }));
             buttons.Controls.Add(MakeButton("Έλεγχος", 248, 6, (s, e) => RunOnSelected("Έλεγχος", CheckTerminal)));
+            buttons.Controls.Add(MakeButton("Κλειδί API", 368, 6, (s, e) => RunOnSelected("Κλειδί API", RedeemApiKey)));
+            buttons.Controls.Add(MakeButton("Λήψη τερματικών", 488, 6, (s, e) => RunOnSelected("Λήψη τερματικών", row => LoadTerminals(row, PickTerminal))));
+            buttons.Controls.Add(MakeButton("Σύζευξη", 608, 6, (s, e) => RunOnSelected("Σύζευξη", Pair)));
 
             _grid.Dock = DockStyle.Fill;
             _grid.AutoGenerateColumns = false;
@@ -91,6 +95,16 @@ namespace IxviRo
             _grid.Columns.Add(new DataGridViewCheckBoxColumn { DataPropertyName = "TerminalPrintReceipt", HeaderText = "Απόδειξη", Width = 65 });
             _grid.Columns.Add(TextColumn("WebEcrAuthenticationCode", "Κωδικός ενεργοποίησης", 150));
             _grid.Columns.Add(TextColumn("WebEcrApiKey", "API key", 150, true));
+            _grid.Columns.Add(TextColumn("WebEcrTerminal", "Τερματικό Web ECR", 120, true));
+            _grid.Columns.Add(TextColumn("BaseUrl", "Διεύθυνση (κενό: του κώδικα)", 200));
+            _grid.CellFormatting += (s, e) =>
+            {
+                if (e.Value is WebEcrTerminal terminal)
+                {
+                    e.Value = terminal.TerminalID ?? terminal.Id;
+                    e.FormattingApplied = true;
+                }
+            };
             _grid.DataError += (s, e) => e.ThrowException = false;
             _grid.DataSource = _rows;
 
@@ -241,13 +255,95 @@ namespace IxviRo
 
         private string CheckTerminal(EftPosSettings row)
         {
+            var device = CreateDevice(row);
+            device.Initialize();
+            return device.CheckHealth("IxviRo") ? "Το τερματικό απαντά." : "Το τερματικό δεν απάντησε.";
+        }
+
+        private EftPosDevice CreateDevice(EftPosSettings row)
+        {
             var device = EftPosFactory.CreateEftPosDevice(row, _settings.IsDemo);
             if (device == null)
             {
-                return "Ο τύπος " + row.Type + " δεν υποστηρίζεται.";
+                throw new Exception("Ο τύπος " + row.Type + " δεν υποστηρίζεται.");
+            }
+            return device;
+        }
+
+        /// <summary>
+        /// Turns the row's authentication code into an API key, which the device writes into the
+        /// row; the settings are saved so the key survives a restart.
+        /// </summary>
+        private string RedeemApiKey(EftPosSettings row)
+        {
+            var device = CreateDevice(row);
+            device.Initialize();
+            var redeemed = device.RedeemApiKey();
+            _settings.Save();
+            RefreshGrid();
+            return redeemed ? "Το κλειδί αποθηκεύτηκε." : "Το κλειδί δεν εκδόθηκε.";
+        }
+
+        /// <summary>
+        /// Lists the account's terminals and stores the one chosen in the row.
+        /// </summary>
+        public string LoadTerminals(EftPosSettings row, Func<List<WebEcrTerminal>, WebEcrTerminal> choose)
+        {
+            var device = CreateDevice(row);
+            device.Initialize();
+            var terminals = device.GetTerminals() ?? new List<WebEcrTerminal>();
+            if (terminals.Count == 0)
+            {
+                return "Δεν βρέθηκαν τερματικά.";
+            }
+            var chosen = choose(terminals);
+            if (chosen == null)
+            {
+                return "Δεν επιλέχθηκε τερματικό.";
+            }
+            row.WebEcrTerminal = chosen;
+            _settings.Save();
+            RefreshGrid();
+            return "Επιλέχθηκε το τερματικό " + (chosen.TerminalID ?? chosen.Id) + ".";
+        }
+
+        private WebEcrTerminal PickTerminal(List<WebEcrTerminal> terminals)
+        {
+            WebEcrTerminal chosen = null;
+            Invoke(new MethodInvoker(() =>
+            {
+                using (var dialog = new Form { Text = "Επιλογή τερματικού", Size = new System.Drawing.Size(420, 300), StartPosition = FormStartPosition.CenterParent })
+                {
+                    var list = new ListBox { Dock = DockStyle.Fill, DataSource = terminals.Select(t => $"{t.TerminalID} {t.FriendlyName} ({t.Id})").ToList() };
+                    var ok = new Button { Text = "Επιλογή", Dock = DockStyle.Bottom, DialogResult = DialogResult.OK };
+                    dialog.Controls.Add(list);
+                    dialog.Controls.Add(ok);
+                    dialog.AcceptButton = ok;
+                    if (dialog.ShowDialog(this) == DialogResult.OK && list.SelectedIndex >= 0)
+                    {
+                        chosen = terminals[list.SelectedIndex];
+                    }
+                }
+            }));
+            return chosen;
+        }
+
+        private string Pair(EftPosSettings row)
+        {
+            if (!(CreateDevice(row) is EDPSJsonEftPosDevice device))
+            {
+                return "Η σύζευξη αφορά τερματικά EDPSJson.";
             }
             device.Initialize();
-            return device.CheckHealth("IxviRo") ? "Το τερματικό απαντά." : "Το τερματικό δεν απάντησε.";
+            return "Terminal Id " + device.Pair(_settings.Provider);
+        }
+
+        private void RefreshGrid()
+        {
+            if (IsHandleCreated)
+            {
+                BeginInvoke(new MethodInvoker(() => _grid.Refresh()));
+            }
         }
 
         public string StatusText => _lblStatus.Text;
