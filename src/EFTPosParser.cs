@@ -382,6 +382,11 @@ namespace IxviRo
                         }
                         break;
                     }
+                default:
+                    // The other terminals answer "00" for an approved payment, as CreateICGResponse reads them.
+                    TransactionResponce.Success = SaleResponse.status == "00";
+                    TransactionResponce.ErrorMessage = SaleResponse.message;
+                    break;
             }
             return TransactionResponce;
         }

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Globalization;
+using System.Threading;
 using IxviRo.EftPos;
 using IxviRo.Parochos;
 
@@ -73,6 +75,7 @@ namespace IxviRo
                 return;
             }
             frmProgressBar frm = null;
+            var cts = new CancellationTokenSource();
             try
             {
                 var array = Message.Split('|');
@@ -82,11 +85,7 @@ namespace IxviRo
                 try
                 {
 
-                    if (array[2].Contains("."))
-                    {
-                        array[2] = array[2].Replace(".", ",");
-                    }
-                    Logger.Info("Parse string amount to decimal: " + decimal.TryParse(array[2], out amount).ToString());
+                    Logger.Info("Parse string amount to decimal: " + decimal.TryParse(array[2], NumberStyles.Number, CultureInfo.InvariantCulture, out amount).ToString());
                     
                 }
                 catch (Exception Ex)
@@ -101,11 +100,12 @@ namespace IxviRo
                 Request.Amount = amount;
                 Request.ClearText = array[3];
                 Request.Signature = array[4];
-                Request.RefundReference = array[5];
+                Request.RefundReference = array.Length > 5 ? array[5] : string.Empty;
                 int Type = Convert.ToInt32(array[0]);
                 Request.TransactionType = (TransactionType)Type;
                 Logger.Debug("TransactionRequest.Amount: " + Request.Amount.ToString());
-                frm?.UpdateMessage("Ανάγνωση ρυθμίσεων...");
+                frm = frmMain.ShowProgress(_settings, cts);
+                frmMain.UpdateProgress(frm, "Ανάγνωση ρυθμίσεων...");
                 Logger.Info("Ανάγνωση ρυθμίσεων");
                 var EftPosSettings = GetPosSettings(Request);
                 if (EftPosSettings == null)
@@ -116,33 +116,40 @@ namespace IxviRo
                         Success = false,
                         ErrorMessage = "Δεν βρέθηκε εγκατεστημένο τερματικό Pos."
                     };
-                    frm?.ThreadSafeClose();
+                    frmMain.CloseProgress(frm);
                     Socket.Send(Encoding.Default.GetBytes(error.Serialize()));
                     return;
                 }
-                frm?.UpdateMessage("Προετοιμασία συναλλαγής...");
+                frmMain.UpdateProgress(frm, "Προετοιμασία συναλλαγής...");
                 Logger.Info("Προετοιμασία συναλλαγής...");
                 SaleRequest saleRequest = EFTPosParser.CreateSaleRequest(Request, (EftPosType)Enum.Parse(typeof(EftPosType), EftPosSettings.Type));
-                string DeviceIp = Dns.GetHostAddresses(EftPosSettings.IpAddress).FirstOrDefault().ToString();
+                saleRequest.providerId = _settings.Provider?.ProviderId;
+                saleRequest.vivaProviderId = _settings.Provider?.VivaProviderId;
+                // The message carries no tip.
+                saleRequest.tipAmount = 0m.ToStringWithDot();
+                string DeviceIp = EftPosSettings.IpAddress;
                 Logger.Info("Δημιουργία υπηρεσίας τερματικού...");
                 Logger.Info("Ip:" + DeviceIp + " - Port:" + EftPosSettings.Port.ToString() + " - Type:" + EftPosSettings.Type + " - LogLevel:" + EftPosSettings.LogLevel);
 
                 var EftDevice = EftPosFactory.CreateEftPosDevice(EftPosSettings, _settings.IsDemo);
-                Logger.Info("Επικοινωνία με τερματικό σε εξέλιξη...");
-                frm?.UpdateMessage("Επικοινωνία με τερματικό σε εξέλιξη...");
+                if (EftDevice == null)
+                {
+                    throw new Exception("Ο τύπος τερματικού " + EftPosSettings.Type + " δεν υποστηρίζεται.");
+                }
+                frmMain.UpdateProgress(frm, "Επικοινωνία με τερματικό σε εξέλιξη...");
                 EftDevice.Initialize();
                 SaleResponse response = default(SaleResponse);
                 if (Request.TransactionType == TransactionType.Sale)
                 {
-                    response = EftDevice.Sale(saleRequest);
+                    response = EftDevice.Sale(saleRequest, cts.Token);
                 }
                 else if (Request.TransactionType == TransactionType.Refund)
                 {
-                    response = EftDevice.Refund(saleRequest);
+                    response = EftDevice.Refund(saleRequest, cts.Token);
                 }
 
-                Logger.Info("Ανάγνωση δεδομένων απο τερματικό...");
-                frm?.UpdateMessage("Ανάγνωση δεδομένων απο τερματικό...");
+                _settings.Save();
+                frmMain.UpdateProgress(frm, "Ανάγνωση δεδομένων απο τερματικό...");
                 var TransactionResponce = EFTPosParser.CreateTransactionResponce(response, (EftPosType)Enum.Parse(typeof(EftPosType), EftPosSettings.Type));
                 Logger.Info("Ολοκλήρωση διαδικασίας...");
                 Logger.Info(TransactionResponce.Serialize());
@@ -152,7 +159,7 @@ namespace IxviRo
             {
                 Logger.Error(Ex);
             }
-            frm?.ThreadSafeClose();
+            frmMain.CloseProgress(frm);
         }
 
         private EftPosSettings GetPosSettings(TransactionRequest Request)
@@ -161,7 +168,7 @@ namespace IxviRo
             var keyword = Request.PaymentKeyWord;
             try
             {
-                result = _settings.EftPosSettings.Where(a => a.Keyword.Equals(keyword)).FirstOrDefault();
+                result = _settings.EftPosSettings.Where(a => string.Equals(a.Keyword, keyword)).FirstOrDefault();
                 if (result == null)
                 {
                     result = _settings.EftPosSettings.Where(a => a.Default == true).FirstOrDefault();

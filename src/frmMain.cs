@@ -443,7 +443,7 @@ namespace IxviRo
                                 throw new Exception("Δεν βρέθηκε εγκατεστημένο τερματικό Pos.");
                             }
                             var type = (EftPosType)Enum.Parse(typeof(EftPosType), row.Type);
-                            frm = ShowProgress(cts);
+                            frm = ShowProgress(_settings, cts);
                             UpdateProgress(frm, "Προετοιμασία συναλλαγής...");
                             var saleRequest = EFTPosParser.CreateSaleRequest(request, type);
                             saleRequest.providerId = _settings.Provider?.ProviderId;
@@ -537,16 +537,16 @@ namespace IxviRo
 
         #region Παράθυρο προόδου
 
-        private frmProgressBar ShowProgress(CancellationTokenSource cts)
+        public static frmProgressBar ShowProgress(Settings settings, CancellationTokenSource cts)
         {
-            if (!_settings.ShowProgressBar || Program.UiContext == null)
+            if (!settings.ShowProgressBar || Program.UiContext == null)
             {
                 return null;
             }
             frmProgressBar frm = null;
             Program.UiContext.Send(_ =>
             {
-                frm = new frmProgressBar(Math.Max(1, _settings.CancelButtonVisibleDelay));
+                frm = new frmProgressBar(Math.Max(1, settings.CancelButtonVisibleDelay));
                 frm.CancelRequested += (s, e) => cts.Cancel();
                 frm.Show();
             }, null);

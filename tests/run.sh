@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")/.."
 ROOT=$PWD
-STANDINS="epay"
+STANDINS="epay edpsjson inss"
 dotnet build stubs/StandIns/StandIns.csproj -v q -nologo
 dotnet build tests/IxviRo.Tests/IxviRo.Tests.csproj -v q -nologo
 BIN=$ROOT/tests/IxviRo.Tests/bin/Debug/net48
@@ -13,11 +13,9 @@ XUNIT=$(dirname "$(find ~/.nuget/packages/xunit.runner.console/2.9.3 -name xunit
 # is the tests' own folder.
 cp "$XUNIT"/* "$BIN"/
 DATA=$(mktemp -d)
-mkfifo "$DATA/stdin"
-dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA/standins" $STANDINS < "$DATA/stdin" > "$DATA/standins.log" 2>&1 &
+dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA/standins" $STANDINS > "$DATA/standins.log" 2>&1 &
 STANDINS_PID=$!
-exec 3> "$DATA/stdin"
-trap 'exec 3>&-; kill $STANDINS_PID 2>/dev/null; wait $STANDINS_PID 2>/dev/null; rm -rf "$DATA"' EXIT
+trap 'kill $STANDINS_PID 2>/dev/null; wait $STANDINS_PID 2>/dev/null; rm -rf "$DATA"' EXIT
 for i in $(seq 1 100); do grep -q '^ready' "$DATA/standins.log" && break; sleep 0.2; done
 cat "$DATA/standins.log"
 set +e

@@ -1,5 +1,5 @@
 // Runs the server stand-ins named on the command line, each on its own fixed port on 127.0.0.1,
-// until standard input closes or the process is stopped.
+// until the process is stopped.
 // Usage: dotnet StandIns.dll <data folder> <name> [<name> ...]
 using System.Net;
 using System.Net.Sockets;
@@ -16,8 +16,7 @@ foreach (var name in args.Skip(1))
     Console.WriteLine("started " + name);
 }
 Console.WriteLine("ready");
-if (Console.IsInputRedirected) { while (Console.In.ReadLine() != null) { } }
-else Thread.Sleep(Timeout.Infinite);
+Thread.Sleep(Timeout.Infinite);
 return 0;
 
 static class Listen
