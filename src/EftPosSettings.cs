@@ -42,5 +42,12 @@ namespace IxviRo
         /// When set, replaces the base address the device's code names; empty keeps the code's own.
         /// </summary>
         public string BaseUrl { get; set; }
+
+        /// <summary>
+        /// The merchant's POS API credentials for Viva's Cloud Terminal API (OAuth client credentials).
+        /// </summary>
+        public string VivaClientId { get; set; }
+
+        public string VivaClientSecret { get; set; }
     }
 }

@@ -76,8 +76,8 @@ namespace IxviRo
             buttons.Controls.Add(MakeButton("Διαγραφή", 128, 6, (s, e) => { if (SelectedRow() != null) _rows.Remove(SelectedRow()); }));
             buttons.Controls.Add(MakeButton("Έλεγχος", 248, 6, (s, e) => RunOnSelected("Έλεγχος", CheckTerminal)));
             buttons.Controls.Add(MakeButton("Κλειδί API", 368, 6, (s, e) => RunOnSelected("Κλειδί API", RedeemApiKey)));
-            buttons.Controls.Add(MakeButton("Λήψη τερματικών", 488, 6, (s, e) => RunOnSelected("Λήψη τερματικών", row => LoadTerminals(row, PickTerminal))));
-            buttons.Controls.Add(MakeButton("Σύζευξη", 608, 6, (s, e) => RunOnSelected("Σύζευξη", Pair)));
+            buttons.Controls.Add(MakeButton("Λήψη τερματικών", 488, 6, (s, e) => RunOnSelected("Λήψη τερματικών", row => LoadTerminals(row, PickTerminal)), 140));
+            buttons.Controls.Add(MakeButton("Σύζευξη", 638, 6, (s, e) => RunOnSelected("Σύζευξη", Pair)));
 
             _grid.Dock = DockStyle.Fill;
             _grid.AutoGenerateColumns = false;
@@ -97,6 +97,8 @@ namespace IxviRo
             _grid.Columns.Add(TextColumn("WebEcrApiKey", "API key", 150, true));
             _grid.Columns.Add(TextColumn("WebEcrTerminal", "Τερματικό Web ECR", 120, true));
             _grid.Columns.Add(TextColumn("BaseUrl", "Διεύθυνση (κενό: του κώδικα)", 200));
+            _grid.Columns.Add(TextColumn("VivaClientId", "Viva Client ID", 150));
+            _grid.Columns.Add(TextColumn("VivaClientSecret", "Viva Client Secret", 150));
             _grid.CellFormatting += (s, e) =>
             {
                 if (e.Value is WebEcrTerminal terminal)

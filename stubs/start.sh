@@ -11,7 +11,7 @@ BIN=$ROOT/src/bin/Debug/net48
 [ -f "$BIN/Settings.json" ] || cp stubs/Settings.sample.json "$BIN/Settings.json"
 mkdir -p /tmp/ixviro/FrontRest /tmp/ixviro/FrontRetail /tmp/ixviro/Manager
 DATA=${IXVIRO_DATA:-/tmp/ixviro/standins}
-dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA" epay > /tmp/ixviro/standins.log 2>&1 &
+dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA" epay viva > /tmp/ixviro/standins.log 2>&1 &
 STANDINS_PID=$!
 trap "kill $STANDINS_PID 2>/dev/null" EXIT
 cd "$BIN"
