@@ -8,6 +8,8 @@ ROOT=$PWD
 dotnet build src/IxviRo.csproj -v q -nologo
 dotnet build stubs/StandIns/StandIns.csproj -v q -nologo
 BIN=$ROOT/src/bin/Debug/net48
+# The native stand-ins (stubs/EcrDll, stubs/MellonLib) go beside the exe as the lib*.so Mono probes.
+for LIB in EcrDll MellonLib; do gcc -shared -fPIC -o "$BIN/lib$LIB.so" stubs/$LIB/$LIB.c; done
 [ -f "$BIN/Settings.json" ] || cp stubs/Settings.sample.json "$BIN/Settings.json"
 mkdir -p /tmp/ixviro/FrontRest /tmp/ixviro/FrontRetail /tmp/ixviro/Manager
 DATA=${IXVIRO_DATA:-/tmp/ixviro/standins}

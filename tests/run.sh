@@ -8,6 +8,8 @@ STANDINS="epay viva"
 dotnet build stubs/StandIns/StandIns.csproj -v q -nologo
 dotnet build tests/IxviRo.Tests/IxviRo.Tests.csproj -v q -nologo
 BIN=$ROOT/tests/IxviRo.Tests/bin/Debug/net48
+# The native stand-ins (stubs/EcrDll, stubs/MellonLib) go beside the exe as the lib*.so Mono probes.
+for LIB in EcrDll MellonLib; do gcc -shared -fPIC -o "$BIN/lib$LIB.so" stubs/$LIB/$LIB.c; done
 XUNIT=$(dirname "$(find ~/.nuget/packages/xunit.runner.console/2.9.3 -name xunit.console.exe -path '*net48*' | head -1)")
 # The runner is copied beside the tests, so Application.StartupPath (where Settings.json lives)
 # is the tests' own folder.

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Messaging;
@@ -685,9 +686,9 @@ namespace IxviRo.EftPos
         {
             host = new StringBuilder(EftPosSettings.IpAddress);
             port = EftPosSettings.Port;
-            // The native log folder is a fixed path on drive C and does not come from the
-            // settings.
-            logDir = new StringBuilder("C:\\CardlinkLog\\");
+            // The native log folder is C:\CardlinkLog\ on Windows; where there is no drive C (Mono on
+            // Linux) it is CardlinkLog in the temporary folder. It does not come from the settings.
+            logDir = new StringBuilder(Path.DirectorySeparatorChar == '\\' ? "C:\\CardlinkLog\\" : Path.Combine(Path.GetTempPath(), "CardlinkLog/"));
             fullInit10(ref host, port, true, ref logDir);
         }
 
@@ -910,10 +911,10 @@ namespace IxviRo.EftPos
                 aadeTransactionId = uniquePaymentIdResp?.ToString() ?? string.Empty
             };
 
-            // Any payment id that does not begin with "tr1" gets the "tr2;" prefix, an empty id
-            // included, so an empty response comes back as "tr2;". An id such as "tr1…" is passed
-            // through unchanged.
-            if (!result.aadeTransactionId.StartsWith("tr1") || result.aadeTransactionId.StartsWith("tr2"))
+            // Any payment id that begins with neither "tr1" nor "tr2" gets the "tr2;" prefix, an
+            // empty id included, so an empty response comes back as "tr2;". An id such as "tr1…"
+            // or "tr2…" is passed through unchanged.
+            if (!result.aadeTransactionId.StartsWith("tr1") && !result.aadeTransactionId.StartsWith("tr2"))
             {
                 result.aadeTransactionId = "tr2;" + result.aadeTransactionId;
             }
@@ -1225,7 +1226,7 @@ namespace IxviRo.EftPos
                     ref dccMarkupPercentageResp, ref dccExchangeDateOfRatetResp, ref bankId, ref aquirerName,
                     ref numOfInstallmentsResp, ref numOfPostdateInstallments, ref earned, ref balance, ref discount, ref redemption,
                     ref bonusPoolBlock, ref eftTidResp, ref midResp, ref snResp, ref merchantNameResp, ref addressResp,
-                    ref cityResp, ref phoneResp, ref applicationNameResp, ref cardExpiryDateResp, ref applicationNameResp,
+                    ref cityResp, ref phoneResp, ref applicationNameResp, ref cardExpiryDateResp, ref posTerminalVersionResp,
                     ref paymentSpecsResp, ref AID, ref TC, ref transactionType, ref tokenResp, ref ecrIdResp, ref uniquePaymentIdResp,
                     ref signatureResp, ref ecrTokenResp);
             }
