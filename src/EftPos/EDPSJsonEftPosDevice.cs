@@ -41,7 +41,7 @@ namespace IxviRo.EftPos
 
 
             var json = JsonConvert.SerializeObject(pairing);
-            MessageBox.Show(json);
+            Logger.Debug("Edps pairing request: " + json);
             var message = Encoding.Default.GetBytes(json);
 
 
@@ -49,7 +49,7 @@ namespace IxviRo.EftPos
 
             var data = RetrieveData();
 
-            MessageBox.Show(data);
+            Logger.Debug("Edps pairing response: " + data);
 
             dynamic mess = JsonConvert.DeserializeObject(data);
 
@@ -133,11 +133,10 @@ namespace IxviRo.EftPos
 
             if (response.txn.rc == "00" || response.txn.rc == "91")
             {
-                ret.authCode = response.emv.aid;
+                ret.authCode = response.txn.authId;
                 ret.TID = response.eid;
                 ret.RRN = response.txn.rrno;
                 ret.timestamp = response.txn.ts;
-                ret.authCode = response.emv.aid;
                 ret.STAN = response.txn.bid;
                 ret.bankId = response.txn.bid;
                 ret.amount = Request.amount;
@@ -197,11 +196,10 @@ namespace IxviRo.EftPos
 
             if (response.txn.rc == "00" || response.txn.rc == "91")
             {
-                ret.authCode = response.emv.aid;
+                ret.authCode = response.txn.authId;
                 ret.TID = response.eid;
                 ret.RRN = response.txn.rrno;
                 ret.timestamp = response.txn.ts;
-                ret.authCode = response.emv.aid;
                 ret.STAN = response.txn.bid;
                 ret.bankId = response.txn.bid;
                 ret.amount = Request.amount;

@@ -21,6 +21,7 @@ namespace IxviRo.EftPos
         {
             _eftPosSettings = EftPosSettings;
             _isDemo = IsDemo;
+            if (!string.IsNullOrEmpty(EftPosSettings.BaseUrl)) url = EftPosSettings.BaseUrl;
 
             // Demo and live use different accounts, but the VAT number always comes from the
             // settings.
@@ -146,12 +147,16 @@ namespace IxviRo.EftPos
             return true;
         }
 
+        // A refund is the same process call with TransType.Refund and the amount unsigned.
         public override SaleResponse Refund(SaleRequest Request)
         {
-            throw new NotImplementedException();
+            Request.amount = Request.amount.Replace("-", "");
+            return Process(Request, TransType.Refund);
         }
 
-        public override SaleResponse Sale(SaleRequest Request)
+        public override SaleResponse Sale(SaleRequest Request) => Process(Request, TransType.Purchase);
+
+        private SaleResponse Process(SaleRequest Request, TransType transType)
         {
             // The token must be valid before the Authorization header is built below.
             Initialize();
@@ -166,13 +171,13 @@ namespace IxviRo.EftPos
                     Signature = Request.aadeSignaturProvider,
                     PurchaseAmount = Request.amount,
                     isNeedPrint = true,
+                    TransType = transType,
                     TID = Request.terminalId                    
                 };
 
-                // A tip is sent only when it parses as a positive decimal. An empty value, "0" or
-                // non-numeric text leaves the transaction type at its default, which is a plain
-                // purchase.
-                if(!string.IsNullOrEmpty(Request.tipAmount) && decimal.TryParse(Request.tipAmount, out decimal tipAmount) && tipAmount > 0)
+                // A tip is sent only with a purchase, when it parses as a positive decimal. An
+                // empty value, "0" or non-numeric text leaves the purchase plain.
+                if(transType == TransType.Purchase && !string.IsNullOrEmpty(Request.tipAmount) && decimal.TryParse(Request.tipAmount, out decimal tipAmount) && tipAmount > 0)
                 {
                     saleRequset.TransType = TransType.PurchaseWithTip;
                     saleRequset.TipAmount = Request.tipAmount;

@@ -11,6 +11,8 @@ foreach (var name in args.Skip(1))
     switch (name)
     {
         case "epay": EpayTcpStandIn.Start(dataDir); break;
+        case "edpsjson": EdpsJsonStandIn.Start(dataDir); break;
+        case "inss": InssStandIn.Start(dataDir); break;
         case "viva": VivaStandIn.Start(dataDir); break;
         default: Console.Error.WriteLine("unknown stand-in: " + name); return 2;
     }
