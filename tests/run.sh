@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")/.."
 ROOT=$PWD
-STANDINS="epay edpsjson inss viva"
+STANDINS="epay edpsjson inss viva edps"
 dotnet build stubs/StandIns/StandIns.csproj -v q -nologo
 dotnet build tests/IxviRo.Tests/IxviRo.Tests.csproj -v q -nologo
 BIN=$ROOT/tests/IxviRo.Tests/bin/Debug/net48
@@ -14,6 +14,8 @@ XUNIT=$(dirname "$(find ~/.nuget/packages/xunit.runner.console/2.9.3 -name xunit
 # The runner is copied beside the tests, so Application.StartupPath (where Settings.json lives)
 # is the tests' own folder.
 cp "$XUNIT"/* "$BIN"/
+# Mono reads the configuration of the entry program only, so the runner gets the program's own.
+cp "$BIN/IxviRo.exe.config" "$BIN/xunit.console.exe.config"
 DATA=$(mktemp -d)
 dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA/standins" $STANDINS > "$DATA/standins.log" 2>&1 &
 STANDINS_PID=$!

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using System.ServiceModel;
 using IxviRo.EDPSService;
 
 namespace IxviRo.EftPos
@@ -17,7 +18,7 @@ namespace IxviRo.EftPos
 
         public override bool CheckHealth(string Message)
         {
-            return _posData != null && _posData.IsError == false;
+            return _posData != null && _posData.IsError == false && _client.TestCommunication();
         }
 
         public override SaleResponse GetPreloaded(string Reference)
@@ -35,8 +36,16 @@ namespace IxviRo.EftPos
             _client = new TerminalOperationsClient();
 
 
-            var response = _client.Initialize();
-            if (response.IsError)
+            try
+            {
+                _posData = _client.Initialize();
+            }
+            catch (EndpointNotFoundException)
+            {
+                // Mono's message here is only "System error.".
+                throw new Exception("Το τερματικό δεν είναι προσβάσιμο στη διεύθυνση " + _client.Endpoint.Address.Uri);
+            }
+            if (_posData.IsError)
                 throw new Exception("Πρόβλημα στην επικοινωνία με το τερματικό!");
         }
 
@@ -47,19 +56,39 @@ namespace IxviRo.EftPos
 
         public override SaleResponse Refund(SaleRequest Request)
         {
-
-            SaleResponse ret = new SaleResponse();
-
-
-            return ret;
+            return DoTransaction(Request, EDPSService.TransactionType.Refund);
         }
 
         public override SaleResponse Sale(SaleRequest Request)
         {
+            return DoTransaction(Request, EDPSService.TransactionType.Sale);
+        }
+
+        /// <summary>
+        /// The request has no member for the provider's signature or clear text: of the AADE
+        /// fields only the payment's UID travels, as the ECR reference number.
+        /// </summary>
+        private SaleResponse DoTransaction(SaleRequest Request, EDPSService.TransactionType Type)
+        {
+            var data = _client.DoTransaction(new FinancialRequest
+            {
+                MessageType = MessageType.FinancialTransaction,
+                TransactionType = Type,
+                Amount = Convert.ToInt64(Request.amount.Replace("-", "")),
+                Cashier = Request.operNo,
+                ECRReferenceNumber = Request.aadeProviderUid,
+                ReceiptNumber = Request.EcrReceiptNo,
+                UseTerminalPrinter = EftPosSettings.TerminalPrintReceipt
+            });
 
             SaleResponse ret = new SaleResponse();
-
-
+            ret.status = data.ResponseCode;
+            ret.procCode = ret.status;
+            ret.authCode = data.AuthId;
+            ret.batchNo = data.BatchNumber.ToString();
+            ret.STAN = data.STANumber;
+            ret.refundReference = data.ReceiptNumber;
+            ret.aadeTransactionId = data.Cryptogram;
             return ret;
         }
 

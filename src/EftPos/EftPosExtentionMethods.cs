@@ -191,6 +191,7 @@ namespace IxviRo.EftPos
         {
             switch (Type)
             {
+                case EftPosType.EDPS:
                 case EftPosType.EDPSJson:
                     switch (ResponseCode)
                     {

@@ -43,19 +43,23 @@ namespace IxviRo.EftPos
 
         public override SaleResponse Refund(SaleRequest Request)
         {
-            SaleResponse Response = new SaleResponse();
-
-            return Response;
+            Request.amount = Request.amount.Replace("-", "");
+            return Transaction(Request, EuronetTransactionType.REFUND_ONLINE);
         }
 
         public override SaleResponse Sale(SaleRequest Request)
+        {
+            return Transaction(Request, EuronetTransactionType.SALE_OnlineOfflineInstallments);
+        }
+
+        private SaleResponse Transaction(SaleRequest Request, string TransactionType)
         {
             SerialInterface.RequestClass EuronetRq = new SerialInterface.RequestClass();
 
             // The amount is truncated to a whole number and zero-padded to the 12 digits the
             // terminal expects, so 1250 is sent as "000000001250".
             EuronetRq.SetOriginalTransactionAmount(Convert.ToInt32(Request.amount).ToString("000000000000")); // Required 12 bytes. In case of cashback the amount must include the cashback amount
-            EuronetRq.SetTransactionType("1");
+            EuronetRq.SetTransactionType(TransactionType);
 
             Random random = new Random();
             // Next(1, 9000) yields 1 to 8999, which is then left-padded to the 8-character
