@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using IxviRo.EftPos;
 using IxviRo.ICG;
 using IxviRo.Parochos;
@@ -30,6 +31,29 @@ namespace IxviRo
             }
         }
 
+        /// <summary>
+        /// The watcher reports the file as soon as it is created, possibly while the POS is still
+        /// writing it, so a read that fails or finds it empty is retried for a few seconds.
+        /// </summary>
+        private static List<ICGPreloadedTransaction> ReadRequest(string FileName)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    var list = JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(FileName));
+                    if (list != null || attempt >= 20)
+                    {
+                        return list;
+                    }
+                }
+                catch (Exception ex) when ((ex is IOException || ex is JsonException) && attempt < 20)
+                {
+                }
+                Thread.Sleep(250);
+            }
+        }
+
         private static void HandlePreloadedCore(string FileName)
         {
             try
@@ -40,7 +64,7 @@ namespace IxviRo
 
                 // The request file holds a JSON array; each element is updated in place and the
                 // same list is written back as the response.
-                var preloadedObjects = JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(FileName));
+                var preloadedObjects = ReadRequest(FileName);
 
                 foreach (var preloadedTransaction in preloadedObjects)
                 {
@@ -79,19 +103,19 @@ namespace IxviRo
                             preloadedTransaction.TIPAMOUNT = Convert.ToDecimal(sr.tipAmount);
                             decimal tip = (Convert.ToDecimal(sr.tipAmount) / 100);
 
-                            // Add tip to the Paper ticket - Front Restaurant - TIQUETDET
+                            // Add tip to the Paper ticket - Front Restaurant - TIQUETSCAB/TIQUETSPAG
                             if (sr.tipAmount > 0)
                             {
                                 try
                                 {
-                                    // EXTERNALSYSTEMID is expected as GUIDVENTA_CODART; without an
-                                    // underscore the index throws and the empty catch skips the
-                                    // tip update.
+                                    // EXTERNALSYSTEMID is the ticket's GUIDVENTA or a legacy
+                                    // SERIE_NUMERO_timestamp id.
                                     string[] externalIdSplit = preloadedTransaction.EXTERNALSYSTEMID.Split('_');
-                                    string GUIDVENTA = externalIdSplit[0];
-                                    string CODART = externalIdSplit[1];
                                     var dataService = new DbService(settings.DbServer, settings.DbName, settings.DbUsername, settings.DbPassword);
-                                    dataService.UpdateFrontRestTips(tip, GUIDVENTA, CODART);
+                                    if (externalIdSplit.Length > 1)
+                                        dataService.UpdateFrontRestTips(tip, externalIdSplit[0], externalIdSplit[1]);
+                                    else
+                                        dataService.UpdateFrontRestTipsByGuid(tip, preloadedTransaction.EXTERNALSYSTEMID);
                                 }
                                 catch { }
                             }

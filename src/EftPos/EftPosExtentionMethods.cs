@@ -377,6 +377,13 @@ namespace IxviRo.EftPos
                 // GetStatusMessage.
                 case EftPosType.INSS:
                 case EftPosType.EdpsWebEcr:
+                case EftPosType.WorldlineWebEcr:
+                case EftPosType.NbgWebEcr:
+                case EftPosType.CosmoteWebEcr:
+                case EftPosType.JccWebEcr:
+                case EftPosType.MyPosWebEcr:
+                case EftPosType.NexiAndroidWebEcr:
+                case EftPosType.ProCreditWebEcr:
 
                     // Both "00" and "1" count as approved, so either style of reply maps the same
                     // way.

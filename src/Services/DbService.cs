@@ -66,5 +66,40 @@ namespace IxviRo.Services
                 }
             }
         }
+
+        /// <summary>
+        /// Writes the tip on the ticket whose GUIDVENTA is given: finds its SERIE and NUMERO, then
+        /// updates as UpdateFrontRestTips does. Returns 0 when no ticket has that GUIDVENTA.
+        /// </summary>
+        public int UpdateFrontRestTipsByGuid(decimal TipAmount, string GuidVenta)
+        {
+            if (_connection == null) return -1;
+
+            string serie, number;
+            try
+            {
+                _connection.Open();
+                SqlCommand sqlCommand = _connection.CreateCommand();
+                sqlCommand.CommandText = "SELECT SERIE, NUMERO FROM TIQUETSCAB WHERE GUIDVENTA = @GuidVenta;";
+                sqlCommand.Parameters.AddWithValue("@GuidVenta", GuidVenta);
+                using (var reader = sqlCommand.ExecuteReader())
+                {
+                    if (!reader.Read()) return 0;
+                    serie = reader["SERIE"].ToString();
+                    number = reader["NUMERO"].ToString();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex);
+                return -1;
+            }
+            finally
+            {
+                _connection.Close();
+            }
+
+            return UpdateFrontRestTips(TipAmount, serie, number);
+        }
     }
 }

@@ -49,7 +49,8 @@ namespace IxviRo.EftPos.WebEcr
 
         private string BuildInternal(string endpoint)
         {
-            var baseUrl = url.EndsWith("/") ? url : url + "/";
+            var baseUrl = string.IsNullOrEmpty(EftPosSettings.BaseUrl) ? url : EftPosSettings.BaseUrl;
+            baseUrl = baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/";
 
             // Separate query string (if any) before appending slash
             var queryIndex = endpoint.IndexOf('?');
@@ -98,13 +99,15 @@ namespace IxviRo.EftPos.WebEcr
 
             // GetResponse throws a WebException for error status codes, so the check below only
             // sees success codes other than 200.
-            var response = (HttpWebResponse)request.GetResponse();
-            var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
-            if (response.StatusCode != HttpStatusCode.OK)
-                throw new Exception($"Failed to get access token: {responseString}");
+                if (response.StatusCode != HttpStatusCode.OK)
+                    throw new Exception($"Failed to get access token: {responseString}");
 
-            return JsonConvert.DeserializeObject<WebEcrLoginResponse>(responseString);
+                return JsonConvert.DeserializeObject<WebEcrLoginResponse>(responseString);
+            }
         }
 
         /// <summary>
@@ -165,7 +168,7 @@ namespace IxviRo.EftPos.WebEcr
 
                 try
                 {
-                    var response = (HttpWebResponse)request.GetResponse();
+                    using (var response = (HttpWebResponse)request.GetResponse())
                     using (var reader = new StreamReader(response.GetResponseStream()))
                     {
                         var responseString = reader.ReadToEnd();
@@ -177,12 +180,13 @@ namespace IxviRo.EftPos.WebEcr
                 }
                 catch (WebException ex) when (!isRetry && IsAuthError(ex))
                 {
+                    ex.Response.Close();
                     ForceReLogin();
                     return RedeemApiKey(isRetry: true);
                 }
                 catch (WebException ex)
                 {
-                    var responseMsg = ex.Response != null ? new StreamReader(ex.Response.GetResponseStream()).ReadToEnd() : ex.Message;
+                    var responseMsg = ex.Response != null ? ReadBody(ex.Response) : ex.Message;
                     throw new Exception($"Failed to redeem api key: {responseMsg}");
                 }
             }
@@ -211,8 +215,7 @@ namespace IxviRo.EftPos.WebEcr
 
                 try
                 {
-                    var response = (HttpWebResponse)request.GetResponse();
-                    var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    var responseString = ReadBody(request.GetResponse());
 
                     var responseData = JsonConvert.DeserializeObject<WebEcrTerminalsResult>(responseString);
                     // A missing or null results list yields an empty list, not an error.
@@ -221,12 +224,13 @@ namespace IxviRo.EftPos.WebEcr
                 }
                 catch (WebException ex) when (!isRetry && IsAuthError(ex))
                 {
+                    ex.Response.Close();
                     ForceReLogin();
                     return GetTerminals(isRetry: true);
                 }
                 catch (WebException ex)
                 {
-                    var responseMsg = ex.Response != null ? new StreamReader(ex.Response.GetResponseStream()).ReadToEnd() : ex.Message;
+                    var responseMsg = ex.Response != null ? ReadBody(ex.Response) : ex.Message;
                     throw new Exception($"Failed to get terminals: {responseMsg}");
                 }
             }
@@ -234,15 +238,11 @@ namespace IxviRo.EftPos.WebEcr
             return terminals;
         }
 
-        public override SaleResponse Sale(SaleRequest request)
-        {
-            throw new NotImplementedException("Each provider must implement its own Sale method.");
-        }
+        // Every provider overrides the two-argument Sale/Refund; callers without a token (the TCP
+        // server) reach them through these.
+        public override SaleResponse Sale(SaleRequest request) => Sale(request, CancellationToken.None);
 
-        public override SaleResponse Refund(SaleRequest request)
-        {
-            throw new NotImplementedException("Each provider must implement its own Refund method.");
-        }
+        public override SaleResponse Refund(SaleRequest request) => Refund(request, CancellationToken.None);
 
         /// <summary>
         /// Sends one sale or refund to the selected terminal and turns the provider answer into a
@@ -316,10 +316,11 @@ namespace IxviRo.EftPos.WebEcr
                 try
                 {
                     var httpResponse = httpResponseTask.GetAwaiter().GetResult();
-                    responseString = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                    var statusCode = httpResponse.StatusCode;
+                    responseString = ReadBody(httpResponse);
                     Logger.Debug("WebEcr Response: " + responseString);
 
-                    if (httpResponse.StatusCode != HttpStatusCode.OK)
+                    if (statusCode != HttpStatusCode.OK)
                     {
                         return new SaleResponse
                         {
@@ -405,12 +406,13 @@ namespace IxviRo.EftPos.WebEcr
                     }
 
                     var errorResponse = ex.Response as HttpWebResponse;
-                    var responseMsg = errorResponse != null ? new StreamReader(errorResponse.GetResponseStream()).ReadToEnd() : ex.Message;
+                    var errorStatus = errorResponse?.StatusCode;
+                    var responseMsg = errorResponse != null ? ReadBody(errorResponse) : ex.Message;
                     Logger.Debug("WebEcr WebException: " + ex.Message);
                     Logger.Debug("WebEcr WebException response: " + responseMsg);
 
                     // Token expired (401) or Forbidden (403) — force re-login and retry once
-                    if (!isAuthRetry && IsAuthError(errorResponse?.StatusCode))
+                    if (!isAuthRetry && IsAuthError(errorStatus))
                     {
                         ForceReLogin();
                         return ExecuteTransaction(request, cancellationToken, isBusinessRetry, isAuthRetry: true);
@@ -521,6 +523,19 @@ namespace IxviRo.EftPos.WebEcr
             }
         }
 
+        /// <summary>
+        /// Reads a response body and disposes the response: Mono keeps the connection of an
+        /// undisposed response, and once the per-host limit is reached later requests stall.
+        /// </summary>
+        private static string ReadBody(WebResponse response)
+        {
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         public string ResendAll()
         {
             return ResendAll(false);
@@ -530,9 +545,9 @@ namespace IxviRo.EftPos.WebEcr
         {
             if (RedeemApiKey())
             {
-                // The path is built from url directly, with no "v2.2/" prefix and no
-                // trailing-slash handling. It therefore relies on url ending in "/".
-                var request = (HttpWebRequest)WebRequest.Create(url + "terminal/" + EftPosSettings.WebEcrTerminal.Id + "/getpending");
+                // The path is built from the base address directly, with no "v2.2/" prefix and no
+                // trailing-slash handling. It therefore relies on it ending in "/".
+                var request = (HttpWebRequest)WebRequest.Create((string.IsNullOrEmpty(EftPosSettings.BaseUrl) ? url : EftPosSettings.BaseUrl) + "terminal/" + EftPosSettings.WebEcrTerminal.Id + "/getpending");
                 request.Method = "POST";
                 request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + EftPosSettings.WebEcrLoginResponse.access);
                 request.Headers.Add("X-Api-Key", EftPosSettings.WebEcrApiKey);
@@ -544,19 +559,20 @@ namespace IxviRo.EftPos.WebEcr
 
                 try
                 {
-                    var responseString = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()).ReadToEnd();
+                    var responseString = ReadBody(request.GetResponse());
                     Logger.Debug("EPAY ResendAll Response: " + responseString);
 
                     return responseString;
                 }
                 catch (WebException ex) when (!isRetry && IsAuthError(ex))
                 {
+                    ex.Response.Close();
                     ForceReLogin();
                     return ResendAll(isRetry: true);
                 }
                 catch (WebException ex)
                 {
-                    var responseMsg = ex.Response != null ? new StreamReader(ex.Response.GetResponseStream()).ReadToEnd() : ex.Message;
+                    var responseMsg = ex.Response != null ? ReadBody(ex.Response) : ex.Message;
                     Logger.Debug("EPAY ResendAll WebException response: " + responseMsg);
                     throw new Exception(responseMsg);
                 }
@@ -596,25 +612,26 @@ namespace IxviRo.EftPos.WebEcr
 
             try
             {
-                var response = (HttpWebResponse)request.GetResponse();
+                using (var response = (HttpWebResponse)request.GetResponse())
                 using (var stream = response.GetResponseStream())
                 {
                     // Reads the body to the end even though it is not needed, so the connection
                     // can be returned to the pool.
                     stream?.CopyTo(Stream.Null);
+                    Logger.Debug("WebEcr GetTransactionIntentList: " + (int)response.StatusCode);
+                    return response.StatusCode == HttpStatusCode.OK;
                 }
-                Logger.Debug("WebEcr GetTransactionIntentList: " + (int)response.StatusCode);
-                return response.StatusCode == HttpStatusCode.OK;
             }
             catch (WebException ex) when (!isRetry && IsAuthError(ex))
             {
+                ex.Response.Close();
                 ForceReLogin();
                 return GetTransactionIntentList(isRetry: true);
             }
             catch (WebException ex)
             {
                 var errorResponse = ex.Response as HttpWebResponse;
-                var responseMsg = errorResponse != null ? new StreamReader(ex.Response.GetResponseStream()).ReadToEnd() : ex.Message;
+                var responseMsg = errorResponse != null ? ReadBody(ex.Response) : ex.Message;
                 Logger.Debug("WebEcr GetTransactionIntentList WebException: " + responseMsg);
                 return false;
             }
@@ -661,17 +678,17 @@ namespace IxviRo.EftPos.WebEcr
                 string responseString;
                 try
                 {
-                    var response = (HttpWebResponse)request.GetResponse();
-                    responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    responseString = ReadBody(request.GetResponse());
                 }
                 catch (WebException ex) when (!isRetry && IsAuthError(ex))
                 {
+                    ex.Response.Close();
                     ForceReLogin();
                     return GetPreloaded(Reference, isRetry: true);
                 }
                 catch (WebException ex)
                 {
-                    var responseMsg = ex.Response != null ? new StreamReader(ex.Response.GetResponseStream()).ReadToEnd() : ex.Message;
+                    var responseMsg = ex.Response != null ? ReadBody(ex.Response) : ex.Message;
                     return new SaleResponse
                     {
                         status = "1000",
@@ -705,7 +722,10 @@ namespace IxviRo.EftPos.WebEcr
                 var preloaded = responseObject.results.FirstOrDefault();
                 if (preloaded.Status == 3 && preloaded.Result == 1)
                 {
-                    var transaction = preloaded.TransactionList.Transaction.FirstOrDefault();
+                    // An intent without transaction details (e.g. Transaction given only as an id)
+                    // falls back to the intent's own amounts.
+                    var transaction = preloaded.TransactionList?.Transaction?.FirstOrDefault()
+                        ?? new WebEcrPreloadedTransactionSaleResponse { Amount = preloaded.Amount, TipAmount = preloaded.TipAmount };
 
                     return new SaleResponse
                     {
@@ -715,10 +735,10 @@ namespace IxviRo.EftPos.WebEcr
                         timestamp = transaction.Timestamp,
                         STAN = transaction.STAN.ToString(),
                         bankId = transaction.Acquirer.ToString(),
-                        amount = (Convert.ToDecimal(transaction.Amount) / 100).ToString("N2").Replace(",", "."),
+                        amount = (Convert.ToDecimal(transaction.Amount) / 100).ToStringWithDot(),
                         PAN = transaction.CardPAN,
                         tipAmount = transaction.TipAmount,
-                        sessionNo = transaction.ToString(),
+                        sessionNo = transaction.BatchNumber.ToString(),
                         status = "00",
                         procCode = "00",
                         refundReference = preloaded.Id,
