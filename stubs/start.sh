@@ -13,7 +13,7 @@ for LIB in EcrDll MellonLib; do gcc -shared -fPIC -o "$BIN/lib$LIB.so" stubs/$LI
 [ -f "$BIN/Settings.json" ] || cp stubs/Settings.sample.json "$BIN/Settings.json"
 mkdir -p /tmp/ixviro/FrontRest /tmp/ixviro/FrontRetail /tmp/ixviro/Manager
 DATA=${IXVIRO_DATA:-/tmp/ixviro/standins}
-dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA" epay edpsjson inss viva edps webecr > /tmp/ixviro/standins.log 2>&1 &
+dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA" epay edpsjson inss viva edps webecr sql > /tmp/ixviro/standins.log 2>&1 &
 STANDINS_PID=$!
 trap "kill $STANDINS_PID 2>/dev/null" EXIT
 cd "$BIN"

@@ -150,7 +150,7 @@ namespace IxviRo.Parochos
             using (var command = connection.CreateCommand())
             {
                 command.CommandText = "SELECT * FROM " + Table + " WHERE STATUS = @Manual AND EXCLUDED = 0 AND NOTIFIED IS NULL ORDER BY ISSUEDATE";
-                command.Parameters.AddWithValue("@Manual", (int)TransmissionStatus.ManualNeeded);
+                command.Parameters.AddWithValue("@Manual", (int)TransmissionStatus.Manual);
                 using (var reader = command.ExecuteReader())
                     while (reader.Read())
                         result.Add(ReadRecord(reader, false));
@@ -165,7 +165,7 @@ namespace IxviRo.Parochos
             using (var command = connection.CreateCommand())
             {
                 command.CommandText = "SELECT COUNT(*) FROM " + Table + " WHERE STATUS = @Manual AND EXCLUDED = 0";
-                command.Parameters.AddWithValue("@Manual", (int)TransmissionStatus.ManualNeeded);
+                command.Parameters.AddWithValue("@Manual", (int)TransmissionStatus.Manual);
                 return Convert.ToInt32(command.ExecuteScalar());
             }
         }
@@ -183,7 +183,7 @@ namespace IxviRo.Parochos
                             "AND STATUS = @Manual AND NOTIFIED IS NULL";
                         AddKey(command, record.Key);
                         command.Parameters.AddWithValue("@When", when);
-                        command.Parameters.AddWithValue("@Manual", (int)TransmissionStatus.ManualNeeded);
+                        command.Parameters.AddWithValue("@Manual", (int)TransmissionStatus.Manual);
                         command.ExecuteNonQuery();
                     }
             }

@@ -11,6 +11,7 @@ foreach (var name in args.Skip(1))
     switch (name)
     {
         case "epay": EpayTcpStandIn.Start(dataDir); break;
+        case "sql": SqlServerStandIn.Start(dataDir); break;
         case "webecr": WebEcrStandIn.Start(dataDir); break;
         case "edps": EdpsSoapStandIn.Start(dataDir); break;
         case "edpsjson": EdpsJsonStandIn.Start(dataDir); break;
