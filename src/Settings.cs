@@ -106,6 +106,9 @@ namespace IxviRo
 
         public DateTime? ParochosStartDate { get; set; }
 
+        /// <summary>Where the updater reads its manifest; empty keeps AppUpdater.ManifestUrl.</summary>
+        public string UpdateManifestUrl { get; set; }
+
         public DateTime? ParochosStartDateLocal()
         {
             if (!ParochosStartDate.HasValue)

@@ -11,6 +11,7 @@ using IxviRo.EftPos;
 using IxviRo.EftPos.WebEcr;
 using IxviRo.ICG;
 using IxviRo.Parochos;
+using IxviRo.Updates;
 
 namespace IxviRo
 {
@@ -30,6 +31,14 @@ namespace IxviRo
         private readonly object _zLock = new object();
         private Server _server;
         private SettingsServer _settingsServer;
+        private readonly AppUpdater _updater;
+        private readonly Label _lblUpdate = new Label();
+        private readonly System.Windows.Forms.Timer _updateTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        private readonly TransmissionService _transmission;
+        private readonly Label _lblTransmission = new Label();
+        private frmTransmissions _frmTransmissions;
+        private readonly System.Threading.Timer _reconcileTimer;
+        private readonly object _reconcileLock = new object();
 
         /// <param name="_">The program passes false; no caller passes anything else.</param>
         public frmMain(bool _)
@@ -41,6 +50,20 @@ namespace IxviRo
             BuildLayout();
             StartWatchers();
             StartServers();
+            // Ένα config που δεν διαβάζεται δίνει «χωρίς σύνδεση», όχι σφάλμα εκκίνησης.
+            var store = new TransmissionStateStore(() =>
+            {
+                try { return ConnectionHelper.BuildConnectionString(_settings); }
+                catch (Exception ex) { Logger.Debug("Parochos: " + ex.Message); return null; }
+            });
+            _transmission = new TransmissionService(_settings, store);
+            _transmission.StatusChanged += (s, e) => ShowTransmissionStatus();
+            _transmission.Start();
+            var reconcileInterval = TimeSpan.FromMinutes(Math.Max(1, _settings.ParochosIntervalMinutes));
+            _reconcileTimer = new System.Threading.Timer(_ => ReconcilePreloaded(), null, reconcileInterval, reconcileInterval);
+            _updater = new AppUpdater(_settings.UpdateManifestUrl);
+            _updater.ExitRequested += (s, e) => Program.UiContext.Post(_ => ExitForUpdate(), null);
+            _updater.Start();
         }
 
         public Settings Settings => _settings;
@@ -57,6 +80,7 @@ namespace IxviRo
             var tabs = new TabControl { Dock = DockStyle.Fill };
             tabs.TabPages.Add(BuildTerminalsPage());
             tabs.TabPages.Add(BuildSettingsPage());
+            tabs.TabPages.Add(BuildHelpPage());
 
             var footer = new Panel { Dock = DockStyle.Bottom, Height = 44 };
             var btnSave = MakeButton("Αποθήκευση", 8, 8, (s, e) => SaveSettings());
@@ -151,6 +175,10 @@ namespace IxviRo
             y += 30;
             AddText(page, 10, y, "Διαβίβαση κάθε (λεπτά)", _settings, nameof(Settings.ParochosIntervalMinutes));
             AddText(page, 290, y, "Αναμονή έκδοσης (λεπτά)", _settings, nameof(Settings.ParochosGraceMinutes));
+            y += 30;
+            page.Controls.Add(MakeButton("Διαβιβάσεις", 10, y, (s, e) => ShowTransmissions()));
+            _lblTransmission.SetBounds(130, y + 6, 1000, 20);
+            page.Controls.Add(_lblTransmission);
             return page;
         }
 
@@ -349,6 +377,54 @@ namespace IxviRo
         }
 
         public string StatusText => _lblStatus.Text;
+
+        /// <summary>StatusChanged comes from the transmission thread.</summary>
+        /// <summary>
+        /// One transmissions screen at a time, over the running service and this form's Settings,
+        /// so its switches reach the service's next cycle.
+        /// </summary>
+        public frmTransmissions ShowTransmissions()
+        {
+            if (_frmTransmissions == null || _frmTransmissions.IsDisposed)
+            {
+                _frmTransmissions = new frmTransmissions(_transmission, _settings);
+            }
+            _frmTransmissions.Show();
+            _frmTransmissions.Activate();
+            return _frmTransmissions;
+        }
+
+        /// <summary>
+        /// The preloaded payments of transmitted tickets are settled with the provider every
+        /// transmission interval, off the UI thread; a run still going skips the next tick.
+        /// </summary>
+        private void ReconcilePreloaded()
+        {
+            if (!Monitor.TryEnter(_reconcileLock))
+            {
+                return;
+            }
+            try
+            {
+                PreloadedPaymentsReconciler.Run();
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex);
+            }
+            finally
+            {
+                Monitor.Exit(_reconcileLock);
+            }
+        }
+
+        private void ShowTransmissionStatus()
+        {
+            if (!IsDisposed && IsHandleCreated)
+            {
+                BeginInvoke(new MethodInvoker(() => _lblTransmission.Text = "Διαβίβαση παραστατικών: " + _transmission.StatusText));
+            }
+        }
 
         private void ShowStatus(string text)
         {
@@ -600,10 +676,48 @@ namespace IxviRo
 
         #endregion
 
-        protected override void OnFormClosed(FormClosedEventArgs e)
+        #region Αναβάθμιση
+
+        private TabPage BuildHelpPage()
+        {
+            var page = new TabPage("Βοήθεια");
+            page.Controls.Add(new Label { Text = "Έκδοση " + AppUpdater.CurrentVersion, Location = new System.Drawing.Point(10, 10), AutoSize = true });
+            _lblUpdate.SetBounds(10, 40, 1000, 20);
+            page.Controls.Add(_lblUpdate);
+            _updateTimer.Tick += (s, e) => _lblUpdate.Text = "Αναβάθμιση: " + _updater.StatusText;
+            _updateTimer.Start();
+            return page;
+        }
+
+        /// <summary>The installer waits for this process to exit: stop taking requests, let a running payment finish, close.</summary>
+        private void ExitForUpdate()
         {
             StopWatchers();
-            base.OnFormClosed(e);
+            if (EftActivity.IsBusy)
+            {
+                Task.Delay(1000).ContinueWith(t => Program.UiContext.Post(_ => ExitForUpdate(), null));
+                return;
+            }
+            Close();
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Closing the window disposes it, so the watchers, the updater and the transmission stop
+        /// here whether the form is closed or disposed.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                StopWatchers();
+                _updateTimer.Dispose();
+                _updater?.Dispose();
+                _transmission?.Dispose();
+                _reconcileTimer?.Dispose();
+            }
+            base.Dispose(disposing);
         }
     }
 }

@@ -12,8 +12,10 @@ BIN=$ROOT/src/bin/Debug/net48
 for LIB in EcrDll MellonLib; do gcc -shared -fPIC -o "$BIN/lib$LIB.so" stubs/$LIB/$LIB.c; done
 [ -f "$BIN/Settings.json" ] || cp stubs/Settings.sample.json "$BIN/Settings.json"
 mkdir -p /tmp/ixviro/FrontRest /tmp/ixviro/FrontRetail /tmp/ixviro/Manager
+[ -f /tmp/ixviro/FrontRest/IcgGrecia.json ] || cp stubs/IcgGrecia.sample.json /tmp/ixviro/FrontRest/IcgGrecia.json
+[ -f "$BIN/ParochosNotify.json" ] || cp stubs/ParochosNotify.sample.json "$BIN/ParochosNotify.json"
 DATA=${IXVIRO_DATA:-/tmp/ixviro/standins}
-dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA" epay edpsjson inss viva edps webecr sql > /tmp/ixviro/standins.log 2>&1 &
+dotnet stubs/StandIns/bin/Debug/net10.0/StandIns.dll "$DATA" epay edpsjson inss webecr sql viva updates provider mail edps > /tmp/ixviro/standins.log 2>&1 &
 STANDINS_PID=$!
 trap "kill $STANDINS_PID 2>/dev/null" EXIT
 cd "$BIN"

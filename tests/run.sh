@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")/.."
 ROOT=$PWD
-STANDINS="epay edpsjson inss viva edps webecr sql"
+STANDINS="epay edpsjson inss webecr sql viva provider mail edps"
 dotnet build stubs/StandIns/StandIns.csproj -v q -nologo
 dotnet build tests/IxviRo.Tests/IxviRo.Tests.csproj -v q -nologo
 BIN=$ROOT/tests/IxviRo.Tests/bin/Debug/net48

@@ -20,6 +20,8 @@ namespace IxviRo.Parochos
         public string Recipients { get; set; }    // διαχωρισμένα με κόμμα ή ερωτηματικό
         public string From { get; set; } = "noreply@mailer.example";
         public string FromName { get; set; } = "Selvatro EftPosCon";
+        /// <summary>The mail API's send address; the file may point it elsewhere.</summary>
+        public string SendGridUrl { get; set; } = "https://api.sendgrid.com/v3/mail/send";
 
         public bool IsComplete
         {

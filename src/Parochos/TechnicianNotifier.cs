@@ -23,7 +23,6 @@ namespace IxviRo.Parochos
     public class TechnicianNotifier
     {
         private const string LastEmailMeta = "LAST_TECHNICIAN_EMAIL";
-        private const string SendGridUrl = "https://api.sendgrid.com/v3/mail/send";
 
         private readonly TransmissionStateStore _store;
         private readonly Func<IcgGreciaConfig> _config;
@@ -103,7 +102,7 @@ namespace IxviRo.Parochos
                     new JObject { ["type"] = "text/html", ["value"] = html })
             };
 
-            HttpWebRequest http = (HttpWebRequest)WebRequest.Create(SendGridUrl);
+            HttpWebRequest http = (HttpWebRequest)WebRequest.Create(settings.SendGridUrl);
             http.Method = "POST";
             http.ContentType = "application/json";
             http.Timeout = 30000;

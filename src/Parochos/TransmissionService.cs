@@ -220,7 +220,7 @@ namespace IxviRo.Parochos
                 .ToList();
 
             // These are the documents dated before the start date. They are reconciled and marked
-            // BeforeStart while still NotCreated, and they reach ShouldProcess only so that a
+            // BeforeStart while still Pending, and they reach ShouldProcess only so that a
             // forced send can push one through.
             var prestart = repository.GetPendingDocuments(new DateTime(2000, 1, 1), startDate.Value)
                 .Where(p => config.GetSeries(p.Key.Serie)?.IsMapped == true)
@@ -235,7 +235,7 @@ namespace IxviRo.Parochos
             {
                 // Είναι πριν από την αρχική ημερομηνία και πρέπει να παραμείνει τέτοιο.
                 var record = _store.GetOrCreate(p.Key, p.IssueDate, p.TotalNeto);
-                if (record.Status == TransmissionStatus.NotCreated)
+                if (record.Status == TransmissionStatus.Pending)
                     _store.Update(p.Key, r => r.Status = TransmissionStatus.BeforeStart);
             }
 
@@ -297,7 +297,7 @@ namespace IxviRo.Parochos
                 catch (Exception ex) { Logger.Error(ex); }
             }
 
-            var left = _store.Snapshot(30).Count(r => r.Status == TransmissionStatus.Retry || r.Status == TransmissionStatus.Manual || r.Status == TransmissionStatus.NotCreated);
+            var left = _store.Snapshot(30).Count(r => r.Status == TransmissionStatus.Retry || r.Status == TransmissionStatus.Manual || r.Status == TransmissionStatus.Pending);
             SetStatus(String.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "Ολοκληρώθηκε ο έλεγχος. Εκκρεμότητες: {0}.{1}", left, _settings.ParochosDryRun ? " (Λειτουργία δοκιμής)" : String.Empty));
         }
@@ -486,11 +486,11 @@ namespace IxviRo.Parochos
                 return;
             }
 
-            HandleFailure(key, record, repository, client, response, options.AsTakeAway);
+            HandleFailure(key, record, repository, client, response, options.AsTakeAway, externalSystemId);
         }
 
         private void HandleFailure(DocumentKey key, TransmissionRecord record, FrontRestRepository repository,
-            ParochosClient client, ParochosTransmissionResponse response, bool wasTakeAway)
+            ParochosClient client, ParochosTransmissionResponse response, bool wasTakeAway, string externalSystemId)
         {
             var error = response.FormatError();
             var kind = TransmissionErrorClassifier.Classify(response.ErrorCode, response.ErrorCategory, response.ErrorMessage);
@@ -501,7 +501,7 @@ namespace IxviRo.Parochos
             {
                 case TransmissionErrorKind.AlreadyExists:
                     // Δεν ξαναστέλνεται: παίρνει το αποτέλεσμα από τον πάροχο.
-                    var existing = client.Get(record.ExternalSystemId);
+                    var existing = client.Get(externalSystemId);
                     if (existing.IsCompleted)
                         CompleteSuccess(key, repository, existing, false, "Υπήρχε ήδη στον πάροχο.");
                     else

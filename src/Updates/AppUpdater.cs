@@ -24,11 +24,12 @@ namespace IxviRo.Updates
         /// <summary>Σταθερό σημείο ανάγνωσης — το αρχείο αρχείων αναβάθμισης.</summary>
         public const string ManifestUrl = "https://updates.example/eftposcon/update.json";
 
-        private static readonly TimeSpan FirstCheckDelay = TimeSpan.FromMinutes(2);
+        public static TimeSpan FirstCheckDelay = TimeSpan.FromMinutes(2);
         private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(3);
         private static readonly TimeSpan InstallPollInterval = TimeSpan.FromMinutes(5);
 
         private readonly string _workFolder;
+        private readonly string _manifestUrl;
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private Thread _thread;
 
@@ -41,11 +42,16 @@ namespace IxviRo.Updates
         private UpdateManifest _pending;
         private string _pendingZip;
 
-        public AppUpdater()
+        /// <param name="manifestUrl">Settings.UpdateManifestUrl; empty keeps <see cref="ManifestUrl"/>.</param>
+        public AppUpdater(string manifestUrl = null)
         {
+            _manifestUrl = string.IsNullOrEmpty(manifestUrl) ? ManifestUrl : manifestUrl;
             _workFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Selvatro", "EftPosConUpdates");
+            // Under Mono CommonApplicationData is /usr/share, writable only by root.
+            try { Directory.CreateDirectory(_workFolder); }
+            catch (UnauthorizedAccessException) { _workFolder = Path.Combine(Path.GetTempPath(), "EftPosConUpdates"); }
         }
 
         public void Start()
@@ -102,7 +108,7 @@ namespace IxviRo.Updates
             {
                 client.Headers[HttpRequestHeader.CacheControl] = "no-cache";
                 // The changing ticks value keeps caches from serving an old manifest.
-                string json = client.DownloadString(ManifestUrl + "?t=" + DateTime.UtcNow.Ticks);
+                string json = client.DownloadString(_manifestUrl + "?t=" + DateTime.UtcNow.Ticks);
                 manifest = JsonConvert.DeserializeObject<UpdateManifest>(json);
             }
             Version remote = manifest?.ParsedVersion;
@@ -138,7 +144,7 @@ namespace IxviRo.Updates
                 {
                     // manifest.Url is resolved against the manifest address, so a relative path
                     // works and an absolute URL replaces it.
-                    client.DownloadFile(new Uri(new Uri(ManifestUrl), manifest.Url), tempPath);
+                    client.DownloadFile(new Uri(new Uri(_manifestUrl), manifest.Url), tempPath);
                 }
                 if (!HashMatches(tempPath, manifest.Sha256))
                 {
@@ -204,7 +210,7 @@ namespace IxviRo.Updates
 
         private static string ReadVatNumber()
         {
-            try { return IxviRo.Parochos.VelsaTiaConfig.Load().IssuerVatNumber; }
+            try { return IxviRo.Parochos.IcgGreciaConfig.Load().IssuerVatNumber; }
             catch { return null; }
         }
 

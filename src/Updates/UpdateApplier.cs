@@ -187,8 +187,9 @@ namespace IxviRo.Updates
             return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ExeName)).Any(p =>
             {
                 // MainModule can throw for processes owned by other users or of another bitness;
-                // those count as not ours.
-                try { return string.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase); }
+                // those count as not ours. Under Mono the main module is mono itself, so there the
+                // process name (the assembly's) is all that identifies the program.
+                try { return string.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase) || Path.GetFileName(p.MainModule.FileName).StartsWith("mono"); }
                 catch { return false; }
             });
         }
@@ -198,7 +199,13 @@ namespace IxviRo.Updates
             try
             {
                 using (var process = Process.GetProcessById(processId))
-                    return process.WaitForExit((int)timeout.TotalMilliseconds);
+                {
+                    // Mono's WaitForExit returns false at once for a process that is not our child;
+                    // HasExited works there, so it is polled.
+                    var until = DateTime.Now + timeout;
+                    while (!process.HasExited && DateTime.Now < until) Thread.Sleep(200);
+                    return process.HasExited;
+                }
             }
             catch (ArgumentException)
             {

@@ -22,17 +22,7 @@ static class InssStandIn
 
     public static void Start(string dataDir)
     {
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:18083/api/");
-        listener.Start();
-        new Thread(() =>
-        {
-            while (true)
-            {
-                var context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Serve(context));
-            }
-        }) { IsBackground = true }.Start();
+        Listen.Http("http://127.0.0.1:18083/api/", Serve);
     }
 
     static void Serve(HttpListenerContext context)

@@ -12,11 +12,14 @@ foreach (var name in args.Skip(1))
     {
         case "epay": EpayTcpStandIn.Start(dataDir); break;
         case "sql": SqlServerStandIn.Start(dataDir); break;
-        case "webecr": WebEcrStandIn.Start(dataDir); break;
-        case "edps": EdpsSoapStandIn.Start(dataDir); break;
         case "edpsjson": EdpsJsonStandIn.Start(dataDir); break;
         case "inss": InssStandIn.Start(dataDir); break;
+        case "edps": EdpsSoapStandIn.Start(dataDir); break;
+        case "updates": UpdateStandIn.Start(dataDir); break;
+        case "webecr": WebEcrStandIn.Start(dataDir); break;
         case "viva": VivaStandIn.Start(dataDir); break;
+        case "provider": ProviderStandIn.Start(dataDir); break;
+        case "mail": MailStandIn.Start(dataDir); break;
         default: Console.Error.WriteLine("unknown stand-in: " + name); return 2;
     }
     Console.WriteLine("started " + name);
@@ -27,6 +30,22 @@ return 0;
 
 static class Listen
 {
+    /// <summary>Serves HTTP requests under prefix (http://127.0.0.1:port/...), each on a pool thread.</summary>
+    public static void Http(string prefix, Action<HttpListenerContext> serve)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add(prefix);
+        listener.Start();
+        new Thread(() =>
+        {
+            while (true)
+            {
+                var context = listener.GetContext();
+                ThreadPool.QueueUserWorkItem(_ => serve(context));
+            }
+        }) { IsBackground = true }.Start();
+    }
+
     /// <summary>Accepts TCP clients on 127.0.0.1:port, each handled on its own thread.</summary>
     public static void Tcp(int port, Action<TcpClient> handle)
     {

@@ -25,17 +25,7 @@ static class VivaStandIn
 
     public static void Start(string dataDir)
     {
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:18084/");
-        listener.Start();
-        new Thread(() =>
-        {
-            while (true)
-            {
-                var context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Serve(context));
-            }
-        }) { IsBackground = true }.Start();
+        Listen.Http("http://127.0.0.1:18084/", Serve);
     }
 
     static void Serve(HttpListenerContext context)

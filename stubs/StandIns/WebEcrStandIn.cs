@@ -53,17 +53,7 @@ static class WebEcrStandIn
     {
         _file = Path.Combine(dataDir, "webecr.json");
         if (File.Exists(_file)) _state = JsonSerializer.Deserialize<State>(File.ReadAllText(_file));
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:18082/");
-        listener.Start();
-        new Thread(() =>
-        {
-            while (true)
-            {
-                var context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Serve(context));
-            }
-        }) { IsBackground = true }.Start();
+        Listen.Http("http://127.0.0.1:18082/", Serve);
     }
 
     static void Serve(HttpListenerContext context)

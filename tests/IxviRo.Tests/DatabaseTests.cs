@@ -27,36 +27,17 @@ public class DatabaseTests
         ApplicationName = "IxviRo.Parochos"
     }.ConnectionString;
 
-    /// <summary>Runs one statement as ICG FrontRest would, for the tickets the tests start from.</summary>
-    static List<object[]> Sql(string sql)
-    {
-        var rows = new List<object[]>();
-        using (var connection = new SqlConnection(ConnectionString))
-        using (var command = new SqlCommand(sql, connection))
-        {
-            connection.Open();
-            using (var reader = command.ExecuteReader())
-                while (reader.Read())
-                {
-                    var row = new object[reader.FieldCount];
-                    reader.GetValues(row);
-                    rows.Add(row);
-                }
-        }
-        return rows;
-    }
-
     [Fact]
     public void TipIsWrittenToTheTicketAndEachOfItsPayments()
     {
-        Sql("INSERT INTO TIQUETSCAB (FO, SERIE, NUMERO, N, TOTALNETO, PROPINA) VALUES (1, 'TP', 7, 'B', 20, 0), (1, 'TP', 8, 'B', 9, 0)");
-        Sql("INSERT INTO TIQUETSPAG (FO, SERIE, NUMERO, N, NUMLINEA, IMPORTE, PROPINA) VALUES (1, 'TP', 7, 'B', 1, 15, 0), (1, 'TP', 7, 'B', 2, 5, 0), (1, 'TP', 8, 'B', 1, 9, 0)");
+        Ui.Sql("INSERT INTO TIQUETSCAB (FO, SERIE, NUMERO, N, TOTALNETO, PROPINA) VALUES (1, 'TP', 7, 'B', 20, 0), (1, 'TP', 8, 'B', 9, 0)");
+        Ui.Sql("INSERT INTO TIQUETSPAG (FO, SERIE, NUMERO, N, NUMLINEA, IMPORTE, PROPINA) VALUES (1, 'TP', 7, 'B', 1, 15, 0), (1, 'TP', 7, 'B', 2, 5, 0), (1, 'TP', 8, 'B', 1, 9, 0)");
 
         var db = new DbService(Db.DbServer, Db.DbName, Db.DbUsername, Db.DbPassword);
 
         Assert.Equal(3, db.UpdateFrontRestTips(1.50m, "TP", "7"));
-        Assert.Equal(new[] { 1.5, 0 }, Sql("SELECT PROPINA FROM TIQUETSCAB WHERE SERIE = 'TP' ORDER BY NUMERO").Select(r => Convert.ToDouble(r[0])));
-        Assert.Equal(new[] { 1.5, 1.5, 0 }, Sql("SELECT PROPINA FROM TIQUETSPAG WHERE SERIE = 'TP' ORDER BY NUMERO, NUMLINEA").Select(r => Convert.ToDouble(r[0])));
+        Assert.Equal(new[] { 1.5, 0 }, Ui.Sql("SELECT PROPINA FROM TIQUETSCAB WHERE SERIE = 'TP' ORDER BY NUMERO").Select(r => Convert.ToDouble(r[0])));
+        Assert.Equal(new[] { 1.5, 1.5, 0 }, Ui.Sql("SELECT PROPINA FROM TIQUETSPAG WHERE SERIE = 'TP' ORDER BY NUMERO, NUMLINEA").Select(r => Convert.ToDouble(r[0])));
     }
 
     [Fact]

@@ -12,27 +12,16 @@ using Xunit;
 /// <summary>Day close of preloaded payments (Z_REQUEST*.JSON), with the Web ECR and SQL Server stand-ins.</summary>
 public class PreloadedTests
 {
-    static object Sql(string sql, params object[] values)
-    {
-        using (var connection = new SqlConnection("Server=127.0.0.1,14330;Database=DBFREST;User Id=sa;Password=sa;"))
-        using (var command = new SqlCommand(sql, connection))
-        {
-            for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
-            connection.Open();
-            return command.ExecuteScalar();
-        }
-    }
-
     /// <summary>A ticket with one payment in the POS database; returns its legacy SERIE_NUMERO_timestamp id.</summary>
     static string Ticket(string guid)
     {
         var number = new Random().Next(1, int.MaxValue);
-        Sql("INSERT INTO TIQUETSCAB (FO, SERIE, NUMERO, N, GUIDVENTA, TOTALNETO, PROPINA) VALUES (1, 'PL', @p0, 'B', @p1, 12.5, 0)", number, guid);
-        Sql("INSERT INTO TIQUETSPAG (FO, SERIE, NUMERO, N, NUMLINEA, IMPORTE, PROPINA) VALUES (1, 'PL', @p0, 'B', 1, 12.5, 0)", number);
+        Ui.Sql("INSERT INTO TIQUETSCAB (FO, SERIE, NUMERO, N, GUIDVENTA, TOTALNETO, PROPINA) VALUES (1, 'PL', @p0, 'B', @p1, 12.5, 0)", number, guid);
+        Ui.Sql("INSERT INTO TIQUETSPAG (FO, SERIE, NUMERO, N, NUMLINEA, IMPORTE, PROPINA) VALUES (1, 'PL', @p0, 'B', 1, 12.5, 0)", number);
         return $"PL_{number}_20261213T120000";
     }
 
-    static decimal Tip(string guid) => Convert.ToDecimal(Sql("SELECT PROPINA FROM TIQUETSCAB WHERE GUIDVENTA = @p0", guid));
+    static decimal Tip(string guid) => Convert.ToDecimal(Ui.Sql("SELECT PROPINA FROM TIQUETSCAB WHERE GUIDVENTA = @p0", guid)[0][0]);
 
     /// <summary>A preloaded sale with a 2.00 tip through REQUEST.TXT; the customer pays it at the terminal a second later.</summary>
     static void Preload(string folder, string uid, string importe, string cents, Action<string, string> handler)

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Threading;
 using System.Xml.Linq;
@@ -25,7 +27,7 @@ static class Ui
 
     public static Settings WriteSettings(Action<Settings> change)
     {
-        var settings = new Settings { FrontRestEnabled = false, ShowProgressBar = false };
+        var settings = new Settings { FrontRestEnabled = false, ShowProgressBar = false, ParochosAutoTransmit = false };
         change(settings);
         settings.Save();
         return settings;
@@ -53,5 +55,25 @@ static class Ui
         var folder = Path.Combine(Path.GetTempPath(), "ixviro-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
+    }
+
+    /// <summary>Runs one statement on the POS database of the SQL Server stand-in, as ICG FrontRest would.</summary>
+    public static List<object[]> Sql(string sql, params object[] values)
+    {
+        var rows = new List<object[]>();
+        using (var connection = new SqlConnection("Server=127.0.0.1,14330;Database=DBFREST;User Id=sa;Password=sa;"))
+        using (var command = new SqlCommand(sql, connection))
+        {
+            for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
+            connection.Open();
+            using (var reader = command.ExecuteReader())
+                while (reader.Read())
+                {
+                    var row = new object[reader.FieldCount];
+                    reader.GetValues(row);
+                    rows.Add(row);
+                }
+        }
+        return rows;
     }
 }
