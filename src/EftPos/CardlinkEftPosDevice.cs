@@ -1235,13 +1235,11 @@ namespace IxviRo.EftPos
                 Logger.Error(ex);
             }
 
-            // amount comes from the field set by the previous operation on this instance, because
-            // this method does not assign it. If nothing has set it yet, the value is an empty
-            // string.
+            // amount is the one the terminal reports for the looked-up transaction.
             SaleResponse result = new()
             {
-                amount = amount?.ToString() ?? string.Empty,
-                amountFinal = amount?.ToString() ?? string.Empty,
+                amount = amountResp?.ToString() ?? string.Empty,
+                amountFinal = amountResp?.ToString() ?? string.Empty,
                 authCode = authCodeResp?.ToString() ?? string.Empty,
                 bankId = bankId?.ToString() ?? string.Empty,
                 PAN = pan?.ToString() ?? string.Empty,
@@ -1252,17 +1250,17 @@ namespace IxviRo.EftPos
                 sessionNo = sessionIdResp?.ToString() ?? string.Empty,
                 aadeTransactionId = uniquePaymentIdResp?.ToString() ?? string.Empty,
                 refundReference = refNumResp?.ToString() ?? string.Empty,
-                status = "000",
                 TID = eftTidResp?.ToString() ?? string.Empty,
                 timestamp = DateTime.Now.ToString()
             };
 
             // procCode follows the same rule as the other operations: the terminal's code on true,
-            // otherwise "10".
+            // otherwise "10". The preloaded readers take the status as that code ("00" approved).
             if (success)
                 result.procCode = respCodeResp?.ToString() ?? string.Empty;
             else
                 result.procCode = "10";
+            result.status = result.procCode;
 
             destroy();
 

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using IxviRo.ICG;
+using Newtonsoft.Json;
 using IxviRo;
 using IxviRo.EftPos;
 using Xunit;
@@ -37,7 +40,7 @@ public class CardlinkTests
     }
 
     [Fact]
-    public void PreloadedSaleIsRegisteredThenFoundByItsUid()
+    public void PreloadedSaleIsRegisteredThenFoundAtDayClose()
     {
         var folder = Folder();
         var uid = Guid.NewGuid().ToString("N");
@@ -45,14 +48,22 @@ public class CardlinkTests
         {
             var response = Ui.Pay(folder, "12.50", ClearText(uid), form.HandleRequest, "<IsPreloaded>true</IsPreloaded>");
             Assert.Equal("T", response.Element("Respuesta").Value);
-
-            var device = EftPosFactory.CreateEftPosDevice(form.Settings.EftPosSettings[0], false);
-            var found = device.GetPreloaded(uid);
-            Assert.Equal("00", found.procCode);
-            Assert.Matches("^[0-9]{6}$", found.authCode);
-            Assert.Equal("007" + uid.Substring(uid.Length - 21), found.aadeTransactionId);
-            Assert.Equal("NT", device.GetPreloaded(Guid.NewGuid().ToString("N")).procCode);
         }
+        var settings = Settings.Load();
+        settings.EftPosSettings[0].TerminalId = "12345678";
+        settings.Save();
+        var request = Path.Combine(folder, "Z_REQUEST_1.JSON");
+        File.WriteAllText(request, JsonConvert.SerializeObject(new[]
+        {
+            new ICGPreloadedTransaction { EXTERNALSYSTEMID = "A_1_20261213", UIDREQPAYMENT = uid, IDTERMINAL = "12345678" },
+            new ICGPreloadedTransaction { EXTERNALSYSTEMID = "A_2_20261213", UIDREQPAYMENT = Guid.NewGuid().ToString("N"), IDTERMINAL = "12345678" }
+        }));
+        PreloadedHandler.HandlePreloaded(request);
+        var entries = JsonConvert.DeserializeObject<ICGPreloadedTransaction[]>(File.ReadAllText(Path.Combine(folder, "Z_RESPONSE_1.JSON")));
+        Assert.True(entries[0].COMPLETED);
+        Assert.Equal("007" + uid.Substring(uid.Length - 21), entries[0].TRANSACTIONID);
+        Assert.Equal(12.50m, entries[0].AMOUNT);
+        Assert.False(entries[1].COMPLETED);
     }
 
     [Theory]
