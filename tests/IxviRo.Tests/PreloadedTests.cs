@@ -12,25 +12,7 @@ using Xunit;
 /// <summary>Day close of preloaded payments (Z_REQUEST*.JSON), with the Web ECR and SQL Server stand-ins.</summary>
 public class PreloadedTests
 {
-    /// <summary>A ticket with one payment in the POS database; returns its legacy SERIE_NUMERO_timestamp id.</summary>
-    static string Ticket(string guid)
-    {
-        var number = new Random().Next(1, int.MaxValue);
-        Ui.Sql("INSERT INTO TIQUETSCAB (FO, SERIE, NUMERO, N, GUIDVENTA, TOTALNETO, PROPINA) VALUES (1, 'PL', @p0, 'B', @p1, 12.5, 0)", number, guid);
-        Ui.Sql("INSERT INTO TIQUETSPAG (FO, SERIE, NUMERO, N, NUMLINEA, IMPORTE, PROPINA) VALUES (1, 'PL', @p0, 'B', 1, 12.5, 0)", number);
-        return $"PL_{number}_20261213T120000";
-    }
-
     static decimal Tip(string guid) => Convert.ToDecimal(Ui.Sql("SELECT PROPINA FROM TIQUETSCAB WHERE GUIDVENTA = @p0", guid)[0][0]);
-
-    /// <summary>A preloaded sale with a 2.00 tip through REQUEST.TXT; the customer pays it at the terminal a second later.</summary>
-    static void Preload(string folder, string uid, string importe, string cents, Action<string, string> handler)
-    {
-        var response = Ui.Pay(folder, importe, WebEcrTests.ClearText(uid, cents), handler,
-            "<IsPreloaded>true</IsPreloaded><Propina>2.00</Propina><NetAmountGrecia>10.00</NetAmountGrecia><VatAmountGrecia>2.50</VatAmountGrecia>");
-        Assert.Equal("T", response.Element("Respuesta").Value);
-        Thread.Sleep(1500);
-    }
 
     /// <summary>Writes the day-close file naming one preloaded payment, lets handler (or the form's watcher) serve it, and reads the answer.</summary>
     static ICGPreloadedTransaction DayClose(string folder, string externalId, string uid, string terminal, Action<string> handler)
@@ -50,10 +32,10 @@ public class PreloadedTests
         var folder = Ui.TempFolder();
         var guid = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
         var uid = Guid.NewGuid().ToString("N");
-        Ticket(guid);
+        Ui.Ticket(guid);
         using (WebEcrTests.Ready("MellonWebEcr", "18082002", s => { s.FrontRestEnabled = true; s.FrontRestFolder = folder; s.DbServer = "127.0.0.1,14330"; }))
         {
-            Preload(folder, uid, "12.50", "1250", null);
+            Ui.Preload(folder, uid, "12.50", "1250", null);
             var entry = DayClose(folder, guid, uid, "18082002", null);
             Assert.True(entry.COMPLETED);
             Assert.StartsWith("18082002-", entry.TRANSACTIONID);
@@ -73,10 +55,10 @@ public class PreloadedTests
         var folder = Ui.TempFolder();
         var guid = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
         var uid = Guid.NewGuid().ToString("N");
-        var legacyId = Ticket(guid);
+        var legacyId = Ui.Ticket(guid);
         using (var form = WebEcrTests.Ready(type, "18082002", s => s.DbServer = "127.0.0.1,14330"))
         {
-            Preload(folder, uid, importe, cents, form.HandleRequest);
+            Ui.Preload(folder, uid, importe, cents, form.HandleRequest);
             var entry = DayClose(folder, type == "EpayWebEcr" ? legacyId : guid, known ? uid : "UNKNOWN" + uid, terminal, PreloadedHandler.HandlePreloaded);
             Assert.Equal(completed, entry.COMPLETED);
             var settled = completed && known;

@@ -37,7 +37,7 @@ public class TransmissionTests
     /// A station whose FrontRest config (secrets ICG-encrypted) points at the provider stand-in, and
     /// whose database holds none of this class's tickets, transmission records or e-mail stamp.
     /// </summary>
-    static Settings Station(Action<Settings> change = null)
+    internal static Settings Station(Action<Settings> change = null)
     {
         var folder = Ui.TempFolder();
         var config = JObject.FromObject(Config());
@@ -61,7 +61,7 @@ public class TransmissionTests
     }
 
     /// <summary>A cash receipt issued 15 minutes ago: 12.40 = 10.00 + 24% VAT over three lines, 20.00 paid, 7.60 change.</summary>
-    static DocumentKey Receipt(string serie, int numero)
+    internal static DocumentKey Receipt(string serie, int numero)
     {
         Ui.Sql("INSERT INTO TIQUETSCAB (FO, SERIE, NUMERO, N, FECHAREAL, TOTALNETO, CODCLIENTE, CAJA) VALUES (1, @p0, @p1, 'B', @p2, 12.40, 0, '1')", serie, numero, DateTime.Now.AddMinutes(-15));
         Ui.Sql("INSERT INTO TIQUETSLIN (FO, SERIE, NUMERO, N, NUMLINEA, DESCRIPCION, UNIDADES, TOTAL, IVA, DTO, TIPO) VALUES " +
@@ -79,7 +79,7 @@ public class TransmissionTests
         new TransmissionStateStore(() => FrontRestRepository.BuildConnectionString(IcgGreciaConfig.Load(), settings));
 
     /// <summary>One cycle of a station's service, as frmMain builds it; the caller disposes it (and its lock).</summary>
-    static TransmissionService Cycle(Settings settings)
+    internal static TransmissionService Cycle(Settings settings)
     {
         var service = new TransmissionService(settings, Store(settings));
         service.RunSingleCycle();

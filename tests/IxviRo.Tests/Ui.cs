@@ -76,4 +76,25 @@ static class Ui
         }
         return rows;
     }
+
+    /// <summary>A ticket with one payment in the POS database; returns its legacy SERIE_NUMERO_timestamp id.</summary>
+    public static string Ticket(string guid)
+    {
+        var number = new Random().Next(1, int.MaxValue);
+        Sql("INSERT INTO TIQUETSCAB (FO, SERIE, NUMERO, N, GUIDVENTA, TOTALNETO, PROPINA) VALUES (1, 'PL', @p0, 'B', @p1, 12.5, 0)", number, guid);
+        Sql("INSERT INTO TIQUETSPAG (FO, SERIE, NUMERO, N, NUMLINEA, IMPORTE, PROPINA) VALUES (1, 'PL', @p0, 'B', 1, 12.5, 0)", number);
+        return $"PL_{number}_20261213T120000";
+    }
+
+    /// <summary>
+    /// A preloaded sale with a 2.00 tip through REQUEST.TXT; the customer pays it at the terminal a
+    /// second later, which settled waits for.
+    /// </summary>
+    public static void Preload(string folder, string uid, string importe, string cents, Action<string, string> handler, bool settled = true)
+    {
+        var response = Pay(folder, importe, WebEcrTests.ClearText(uid, cents), handler,
+            "<IsPreloaded>true</IsPreloaded><Propina>2.00</Propina><NetAmountGrecia>10.00</NetAmountGrecia><VatAmountGrecia>2.50</VatAmountGrecia>");
+        Assert.Equal("T", response.Element("Respuesta").Value);
+        if (settled) Thread.Sleep(1500);
+    }
 }
