@@ -152,10 +152,10 @@ namespace IxviRo
             AddCheck(page, 490, y, "Λέξη κλειδί από τον τρόπο πληρωμής", _settings, nameof(Settings.PaymentIDKeyword));
             y += 34;
             AddText(page, 10, y, "Πάροχος Id", _settings.Provider, nameof(Provider.Id));
-            AddText(page, 290, y, "Περιγραφή", _settings.Provider, nameof(Provider.Description));
+            AddText(page, 300, y, "Περιγραφή", _settings.Provider, nameof(Provider.Description));
             y += 30;
             AddText(page, 10, y, "ProviderId", _settings.Provider, nameof(Provider.ProviderId));
-            AddText(page, 290, y, "VivaProviderId", _settings.Provider, nameof(Provider.VivaProviderId));
+            AddText(page, 300, y, "VivaProviderId", _settings.Provider, nameof(Provider.VivaProviderId));
             y += 38;
             AddCheck(page, 10, y, "Δοκιμαστικό περιβάλλον", _settings, nameof(Settings.IsDemo));
             AddCheck(page, 250, y, "Διακομιστής TCP", _settings, nameof(Settings.IsTcpServerEnabled));
@@ -165,16 +165,16 @@ namespace IxviRo
             page.Controls.Add(_lblServerIps);
             y += 34;
             AddText(page, 10, y, "Διακομιστής βάσης", _settings, nameof(Settings.DbServer));
-            AddText(page, 290, y, "Βάση", _settings, nameof(Settings.DbName));
+            AddText(page, 300, y, "Βάση", _settings, nameof(Settings.DbName));
             y += 30;
             AddText(page, 10, y, "Χρήστης βάσης", _settings, nameof(Settings.DbUsername));
-            AddText(page, 290, y, "Κωδικός βάσης", _settings, nameof(Settings.DbPassword)).UseSystemPasswordChar = true;
+            AddText(page, 300, y, "Κωδικός βάσης", _settings, nameof(Settings.DbPassword)).UseSystemPasswordChar = true;
             y += 38;
             AddCheck(page, 10, y, "Παράθυρο προόδου", _settings, nameof(Settings.ShowProgressBar));
-            AddText(page, 290, y, "Ακύρωση μετά από (δλ)", _settings, nameof(Settings.CancelButtonVisibleDelay));
+            AddText(page, 300, y, "Ακύρωση μετά από (δλ)", _settings, nameof(Settings.CancelButtonVisibleDelay));
             y += 30;
             AddText(page, 10, y, "Διαβίβαση κάθε (λεπτά)", _settings, nameof(Settings.ParochosIntervalMinutes));
-            AddText(page, 290, y, "Αναμονή έκδοσης (λεπτά)", _settings, nameof(Settings.ParochosGraceMinutes));
+            AddText(page, 300, y, "Αναμονή έκδοσης (λεπτά)", _settings, nameof(Settings.ParochosGraceMinutes));
             y += 30;
             page.Controls.Add(MakeButton("Διαβιβάσεις", 10, y, (s, e) => ShowTransmissions()));
             _lblTransmission.SetBounds(130, y + 6, 1000, 20);
@@ -213,7 +213,7 @@ namespace IxviRo
         {
             var lbl = new Label { Text = caption, Location = new System.Drawing.Point(x, y + 3), AutoSize = true };
             var txt = new TextBox();
-            txt.SetBounds(x + 140, y, 130, 23);
+            txt.SetBounds(x + 165, y, 110, 23);
             txt.DataBindings.Add("Text", source, property, true, DataSourceUpdateMode.OnPropertyChanged);
             parent.Controls.Add(lbl);
             parent.Controls.Add(txt);
