@@ -275,6 +275,8 @@ namespace IxviRo.EftPos.WebEcr
 
                 string responseString = string.Empty;
 
+                // The wait below decides the timeout, not the request's own 100 seconds.
+                httpRequest.Timeout = System.Threading.Timeout.Infinite;
                 var httpResponseTask = Task.Run(() => (HttpWebResponse)httpRequest.GetResponse(), cancellationToken);
 
                 Logger.Debug("Response task started.");
@@ -283,24 +285,24 @@ namespace IxviRo.EftPos.WebEcr
                 // terminal before the call is treated as timed out.
                 int timeoutMs = (request.Timeout * 1000);
 
-                // This blocks the calling thread until either the response or the delay finishes.
-                // If the delay wins, the request is aborted so the pending GetResponse stops
-                // holding the connection.
+                // This blocks the calling thread until either the response or the delay finishes;
+                // a cancel ends the delay early. If the delay wins, the request is aborted so the
+                // pending GetResponse stops holding the connection.
                 if (Task.WhenAny(httpResponseTask, Task.Delay(timeoutMs, cancellationToken)).Result != httpResponseTask)
                 {
                     httpRequest.Abort();
-                    Logger.Debug("WebEcr Response timeout.");
+                    Logger.Debug("WebEcr Response timeout or cancel.");
                     return new SaleResponse
                     {
                         status = "98",
                         procCode = "98",
-                        message = "Η συναλλαγή δεν ολοκληρώθηκε εντός του καθορισμένου χρονικού ορίου."
+                        message = cancellationToken.IsCancellationRequested
+                            ? "Η συναλλαγή ακυρώθηκε από τον χρήστη."
+                            : "Η συναλλαγή δεν ολοκληρώθηκε εντός του καθορισμένου χρονικού ορίου."
                     };
                 }
 
-                // Cancelling the token also ends the delay early, so WhenAny can return the
-                // response task even though the caller has cancelled. This check keeps a cancel
-                // from being read as a result.
+                // The response and a cancel can arrive together; a cancel is not read as a result.
                 if (cancellationToken.IsCancellationRequested)
                 {
                     httpRequest.Abort();
@@ -425,17 +427,8 @@ namespace IxviRo.EftPos.WebEcr
                     {
                         var delayedResponse = JsonConvert.DeserializeObject<WebEcrDelayedSaleResponse>(responseMsg);
                         var transaction = delayedResponse.TransactionList.Transaction.FirstOrDefault();
-                        // An empty transaction list in that body is reported as "00" with no card
-                        // details.
-                        if (transaction == null)
-                        {
-                            response = new SaleResponse
-                            {
-                                status = "00",
-                                procCode = "00"
-                            };
-                        }
-                        else if (transaction.Approved)
+                        // An empty transaction list in that body is a failure with the body's result.
+                        if (transaction != null && transaction.Approved)
                         {
                             response = new SaleResponse
                             {
