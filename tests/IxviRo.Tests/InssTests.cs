@@ -35,9 +35,11 @@ public class InssTests
         }
     }
 
-    // TransType 2 is a purchase, 10 a refund; a decline carries the service's error text.
+    // TransType 2 is a purchase, 10 a refund; a decline carries the service's error text; an amount
+    // of 1,000 or more goes in cents with no group separator.
     [Theory]
     [InlineData("-12.50", "T", "10-1250-", null)]
+    [InlineData("1234.56", "T", "2-123456-", null)]
     [InlineData("12.51", "F", null, "Declined by host")]
     public void ServicesReplyDecidesTheResponse(string importe, string answer, string transaction, string reason)
     {
