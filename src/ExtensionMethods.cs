@@ -1,4 +1,8 @@
+using System;
 using System.Globalization;
+using System.IO;
+using System.Threading;
+using System.Xml;
 using Newtonsoft.Json;
 
 namespace IxviRo
@@ -19,6 +23,29 @@ namespace IxviRo
         public static decimal ToDecimalWithDot(this string value)
         {
             return decimal.Parse(value, NumberStyles.Number, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Reads a file the POS may still be writing: the watcher reports it as soon as it is
+        /// created, so a read that fails or finds nothing is retried for a few seconds.
+        /// </summary>
+        public static T ReadWhileWritten<T>(this string fileName, Func<string, T> read) where T : class
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    var result = read(fileName);
+                    if (result != null || attempt >= 20)
+                    {
+                        return result;
+                    }
+                }
+                catch (Exception ex) when ((ex is IOException || ex is XmlException || ex is JsonException) && attempt < 20)
+                {
+                }
+                Thread.Sleep(250);
+            }
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using IxviRo.EftPos;
 using IxviRo.ICG;
 using IxviRo.Parochos;
@@ -31,29 +30,6 @@ namespace IxviRo
             }
         }
 
-        /// <summary>
-        /// The watcher reports the file as soon as it is created, possibly while the POS is still
-        /// writing it, so a read that fails or finds it empty is retried for a few seconds.
-        /// </summary>
-        private static List<ICGPreloadedTransaction> ReadRequest(string FileName)
-        {
-            for (int attempt = 1; ; attempt++)
-            {
-                try
-                {
-                    var list = JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(FileName));
-                    if (list != null || attempt >= 20)
-                    {
-                        return list;
-                    }
-                }
-                catch (Exception ex) when ((ex is IOException || ex is JsonException) && attempt < 20)
-                {
-                }
-                Thread.Sleep(250);
-            }
-        }
-
         private static void HandlePreloadedCore(string FileName)
         {
             try
@@ -64,7 +40,7 @@ namespace IxviRo
 
                 // The request file holds a JSON array; each element is updated in place and the
                 // same list is written back as the response.
-                var preloadedObjects = ReadRequest(FileName);
+                var preloadedObjects = FileName.ReadWhileWritten(f => JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(f)));
 
                 foreach (var preloadedTransaction in preloadedObjects)
                 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Xml;
 using IxviRo.EftPos;
 using IxviRo.EftPos.WebEcr;
 using IxviRo.ICG;
@@ -378,7 +377,6 @@ namespace IxviRo
 
         public string StatusText => _lblStatus.Text;
 
-        /// <summary>StatusChanged comes from the transmission thread.</summary>
         /// <summary>
         /// One transmissions screen at a time, over the running service and this form's Settings,
         /// so its switches reach the service's next cycle.
@@ -418,6 +416,7 @@ namespace IxviRo
             }
         }
 
+        /// <summary>StatusChanged comes from the transmission thread.</summary>
         private void ShowTransmissionStatus()
         {
             if (!IsDisposed && IsHandleCreated)
@@ -514,7 +513,7 @@ namespace IxviRo
                     {
                         try
                         {
-                            var request = ReadRequest(fileName);
+                            var request = fileName.ReadWhileWritten(ICGXmlParser.CreateICGRequest);
                             var row = ChooseTerminal(request);
                             if (row == null)
                             {
@@ -526,11 +525,7 @@ namespace IxviRo
                             var saleRequest = EFTPosParser.CreateSaleRequest(request, type);
                             saleRequest.providerId = _settings.Provider?.ProviderId;
                             saleRequest.vivaProviderId = _settings.Provider?.VivaProviderId;
-                            var device = EftPosFactory.CreateEftPosDevice(row, _settings.IsDemo);
-                            if (device == null)
-                            {
-                                throw new Exception("Ο τύπος τερματικού " + row.Type + " δεν υποστηρίζεται.");
-                            }
+                            var device = CreateDevice(row);
                             UpdateProgress(frm, "Επικοινωνία με τερματικό σε εξέλιξη...");
                             device.Initialize();
                             var saleResponse = request.Importe < 0 ? device.Refund(saleRequest, cts.Token) : device.Sale(saleRequest, cts.Token);
@@ -555,25 +550,6 @@ namespace IxviRo
                 {
                     CloseProgress(frm);
                     EftActivity.End();
-                }
-            }
-        }
-
-        /// <summary>
-        /// The watcher reports the file as soon as it is created, possibly while the POS is still
-        /// writing it, so a read that fails is retried for a few seconds.
-        /// </summary>
-        private static ICGRequest ReadRequest(string fileName)
-        {
-            for (int attempt = 1; ; attempt++)
-            {
-                try
-                {
-                    return ICGXmlParser.CreateICGRequest(fileName);
-                }
-                catch (Exception ex) when ((ex is IOException || ex is XmlException) && attempt < 20)
-                {
-                    Thread.Sleep(250);
                 }
             }
         }

@@ -47,10 +47,14 @@ namespace IxviRo.EftPos.WebEcr
             return BuildInternal(endpoint);
         }
 
+        /// <summary>
+        /// The row's BaseUrl when set, else the bank's host the device's constructor names.
+        /// </summary>
+        private string BaseUrl => string.IsNullOrEmpty(EftPosSettings.BaseUrl) ? url : EftPosSettings.BaseUrl;
+
         private string BuildInternal(string endpoint)
         {
-            var baseUrl = string.IsNullOrEmpty(EftPosSettings.BaseUrl) ? url : EftPosSettings.BaseUrl;
-            baseUrl = baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/";
+            var baseUrl = BaseUrl.EndsWith("/") ? BaseUrl : BaseUrl + "/";
 
             // Separate query string (if any) before appending slash
             var queryIndex = endpoint.IndexOf('?');
@@ -540,7 +544,7 @@ namespace IxviRo.EftPos.WebEcr
             {
                 // The path is built from the base address directly, with no "v2.2/" prefix and no
                 // trailing-slash handling. It therefore relies on it ending in "/".
-                var request = (HttpWebRequest)WebRequest.Create((string.IsNullOrEmpty(EftPosSettings.BaseUrl) ? url : EftPosSettings.BaseUrl) + "terminal/" + EftPosSettings.WebEcrTerminal.Id + "/getpending");
+                var request = (HttpWebRequest)WebRequest.Create(BaseUrl + "terminal/" + EftPosSettings.WebEcrTerminal.Id + "/getpending");
                 request.Method = "POST";
                 request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + EftPosSettings.WebEcrLoginResponse.access);
                 request.Headers.Add("X-Api-Key", EftPosSettings.WebEcrApiKey);
