@@ -32,6 +32,13 @@ namespace IxviRo
 
         public string WebEcrApiKey { get; set; }
 
+        /// <summary>
+        /// The live account of the terminal's cloud API (Web ECR, INSS); demo runs use the code's own.
+        /// </summary>
+        public string WebEcrUsername { get; set; }
+
+        public string WebEcrPassword { get; set; }
+
         public WebEcrLoginResponse WebEcrLoginResponse { get; set; }
 
         public WebEcrTerminal WebEcrTerminal { get; set; }

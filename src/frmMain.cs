@@ -118,6 +118,8 @@ namespace IxviRo
             _grid.Columns.Add(new DataGridViewCheckBoxColumn { DataPropertyName = "TerminalPrintReceipt", HeaderText = "Απόδειξη", Width = 65 });
             _grid.Columns.Add(TextColumn("WebEcrAuthenticationCode", "Κωδικός ενεργοποίησης", 150));
             _grid.Columns.Add(TextColumn("WebEcrApiKey", "API key", 150, true));
+            _grid.Columns.Add(TextColumn("WebEcrUsername", "Χρήστης (live)", 120));
+            _grid.Columns.Add(TextColumn("WebEcrPassword", "Κωδικός (live)", 120));
             _grid.Columns.Add(TextColumn("WebEcrTerminal", "Τερματικό Web ECR", 120, true));
             _grid.Columns.Add(TextColumn("BaseUrl", "Διεύθυνση (κενό: του κώδικα)", 200));
             _grid.Columns.Add(TextColumn("VivaClientId", "Viva Client ID", 150));

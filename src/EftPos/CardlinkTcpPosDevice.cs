@@ -22,10 +22,14 @@ namespace IxviRo.EftPos
 
         public override void Initialize()
         {
+            _tcpClient?.Close();
             _tcpClient = new TcpClient(EftPosSettings.IpAddress, EftPosSettings.Port);
             string connectionResponceMessage = ReceiveMessage();
             if (string.IsNullOrEmpty(connectionResponceMessage))
+            {
+                _tcpClient.Close();
                 throw new Exception("Connection error");
+            }
             _connectionResponce = new CardlinkConnectionResponce(connectionResponceMessage);
         }
 
@@ -34,15 +38,20 @@ namespace IxviRo.EftPos
             NetworkStream ns = _tcpClient.GetStream();
             int maxLoop = 60;
             string EftResponceMessage = string.Empty;
+            int received = 0;
             System.Threading.Thread.Sleep(500);
             for (int i = 0; i <= maxLoop; i++)
             {
                 if (ns.DataAvailable)
                 {
                     byte[] message = new byte[_tcpClient.Client.Available];
-                    ns.Read(message, 0, message.Length);
-                    EftResponceMessage = EftResponceMessage + Encoding.Default.GetString(message);
-                    break;
+                    int read = ns.Read(message, 0, message.Length);
+                    received += read;
+                    EftResponceMessage = EftResponceMessage + Encoding.Default.GetString(message, 0, read);
+                    // The first four digits give the message's length in bytes; the rest of a
+                    // longer message comes in later segments.
+                    if (EftResponceMessage.Length >= 4 && (!int.TryParse(EftResponceMessage.Substring(0, 4), out int length) || received >= length))
+                        break;
                 }
                 else
                     System.Threading.Thread.Sleep(500);
@@ -196,7 +205,7 @@ namespace IxviRo.EftPos
 
         public override string ToString()
         {
-            Length =  SessionID.Length + MessageType.Length + MessageCode.Length + UniqueTxnID.Length + Amount.Length + MessageOptions.Length  + ProviderData.Uid.Length + date.Length + Amount.Length + NetValue.Length + VatValue.Length + TotalValue.Length + ProviderData.ProviderId.Length + ProviderData.Signature.Length + TerminalID.Length + 30 + 4;
+            Length =  SessionID.Length + MessageType.Length + MessageCode.Length + UniqueTxnID.Length + Amount.Length + MessageOptions.Length  + ProviderData.Uid.Length + date.Length + TotalValue.Length + NetValue.Length + VatValue.Length + TotalValue.Length + ProviderData.ProviderId.Length + ProviderData.Signature.Length + TerminalID.Length + 30 + 4;
             return Length.ToString().PadLeft(4, '0') + "|" + SessionID + "|" + MessageType + "|" + MessageCode + "|" + UniqueTxnID + "|" + Amount + "|" + MessageOptions + "|||||||||" + ProviderData.Uid + "||" + date + "|" + TotalValue + "|" + NetValue + "|" + VatValue + "|" + TotalValue + "|" + TerminalID + "|||" + ProviderData.ProviderId + "|||" + ProviderData.Signature + "|";
         }
 

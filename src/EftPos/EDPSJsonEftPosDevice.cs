@@ -82,6 +82,12 @@ namespace IxviRo.EftPos
                 {
                     sb.Append(Encoding.ASCII.GetString(buffer, 0, bytesRead));
                 }
+                // A reply split over several segments is read on until its JSON is whole.
+                while (!stream.DataAvailable && timeout > 0 && !IsWholeJson(sb.ToString()))
+                {
+                    Thread.Sleep(200);
+                    timeout--;
+                }
             }
 
             // Read the response as a string
@@ -94,6 +100,19 @@ namespace IxviRo.EftPos
             return data;
 
 
+        }
+
+        private static bool IsWholeJson(string text)
+        {
+            try
+            {
+                JToken.Parse(text);
+                return true;
+            }
+            catch (JsonReaderException)
+            {
+                return false;
+            }
         }
 
         public override SaleResponse Refund(SaleRequest Request)
@@ -131,7 +150,13 @@ namespace IxviRo.EftPos
 
             SaleResponse ret = new SaleResponse();
 
-            if (response.txn.rc == "00" || response.txn.rc == "91")
+            // No reply within the wait deserializes to null: a failure, as the driver's own "10".
+            if (response == null)
+            {
+                ret.status = "10";
+                ret.procCode = "10";
+            }
+            else if (response.txn.rc == "00" || response.txn.rc == "91")
             {
                 ret.authCode = response.txn.authId;
                 ret.TID = response.eid;
@@ -194,7 +219,13 @@ namespace IxviRo.EftPos
 
             SaleResponse ret = new SaleResponse();
 
-            if (response.txn.rc == "00" || response.txn.rc == "91")
+            // No reply within the wait deserializes to null: a failure, as the driver's own "10".
+            if (response == null)
+            {
+                ret.status = "10";
+                ret.procCode = "10";
+            }
+            else if (response.txn.rc == "00" || response.txn.rc == "91")
             {
                 ret.authCode = response.txn.authId;
                 ret.TID = response.eid;

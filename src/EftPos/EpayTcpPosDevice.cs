@@ -49,10 +49,19 @@ namespace IxviRo.EftPos
         /// </summary>
         public override void Initialize()
         {
+            _client?.Close();
             _client = new TcpClient();
             _client.ReceiveTimeout = (int)ResultTimeout.TotalMilliseconds;
             _client.SendTimeout = 5000;
-            _client.Connect(_settings.IpAddress, _settings.Port);
+            try
+            {
+                _client.Connect(_settings.IpAddress, _settings.Port);
+            }
+            catch
+            {
+                _client.Close();
+                throw;
+            }
             _stream = _client.GetStream();
             _stream.ReadTimeout = (int)ResultTimeout.TotalMilliseconds;
             _stream.WriteTimeout = 5000;

@@ -23,8 +23,8 @@ namespace IxviRo.EftPos
             _isDemo = IsDemo;
             if (!string.IsNullOrEmpty(EftPosSettings.BaseUrl)) url = EftPosSettings.BaseUrl;
 
-            // Demo and live use different accounts, but the VAT number always comes from the
-            // settings.
+            // Demo and live use different accounts: the live one comes from the row, as the VAT
+            // number always does.
             if (IsDemo == true)
             {
                 username = "demo.user@demo.example";
@@ -33,8 +33,8 @@ namespace IxviRo.EftPos
             }
             else
             {
-                username = "service.account@vendor.example";
-                password = "<LIVE_PASSWORD>";
+                username = EftPosSettings.WebEcrUsername;
+                password = EftPosSettings.WebEcrPassword;
                 afm = EftPosSettings.WebEcrAuthenticationCode;
             }
         }

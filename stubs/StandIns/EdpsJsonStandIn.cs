@@ -1,5 +1,6 @@
 // Stand-in for an EDPS terminal speaking unframed JSON over TCP (EftPosType.EDPSJson), port 19002.
-// One JSON message in, one JSON reply out, in one write, on the same connection.
+// One JSON message in, one JSON reply out on the same connection, in two segments a quarter second
+// apart, as a terminal's network stack may send it.
 // "PairingRequest" {isProvider} is answered with {tid}: "19002" + the provider code, which is kept
 // as the eid of later replies.
 // "TransactionRequest" {ecrRefNo, txnType, amount, tipAmount} is answered with {ecrRefNo, eid,
@@ -32,8 +33,10 @@ static class EdpsJsonStandIn
             try { request = JsonNode.Parse(text.ToString()); }
             catch (JsonException) { continue; }
             text.Clear();
-            var reply = Answer(request);
-            stream.Write(Encoding.ASCII.GetBytes(reply.ToJsonString()));
+            var reply = Encoding.ASCII.GetBytes(Answer(request).ToJsonString());
+            stream.Write(reply, 0, reply.Length / 2);
+            Thread.Sleep(250);
+            stream.Write(reply, reply.Length / 2, reply.Length - reply.Length / 2);
         }
     }
 

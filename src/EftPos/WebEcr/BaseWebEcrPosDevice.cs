@@ -542,9 +542,8 @@ namespace IxviRo.EftPos.WebEcr
         {
             if (RedeemApiKey())
             {
-                // The path is built from the base address directly, with no "v2.2/" prefix and no
-                // trailing-slash handling. It therefore relies on it ending in "/".
-                var request = (HttpWebRequest)WebRequest.Create(BaseUrl + "terminal/" + EftPosSettings.WebEcrTerminal.Id + "/getpending");
+                // Built as the other terminal endpoints are, with their version prefix.
+                var request = (HttpWebRequest)WebRequest.Create(BuildUrl("terminal/" + EftPosSettings.WebEcrTerminal.Id + "/getpending"));
                 request.Method = "POST";
                 request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + EftPosSettings.WebEcrLoginResponse.access);
                 request.Headers.Add("X-Api-Key", EftPosSettings.WebEcrApiKey);

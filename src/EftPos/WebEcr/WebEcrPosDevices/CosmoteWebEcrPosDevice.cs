@@ -22,8 +22,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             else
             {
                 this.url = "https://www.mreceipts.com/api/";
-                this.username = "<WEBECR_USERNAME>";
-                this.password = "<WEBECR_PASSWORD>";
+                this.username = EftPosSettings.WebEcrUsername;
+                this.password = EftPosSettings.WebEcrPassword;
             }
         }
 

@@ -22,8 +22,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             else
             {
                 url = "https://webapi.ecr.novidea.gr/";
-                username = "info@vendor.example";
-                password = "<EDPS_PASSWORD>";
+                username = EftPosSettings.WebEcrUsername;
+                password = EftPosSettings.WebEcrPassword;
             }
             // These are assigned after the base constructor has run, so they override whatever it
             // set.

@@ -28,8 +28,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             else
             {
                 url = "https://webecr.epayworldwide.com:11007/";
-                username = "vendor_account";
-                password = "<EPAY_PASSWORD>";
+                username = EftPosSettings.WebEcrUsername;
+                password = EftPosSettings.WebEcrPassword;
             }
             // Assigned after the base constructor, so it overrides the base value for this device.
             UseV21Endpoints = false;

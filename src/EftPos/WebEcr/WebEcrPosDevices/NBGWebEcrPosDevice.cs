@@ -25,8 +25,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             else
             {
                 url = "https://www.mreceipts.com/api/";
-                username = "ExampleInitiator";
-                password = "<PASSWORD>";
+                username = EftPosSettings.WebEcrUsername;
+                password = EftPosSettings.WebEcrPassword;
             }
         }
 

@@ -25,8 +25,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             else
             {
                 url = "https://ecr.prd.api-fintechiq.com/v1/";
-                username = "posuser";
-                password = "<DEMO_PASSWORD>";
+                username = EftPosSettings.WebEcrUsername;
+                password = EftPosSettings.WebEcrPassword;
             }
             UseV21Endpoints = false;
         }

@@ -24,8 +24,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             else
             {
                 url = "https://gbl.mreceipts.com/api/";
-                username = "ExampleInitiator";
-                password = "<PASSWORD>";
+                username = EftPosSettings.WebEcrUsername;
+                password = EftPosSettings.WebEcrPassword;
             }
         }
 

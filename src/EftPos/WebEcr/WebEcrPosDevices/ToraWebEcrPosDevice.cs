@@ -22,8 +22,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             else
             {
                 url = "https://gbl.mreceipts.com/api/";
-                username = "<PROD_USERNAME>";
-                password = "<PROD_PASSWORD>";
+                username = EftPosSettings.WebEcrUsername;
+                password = EftPosSettings.WebEcrPassword;
             }
         }
 

@@ -21,8 +21,8 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             {
                 //Prods
                 url = "https://wl.mreceipts.com/api/";
-                username = "<PROD_USERNAME>";
-                password = "<PROD_PASSWORD>";
+                username = EftPosSettings.WebEcrUsername;
+                password = EftPosSettings.WebEcrPassword;
             }
             // Set after the URL choice, so demo and production both use the V2.1 endpoints.
             UseV21Endpoints = true;
