@@ -88,12 +88,18 @@ namespace IxviRo
                                     // SERIE_NUMERO_timestamp id.
                                     string[] externalIdSplit = preloadedTransaction.EXTERNALSYSTEMID.Split('_');
                                     var dataService = new DbService(settings.DbServer, settings.DbName, settings.DbUsername, settings.DbPassword);
+                                    int written;
                                     if (externalIdSplit.Length > 1)
-                                        dataService.UpdateFrontRestTips(tip, externalIdSplit[0], externalIdSplit[1]);
+                                        written = dataService.UpdateFrontRestTips(tip, externalIdSplit[0], externalIdSplit[1]);
                                     else
-                                        dataService.UpdateFrontRestTipsByGuid(tip, preloadedTransaction.EXTERNALSYSTEMID);
+                                        written = dataService.UpdateFrontRestTipsByGuid(tip, preloadedTransaction.EXTERNALSYSTEMID);
+                                    if (written <= 0)
+                                        Logger.Info($"Tip {tip} was not written to ticket {preloadedTransaction.EXTERNALSYSTEMID}");
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    Logger.Error(ex);
+                                }
                             }
 
                         }

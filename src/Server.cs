@@ -13,13 +13,13 @@ namespace IxviRo
     public class Server
     {
         private Socket _sockerServer;
-        private byte[] _buffer = new byte[1024];
         private Settings _settings;
         public Server(Settings Settings)
         {
             _settings = Settings;
             _sockerServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            _sockerServer.Bind(new IPEndPoint(IPAddress.Any, _settings.ServerPort));
+            // Payments are asked for by the POS of this machine only: other stations run their own.
+            _sockerServer.Bind(new IPEndPoint(IPAddress.Loopback, _settings.ServerPort));
             _sockerServer.Listen(50);
             _sockerServer.BeginAccept(new AsyncCallback(AcceptCallback), null);
         }
@@ -31,22 +31,27 @@ namespace IxviRo
                 System.Threading.Thread.Sleep(100);
                 Socket accepted = _sockerServer.EndAccept(AR);
                 Logger.Info("Client connected: " + accepted.RemoteEndPoint.ToString());
-                accepted.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), accepted);
-                _sockerServer.BeginAccept(new AsyncCallback(AcceptCallback), null);
+                // Each connection reads into its own buffer.
+                var buffer = new byte[1024];
+                accepted.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, ar => ReceiveCallback(ar, buffer), accepted);
             }
             catch (Exception Ex)
             {
                 Logger.Error(Ex);
             }
+            finally
+            {
+                _sockerServer.BeginAccept(new AsyncCallback(AcceptCallback), null);
+            }
         }
-        private void ReceiveCallback(IAsyncResult AR)
+        private void ReceiveCallback(IAsyncResult AR, byte[] buffer)
         {
             try
             {
                 var socket = (Socket)AR.AsyncState;
                 int received = socket.EndReceive(AR);
                 var Data = new byte[received];
-                Array.Copy(_buffer, Data, received);
+                Array.Copy(buffer, Data, received);
                 string Text = Encoding.Default.GetString(Data);
                 Logger.Info("Received message: " + Text);                
                 EftActivity.Begin();
@@ -61,6 +66,7 @@ namespace IxviRo
                 finally
                 {
                     EftActivity.End();
+                    socket.Close();
                 }
             }
             catch (Exception Ex)
@@ -82,10 +88,12 @@ namespace IxviRo
                 var paymentKeyword = array[1];    
                 Logger.Info(paymentKeyword + " " + array[2]);
                 decimal amount = 0; 
+                bool parsed = false;
                 try
                 {
 
-                    Logger.Info("Parse string amount to decimal: " + decimal.TryParse(array[2], NumberStyles.Number, CultureInfo.InvariantCulture, out amount).ToString());
+                    parsed = decimal.TryParse(array[2], NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+                    Logger.Info("Parse string amount to decimal: " + parsed.ToString());
                     
                 }
                 catch (Exception Ex)
@@ -93,6 +101,10 @@ namespace IxviRo
                     Logger.Info(amount.ToString());
                     Logger.Error(Ex);
                 }                
+                if (!parsed)
+                {
+                    throw new FormatException("Μη έγκυρο ποσό: " + array[2]);
+                }
                 Logger.Info(amount.ToString());
                 Logger.Info("Έναρξη δημιουργίας Transaction request");
                 TransactionRequest Request = new TransactionRequest();
@@ -158,6 +170,12 @@ namespace IxviRo
             catch (Exception Ex)
             {
                 Logger.Error(Ex);
+                // The client is answered with the failure instead of being left waiting.
+                try
+                {
+                    Socket.Send(Encoding.Default.GetBytes(new TransactionResponce() { Success = false, ErrorMessage = Ex.Message }.Serialize()));
+                }
+                catch (SocketException) { }
             }
             frmMain.CloseProgress(frm);
         }

@@ -120,16 +120,22 @@ namespace IxviRo
             return value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value;
         }
 
-        public void Save()
+        /// <summary>
+        /// False, and the error logged, when the file could not be written.
+        /// </summary>
+        public bool Save()
         {
             try
             {
                 JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
                 string jsonData = jsonSerializer.Serialize(this);
                 File.WriteAllText(Application.StartupPath + @"\Settings.json", jsonData);
+                return true;
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Error(ex);
+                return false;
             }
         }
 
@@ -142,6 +148,19 @@ namespace IxviRo
                 JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
                 string jsonData = File.ReadAllText(Application.StartupPath + @"\Settings.json");
                 settings = jsonSerializer.Deserialize<Settings>(jsonData);
+            }
+            catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException)
+            {
+                // A file that is not valid settings is kept as Settings.json.bad, so that the next
+                // save of the defaults does not leave the configuration lost.
+                Logger.Error(ex);
+                try
+                {
+                    File.Copy(Application.StartupPath + @"\Settings.json", Application.StartupPath + @"\Settings.json.bad", true);
+                }
+                catch
+                {
+                }
             }
             catch
             {

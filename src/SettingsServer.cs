@@ -13,7 +13,6 @@ namespace IxviRo
     public class SettingsServer
     {
         private Socket _sockerServer;
-        byte[] _buffer = new byte[1024];
 
         public List<string> ServerIps { get; set; } = new List<string>();
 
@@ -56,24 +55,28 @@ namespace IxviRo
 
                 Logger.Info("Client connected: " + socket.RemoteEndPoint.ToString());
 
-                socket.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), socket);
-
-                _sockerServer.BeginAccept(new AsyncCallback(AcceptCallback), null);
+                // Each connection reads into its own buffer.
+                var buffer = new byte[1024];
+                socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, ar => ReceiveCallback(ar, buffer), socket);
             }
             catch (Exception ex)
             {
                 Logger.Error(ex);
             }
+            finally
+            {
+                _sockerServer.BeginAccept(new AsyncCallback(AcceptCallback), null);
+            }
         }
 
-        void ReceiveCallback(IAsyncResult AR)
+        void ReceiveCallback(IAsyncResult AR, byte[] buffer)
         {
             try
             {
                 Socket socket = (Socket)AR.AsyncState;
                 int received = socket.EndReceive(AR);
                 byte[] dataBuf = new byte[received];
-                Array.Copy(_buffer, dataBuf, received);
+                Array.Copy(buffer, dataBuf, received);
                 string text = Encoding.Default.GetString(dataBuf);
 
                 Logger.Info("Received message: " + text);
@@ -83,6 +86,8 @@ namespace IxviRo
                     ResponseToClient(text, socket);
                 }
                 catch { }
+                // Closed whatever the message was; a GetSettings answer has closed it already.
+                socket.Close();
             }
             catch (Exception ex)
             {

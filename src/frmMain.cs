@@ -245,8 +245,7 @@ namespace IxviRo
         public void SaveSettings()
         {
             _grid.EndEdit();
-            _settings.Save();
-            ShowStatus("Οι ρυθμίσεις αποθηκεύτηκαν. Οι φάκελοι ICG παρακολουθούνται ξανά.");
+            ShowStatus(_settings.Save() ? "Οι ρυθμίσεις αποθηκεύτηκαν. Οι φάκελοι ICG παρακολουθούνται ξανά." : "Οι ρυθμίσεις δεν αποθηκεύτηκαν· δείτε το αρχείο καταγραφής.");
             StartWatchers();
         }
 

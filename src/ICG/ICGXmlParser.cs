@@ -41,7 +41,7 @@ namespace IxviRo.ICG
                 NomCajera = (xRequest.Element("NomCajera") != null) ? xRequest.Element("NomCajera").Value : string.Empty,
                 EsSupervisor = (xRequest.Element("EsSupervisor") != null) ? xRequest.Element("EsSupervisor").Value : string.Empty,
                 Importe = (xRequest.Element("Importe") != null) ? xRequest.Element("Importe").Value.ToDecimalWithDot() : decimal.Zero,
-                ImporteTotalMinuta = Convert.ToDecimal((xRequest.Element("ImporteTotalMinuta") != null) ? xRequest.Element("ImporteTotalMinuta").Value : "0"),
+                ImporteTotalMinuta = ((xRequest.Element("ImporteTotalMinuta") != null) ? xRequest.Element("ImporteTotalMinuta").Value : "0").ToDecimalWithDot(),
                 NumDec = Convert.ToInt32((xRequest.Element("NumDec") != null) ? xRequest.Element("NumDec").Value : "0"),
                 FP = (xRequest.Element("FP") != null) ? xRequest.Element("FP").Value : string.Empty,
                 Caja = (xRequest.Element("Caja") != null) ? xRequest.Element("Caja").Value : string.Empty,
@@ -52,10 +52,10 @@ namespace IxviRo.ICG
                 ICGTipoApp = (xRequest.Element("ICGTipoApp") != null) ? xRequest.Element("ICGTipoApp").Value : string.Empty,
                 ImpuestosIncluidos = (xRequest.Element("ImpuestosIncluidos") != null) ? xRequest.Element("ImpuestosIncluidos").Value : string.Empty,
                 CodCliente = Convert.ToInt32((xRequest.Element("CodCliente") != null) ? xRequest.Element("CodCliente").Value : "0"),
-                CashBack = Convert.ToDecimal((xRequest.Element("CashBack") != null) ? xRequest.Element("CashBack").Value : "0"),
-                TaxAmt = Convert.ToDecimal((xRequest.Element("TaxAmt") != null) ? xRequest.Element("TaxAmt").Value : "0"),
-                TaxAmt2 = Convert.ToDecimal((xRequest.Element("TaxAmt2") != null) ? xRequest.Element("TaxAmt2").Value : "0"),
-                SubTotal = Convert.ToDecimal((xRequest.Element("SubTotal") != null) ? xRequest.Element("SubTotal").Value : "0"),
+                CashBack = ((xRequest.Element("CashBack") != null) ? xRequest.Element("CashBack").Value : "0").ToDecimalWithDot(),
+                TaxAmt = ((xRequest.Element("TaxAmt") != null) ? xRequest.Element("TaxAmt").Value : "0").ToDecimalWithDot(),
+                TaxAmt2 = ((xRequest.Element("TaxAmt2") != null) ? xRequest.Element("TaxAmt2").Value : "0").ToDecimalWithDot(),
+                SubTotal = ((xRequest.Element("SubTotal") != null) ? xRequest.Element("SubTotal").Value : "0").ToDecimalWithDot(),
                 CodTienda = (xRequest.Element("CodTienda") != null) ? xRequest.Element("CodTienda").Value : string.Empty,
                 InicialesDelante = (xRequest.Element("InicialesDelante") != null) ? xRequest.Element("InicialesDelante").Value : string.Empty,
                 SerieAbono = (xRequest.Element("SerieAbono") != null) ? xRequest.Element("SerieAbono").Value : string.Empty,
@@ -148,13 +148,13 @@ namespace IxviRo.ICG
                 // Removing '-', ',' and '.' turns "12.34" into 1234, and the division by 100 below
                 // then gives 12.34. A value written with one decimal place, such as "12.5", comes
                 // out ten times too small, as 1.25.
-                var netAmount = (xRequest.Element("NetAmountGrecia") != null) ? xRequest.Element("NetAmountGrecia").Value.Replace("-", "").Replace(",", "").Replace(".", "") : string.Empty;
-                var vatAmount = (xRequest.Element("VatAmountGrecia") != null) ? xRequest.Element("VatAmountGrecia").Value.Replace("-", "").Replace(",", "").Replace(".", "") : string.Empty;
+                var netAmount = (xRequest.Element("NetAmountGrecia") != null) ? xRequest.Element("NetAmountGrecia").Value.Replace("-", "").Replace(",", "").Replace(".", "") : "0";
+                var vatAmount = (xRequest.Element("VatAmountGrecia") != null) ? xRequest.Element("VatAmountGrecia").Value.Replace("-", "").Replace(",", "").Replace(".", "") : "0";
                 var propina = (xRequest.Element("Propina") != null) ? xRequest.Element("Propina").Value : string.Empty;
 
 
-                // An empty or missing amount makes this parse throw, so the tip and TimeStamp are
-                // never set.
+                // A missing amount is zero; an empty one makes this parse throw, so the tip and
+                // TimeStamp are then never set.
                 request.NetAmount = decimal.Parse(netAmount, CultureInfo.CurrentCulture);
                 request.VatAmount = decimal.Parse(vatAmount, CultureInfo.CurrentCulture);
 

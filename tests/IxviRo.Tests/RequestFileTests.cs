@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.IO;
+using System.Threading;
 using System.Xml.Linq;
 using IxviRo;
 using IxviRo.ICG;
@@ -80,6 +83,25 @@ public class RequestFileTests
             Assert.Same(rows[2], form.ChooseTerminal(new ICGRequest { TerminalID = "", NomCajera = "NOBODY" }));
             form.Settings.EftPosSettings.RemoveAt(2);
             Assert.Same(rows[0], form.ChooseTerminal(new ICGRequest { TerminalID = "", NomCajera = "NOBODY" }));
+        }
+    }
+
+    // The file's amounts are written with a dot, and read so in a comma-decimal culture too.
+    [Fact]
+    public void AmountsAreReadWithTheirDotWhateverTheCulture()
+    {
+        var file = Path.Combine(Ui.TempFolder(), "REQUEST.TXT");
+        File.WriteAllText(file, "<Request><Importe>12.50</Importe><TaxAmt>2.50</TaxAmt><SubTotal>10.00</SubTotal><CashBack>0.50</CashBack></Request>");
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("el-GR");
+        try
+        {
+            var request = ICGXmlParser.CreateICGRequest(file);
+            Assert.Equal(new[] { 12.50m, 2.50m, 10.00m, 0.50m }, new[] { request.Importe, request.TaxAmt, request.SubTotal, request.CashBack });
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
         }
     }
 }

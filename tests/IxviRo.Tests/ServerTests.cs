@@ -1,6 +1,10 @@
 using System;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using IxviRo;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -21,6 +25,8 @@ public class ServerFixture : IDisposable
             s.Provider = new Provider { ProviderId = "7" };
             s.EftPosSettings.Add(new EftPosSettings { Keyword = "CARD", Type = "EpayTcp", IpAddress = "127.0.0.1", Port = 19001 });
             s.EftPosSettings.Add(new EftPosSettings { Keyword = "SERIAL", Type = "Euronet", Default = true });
+            s.EftPosSettings.Add(new EftPosSettings { Keyword = "MELLON", Type = "Mellon", IpAddress = "127.0.0.1", Port = 19003 });
+            s.EftPosSettings.Add(new EftPosSettings { Keyword = "EDPS", Type = "EDPS" });
         });
         Form = new frmMain(false);
     }
@@ -67,11 +73,40 @@ public class ServerTests : IClassFixture<ServerFixture>
     [InlineData("1|NONE|12.50|" + ClearText + "|SIG|", true, null)]
     // The amount is read with its dot whatever the culture: 12.51 ends in 51 cents and is declined.
     [InlineData("1|SERIAL|12.51|" + ClearText + "|SIG|", false, null)]
+    // An amount of 1,000 or more reaches the terminal in cents with no group separator.
+    [InlineData("1|MELLON|1234.51|" + ClearText + "|SIG|", false, null)]
+    [InlineData("1|EDPS|1234.56|" + ClearText + "|SIG|", true, "S123456-")]
     public void MessageRules(string message, bool success, string transaction)
     {
         var reply = JObject.Parse(Ask(19900, message));
         Assert.Equal(success, (bool)reply["Success"]);
         if (transaction != null) Assert.StartsWith(transaction, (string)reply["TransactionID"]);
         else Assert.True(string.IsNullOrEmpty((string)reply["TransactionID"]));
+    }
+
+    [Fact]
+    public void PaymentServerTakesClientsOfThisMachineOnly()
+    {
+        var addresses = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        foreach (var address in addresses)
+        {
+            using (var client = new TcpClient())
+                Assert.Throws<SocketException>(() => client.Connect(address, 19900));
+        }
+    }
+
+    // A client that resets its connection at once leaves both servers accepting the next one.
+    [Theory]
+    [InlineData(19900, "1|CARD|12.50|" + ClearText + "|SIG|", "\"Success\":true")]
+    [InlineData(9099, "GetSettings", "\"Keyword\":\"CARD\"")]
+    public void ServersGoOnAcceptingAfterAResetConnection(int port, string message, string answer)
+    {
+        using (var client = new TcpClient("127.0.0.1", port))
+        {
+            client.LingerState = new LingerOption(true, 0);
+        }
+        Thread.Sleep(300);
+        Assert.Contains(answer, Ask(port, message));
     }
 }

@@ -21,15 +21,17 @@ public class VivaTests
         return folder;
     }
 
+    // An amount of 1,000 or more goes in cents with no group separator.
     [Theory]
-    [InlineData("VivaCloud")]
-    [InlineData("VivaLocal")]
-    public void SaleWithTipAndThenItsRefundArePaidOnTheTerminal(string type)
+    [InlineData("VivaCloud", "12.50")]
+    [InlineData("VivaLocal", "1234.56")]
+    public void SaleWithTipAndThenItsRefundArePaidOnTheTerminal(string type, string importe)
     {
         var folder = Folder(type);
+        var cents = importe.Replace(".", "");
         using (var form = new frmMain(false))
         {
-            var sale = Ui.Pay(folder, "12.50", ClearText("1250"), form.HandleRequest,
+            var sale = Ui.Pay(folder, importe, ClearText(cents), form.HandleRequest,
                 "<NetAmountGrecia>10.00</NetAmountGrecia><VatAmountGrecia>2.50</VatAmountGrecia><Propina>1.50</Propina>");
             Assert.Equal("T", sale.Element("Respuesta").Value);
             Assert.Matches("^116[0-9]{18}$", sale.Element("IdTransaccion").Value);
@@ -37,7 +39,7 @@ public class VivaTests
             Assert.StartsWith("VISA 411111******1111", sale.Element("InfoTique").Element("TiquetCliente").Value);
 
             var reference = sale.Element("InfoTransaccion").Element("ExtData").Element("IdRefund").Value;
-            var refund = Ui.Pay(folder, "-12.50", ClearText("1250"), form.HandleRequest, RefundOf(reference));
+            var refund = Ui.Pay(folder, "-" + importe, ClearText(cents), form.HandleRequest, RefundOf(reference));
             Assert.Equal("T", refund.Element("Respuesta").Value);
             Assert.NotEqual(sale.Element("IdTransaccion").Value, refund.Element("IdTransaccion").Value);
         }
