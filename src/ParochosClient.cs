@@ -207,14 +207,16 @@ namespace IxviRo
 
             try
             {
-                var response = (HttpWebResponse)request.GetResponse();
-                var reader = new StreamReader(response.GetResponseStream());
-                var responseBody = reader.ReadToEnd();
+                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    var responseBody = reader.ReadToEnd();
 
-                // The status field must be present and numeric, or the cast throws. Only
-                // WebException is caught here, so that error reaches the caller.
-                dynamic result = JsonConvert.DeserializeObject(responseBody);
-                return (int)result.status == 1;
+                    // The status field must be present and numeric, or the cast throws. Only
+                    // WebException is caught here, so that error reaches the caller.
+                    dynamic result = JsonConvert.DeserializeObject(responseBody);
+                    return (int)result.status == 1;
+                }
             }
             catch (WebException ex)
             {

@@ -111,14 +111,17 @@ namespace IxviRo
                 stream.Write(bodyBytes, 0, bodyBytes.Length);
             }
 
-            HttpWebResponse response;
+            HttpStatusCode status;
             string responseBody;
 
             try
             {
-                response = (HttpWebResponse)request.GetResponse();
-                var reader = new StreamReader(response.GetResponseStream());
-                responseBody = reader.ReadToEnd();
+                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    status = response.StatusCode;
+                    responseBody = reader.ReadToEnd();
+                }
             }
             catch (WebException ex)
             {
@@ -138,7 +141,7 @@ namespace IxviRo
             }
 
             // Any non-OK success status, such as 201 or 204, is treated as a failed login as well.
-            if (response.StatusCode != HttpStatusCode.OK)
+            if (status != HttpStatusCode.OK)
                 throw new Exception($"Parochos login failed: {responseBody}");
 
             var loginResult = JsonConvert.DeserializeObject<ParochosLoginResponse>(responseBody);

@@ -48,6 +48,8 @@ namespace IxviRo
             // The timer fires once only, so the cancel button is shown a single time.
             _buttonVisibleTimer.AutoReset = false;
             _buttonVisibleTimer.Start();
+            // The timer goes with the form, so it does not fire on a disposed one.
+            Disposed += (s, e) => _buttonVisibleTimer.Dispose();
         }
 
 

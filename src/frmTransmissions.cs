@@ -246,7 +246,8 @@ namespace IxviRo
 
         private void StartLoad()
         {
-            if (_loading || IsDisposed)
+            // Before the handle exists the result could not be applied and _loading would stay set.
+            if (_loading || IsDisposed || !IsHandleCreated)
             {
                 return;
             }
@@ -441,10 +442,6 @@ namespace IxviRo
             // the user has selected another row in the meantime.
             System.Threading.Tasks.Task.Run(() => _service.Store.Find(key)).ContinueWith(t =>
             {
-                if (t.IsFaulted || t.Result == null)
-                {
-                    return;
-                }
                 SafeInvoke(() =>
                 {
                     var current = SelectedRecord();
@@ -452,8 +449,17 @@ namespace IxviRo
                     {
                         return;
                     }
-                    _details = t.Result;
-                    ShowDetails(_details);
+                    // A failed or empty fetch clears the pane, so Copy JSON never takes another
+                    // row's request.
+                    _details = t.IsFaulted ? null : t.Result;
+                    if (_details != null)
+                    {
+                        ShowDetails(_details);
+                    }
+                    else
+                    {
+                        _txtDetails.Text = t.IsFaulted ? "Δεν ήταν δυνατή η ανάγνωση από τη βάση: " + t.Exception.GetBaseException().Message : string.Empty;
+                    }
                 });
             });
         }

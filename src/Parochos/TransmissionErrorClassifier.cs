@@ -44,7 +44,7 @@ namespace IxviRo.Parochos
             // Τεχνικά σφάλματα ακόμα και μέσα σε επιχειρησιακή απάντηση (π.χ. Bad Gateway,
             // timeout): πρόβλημα του παρόχου, όχι του πελάτη.
             if (Contains(message, "transmission failure", "απώλεια διασύνδεσης", "απωλεια διασυνδεσης", "badgateway", "bad gateway",
-                "δεν είναι διαθεσιμη", "δεν ειναι διαθεσιμη", "timeout", "service unavailable"))
+                "δεν είναι διαθέσιμη", "δεν ειναι διαθεσιμη", "timeout", "service unavailable"))
                 return TransmissionErrorKind.Technical;
 
             // Anything not recognized is treated as a business error and waits for a person, not

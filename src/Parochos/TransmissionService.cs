@@ -548,12 +548,12 @@ namespace IxviRo.Parochos
 
                 case TransmissionErrorKind.Technical:
                     repository.WriteFailure(key, 1, error);
-                    // record.Attempts is the value from before this send's increment, so manual
-                    // handling begins on the eleventh failed technical attempt.
-                    if (record.Attempts >= MaxTechnicalAttempts)
+                    // record.Attempts is the value from before this send's increment, so this send
+                    // is attempt Attempts + 1: manual handling begins on the tenth failed one.
+                    if (record.Attempts + 1 >= MaxTechnicalAttempts)
                     {
                         // Γίνεται χειροκίνητος έλεγχος.
-                        MarkManual(key, error + Environment.NewLine + "Το σφάλμα επιμένει μετά από " + record.Attempts + " προσπάθειες.", null);
+                        MarkManual(key, error + Environment.NewLine + "Το σφάλμα επιμένει μετά από " + (record.Attempts + 1) + " προσπάθειες.", null);
                     }
                     else
                     {

@@ -133,8 +133,8 @@ public class TransmissionTests
     [Theory]
     [InlineData(0, 5)]
     [InlineData(2, 30)]
-    [InlineData(9, 360)]
-    [InlineData(10, null)]
+    [InlineData(8, 360)]
+    [InlineData(9, null)]
     public void TechnicalErrorIsRetriedOnTheScheduleUntilAPersonIsNeeded(int earlierAttempts, int? retryMinutes)
     {
         var settings = Station();
@@ -240,6 +240,7 @@ public class TransmissionTests
     [InlineData("00010037", "", "Άγνωστο", TransmissionErrorKind.Technical)]
     [InlineData("", "ted", "", TransmissionErrorKind.Technical)]
     [InlineData("", "", "502 Bad Gateway", TransmissionErrorKind.Technical)]
+    [InlineData("", "", "Η υπηρεσία δεν είναι διαθέσιμη", TransmissionErrorKind.Technical)]
     [InlineData("", "", "Μη έγκυρος ΑΦΜ αντισυμβαλλομένου", TransmissionErrorKind.Business)]
     public void ProviderErrorsAreClassified(string code, string category, string message, TransmissionErrorKind kind)
     {
