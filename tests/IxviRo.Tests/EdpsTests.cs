@@ -42,8 +42,9 @@ public class EdpsTests
     }
 
     // Refunds go as the service's Refund type without the sign, an amount of 1,000 or more in
-    // cents with no group separator; a decline gives F with the text of the service's response code. The handler runs off the form's thread, as the watcher
-    // calls it: Mono's WCF client waits for the form's thread to finish a call.
+    // cents with no group separator; a decline gives F with the text of the service's response
+    // code. The handler runs off the form's thread, as the watcher calls it: Mono's WCF client
+    // waits for the form's thread to finish a call.
     [Theory]
     [InlineData("-12.50", "T", "R1250-", "OK")]
     [InlineData("1234.56", "T", "S123456-", "OK")]
