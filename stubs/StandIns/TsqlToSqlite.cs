@@ -1,6 +1,6 @@
 // Part of the stand-in for the SQL Server of ICG FrontRest (SqlServerStandIn.cs): runs the T-SQL
-// batches the program sends on a SQLite file. Rule-based over the shapes of the program's statements
-// (../shared/notes/parochos.md §4.2), not general T-SQL:
+// batches the program sends on a SQLite file. Rule-based over the shapes of the program's statements,
+// not general T-SQL:
 // - control flow: IF <cond> <statement> [ELSE <statement>], with EXISTS (…), OBJECT_ID('t') IS NULL,
 //   COL_LENGTH('t', 'c') IS NULL and @@ROWCOUNT = 0 as conditions;
 // - CREATE TABLE / ALTER TABLE … ADD with SQL Server types (the declared type is kept and decides the
