@@ -127,14 +127,14 @@ namespace IxviRo.ICG
             foreach (XElement element in infos)
             {
                 IEnumerable<XElement> ExtDatas = element.Descendants("ExtData");
-                foreach (XElement element3 in ExtDatas)
+                foreach (XElement extData in ExtDatas)
                 {
-                    IEnumerable<XElement> elements = element3.Descendants("IdRefund");
-                    foreach (XElement element2 in elements)
+                    IEnumerable<XElement> elements = extData.Descendants("IdRefund");
+                    foreach (XElement idRefund in elements)
                     {
-                        if (element2.Name == "IdRefund")
+                        if (idRefund.Name == "IdRefund")
                         {
-                            request.RefundReference = element2.Value ?? string.Empty;
+                            request.RefundReference = idRefund.Value ?? string.Empty;
                         }
                     }
                 }
