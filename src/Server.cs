@@ -84,15 +84,15 @@ namespace IxviRo
             var cts = new CancellationTokenSource();
             try
             {
-                var array = Message.Split('|');
-                var paymentKeyword = array[1];    
-                Logger.Info(paymentKeyword + " " + array[2]);
+                var fields = Message.Split('|');
+                var paymentKeyword = fields[1];    
+                Logger.Info(paymentKeyword + " " + fields[2]);
                 decimal amount = 0; 
                 bool parsed = false;
                 try
                 {
 
-                    parsed = decimal.TryParse(array[2], NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+                    parsed = decimal.TryParse(fields[2], NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
                     Logger.Info("Parse string amount to decimal: " + parsed.ToString());
                     
                 }
@@ -103,17 +103,17 @@ namespace IxviRo
                 }                
                 if (!parsed)
                 {
-                    throw new FormatException("Μη έγκυρο ποσό: " + array[2]);
+                    throw new FormatException("Μη έγκυρο ποσό: " + fields[2]);
                 }
                 Logger.Info(amount.ToString());
                 Logger.Info("Έναρξη δημιουργίας Transaction request");
                 TransactionRequest Request = new TransactionRequest();
                 Request.PaymentKeyWord = paymentKeyword;
                 Request.Amount = amount;
-                Request.ClearText = array[3];
-                Request.Signature = array[4];
-                Request.RefundReference = array.Length > 5 ? array[5] : string.Empty;
-                int Type = Convert.ToInt32(array[0]);
+                Request.ClearText = fields[3];
+                Request.Signature = fields[4];
+                Request.RefundReference = fields.Length > 5 ? fields[5] : string.Empty;
+                int Type = Convert.ToInt32(fields[0]);
                 Request.TransactionType = (TransactionType)Type;
                 Logger.Debug("TransactionRequest.Amount: " + Request.Amount.ToString());
                 frm = frmMain.ShowProgress(_settings, cts);
