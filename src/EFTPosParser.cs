@@ -109,8 +109,6 @@ namespace IxviRo
                     {
                         saleRequest.sessionNo = Guid.NewGuid().ToString();
                         var stringAmount = ICGRequest.Importe.ToStringWithDot();
-                        var fixednetAmount = ICGRequest.NetAmount.ToStringWithDot();
-                        var fixedvatAmount = ICGRequest.VatAmount.ToStringWithDot();
 
                         if (stringAmount.Contains('.'))
                         {
@@ -120,8 +118,8 @@ namespace IxviRo
                         {
                             saleRequest.amount = stringAmount.Replace(",", "");
                         }                        
-                        saleRequest.netAmount = fixednetAmount.Replace(",", "").Replace(".", "");
-                        saleRequest.vatAmount = fixedvatAmount.Replace(",", "").Replace(".", "");
+                        saleRequest.netAmount = ICGRequest.NetAmount.ToStringWithDot().Replace(",", "").Replace(".", "");
+                        saleRequest.vatAmount = ICGRequest.VatAmount.ToStringWithDot().Replace(",", "").Replace(".", "");
                         break;
                     }
                 case EftPosType.Cardlink:

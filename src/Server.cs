@@ -113,8 +113,7 @@ namespace IxviRo
                 Request.ClearText = fields[3];
                 Request.Signature = fields[4];
                 Request.RefundReference = fields.Length > 5 ? fields[5] : string.Empty;
-                int Type = Convert.ToInt32(fields[0]);
-                Request.TransactionType = (TransactionType)Type;
+                Request.TransactionType = (TransactionType)Convert.ToInt32(fields[0]);
                 Logger.Debug("TransactionRequest.Amount: " + Request.Amount.ToString());
                 frm = frmMain.ShowProgress(_settings, cts);
                 frmMain.UpdateProgress(frm, "Ανάγνωση ρυθμίσεων...");
@@ -139,9 +138,8 @@ namespace IxviRo
                 saleRequest.vivaProviderId = _settings.Provider?.VivaProviderId;
                 // The message carries no tip.
                 saleRequest.tipAmount = 0m.ToStringWithDot();
-                string DeviceIp = EftPosSettings.IpAddress;
                 Logger.Info("Δημιουργία υπηρεσίας τερματικού...");
-                Logger.Info("Ip:" + DeviceIp + " - Port:" + EftPosSettings.Port.ToString() + " - Type:" + EftPosSettings.Type + " - LogLevel:" + EftPosSettings.LogLevel);
+                Logger.Info("Ip:" + EftPosSettings.IpAddress + " - Port:" + EftPosSettings.Port.ToString() + " - Type:" + EftPosSettings.Type + " - LogLevel:" + EftPosSettings.LogLevel);
 
                 var EftDevice = EftPosFactory.CreateEftPosDevice(EftPosSettings, _settings.IsDemo);
                 if (EftDevice == null)

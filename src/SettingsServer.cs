@@ -33,8 +33,7 @@ namespace IxviRo
                 {
                     if (networkInterface.NetworkInterfaceType == NetworkInterfaceType.Ethernet || networkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
                     {
-                        var ips = networkInterface.GetIPProperties().UnicastAddresses;
-                        foreach (UnicastIPAddressInformation address in ips)
+                        foreach (UnicastIPAddressInformation address in networkInterface.GetIPProperties().UnicastAddresses)
                         {
                             if (address.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address.Address))
                             {
