@@ -210,7 +210,7 @@ namespace IxviRo
             {
                 throw new ArgumentNullException("TransactionRequest");
             }
-            var requestArray = TransactionRequest.ClearText.Split(';');
+            var clearTextFields = TransactionRequest.ClearText.Split(';');
 
             SaleRequest saleRequest = new EftPos.SaleRequest()
             {
@@ -226,14 +226,14 @@ namespace IxviRo
                 VAT3 = string.Empty,
                 VAT4 = string.Empty,
                 aadeSignaturProvider = TransactionRequest.Signature,
-                aadeProviderUid = requestArray[0],              
-                aadeProviderTimestamp = requestArray[2],
-                vatAmount = requestArray[5],
-                netAmount = requestArray[4],
-                aadeMark = requestArray[1],
+                aadeProviderUid = clearTextFields[0],              
+                aadeProviderTimestamp = clearTextFields[2],
+                vatAmount = clearTextFields[5],
+                netAmount = clearTextFields[4],
+                aadeMark = clearTextFields[1],
                 providerClearText = TransactionRequest.ClearText,                
-                totalAmount = requestArray[6],
-                terminalId = requestArray[7],
+                totalAmount = clearTextFields[6],
+                terminalId = clearTextFields[7],
                 refundReference = TransactionRequest.RefundReference,
                 sessionNo = EftPosExtentionMethods.GetRandomSession()
             };
