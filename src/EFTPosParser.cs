@@ -356,7 +356,7 @@ namespace IxviRo
                         }
                         else if (SaleResponse.status == "10")
                         {
-                            TransactionResponce.Success = false; ;
+                            TransactionResponce.Success = false;
                             TransactionResponce.ErrorMessage = SaleResponse.procCode.GetResponseMessage(Type);
                         }
                         else

@@ -180,7 +180,7 @@ namespace IxviRo
 
         private EftPosSettings GetPosSettings(TransactionRequest Request)
         {
-            EftPosSettings result = null; ;
+            EftPosSettings result = null;
             var keyword = Request.PaymentKeyWord;
             try
             {
