@@ -1,8 +1,3 @@
-using System.Data.SqlClient;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Web.Script.Serialization;
-
 namespace IxviRo.Parochos
 {
     /// <summary>Αντιστοίχιση μιας σειράς με τύπο τιμολογίου και χαρακτηρισμό.</summary>
