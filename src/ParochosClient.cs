@@ -178,7 +178,7 @@ namespace IxviRo
                 {
                     new
                     {
-                        typePayment = 7,
+                        typePayment = InvoicePayloadBuilder.AadePos,
                         value = c.Amount,
                         value2 = Convert.ToDecimal(saleResponse.tipAmount) / 100m,
                         transactionId = saleResponse.aadeTransactionId,

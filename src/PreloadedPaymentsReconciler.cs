@@ -111,7 +111,7 @@ namespace IxviRo
                         {
                             // Type 7 identifies the payment method sent to Parochos; Amount comes
                             // from the ticket total, not from the terminal amount.
-                            Type = 7,
+                            Type = InvoicePayloadBuilder.AadePos,
                             Amount = candidate.Amount,
                             TipAmount = Convert.ToDecimal(sr.tipAmount) / 100,
                             TransactionId = sr.aadeTransactionId,

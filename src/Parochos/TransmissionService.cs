@@ -623,7 +623,7 @@ namespace IxviRo.Parochos
                     var mapping = config.GetPayment(p.CodFormaPago);
                     // Payment types 7 and 8 in the mapping count as card payments, as do card
                     // evidence and a recorded card attempt.
-                    return mapping != null && (mapping.AadeType == 7 || mapping.AadeType == 8);
+                    return mapping != null && (mapping.AadeType == InvoicePayloadBuilder.AadePos || mapping.AadeType == InvoicePayloadBuilder.AadeIris);
                 });
 
             var collected = new List<ParochosPayment>();
