@@ -180,16 +180,16 @@ namespace IxviRo.Parochos
                 return;
             }
 
-            var connection = FrontRestRepository.BuildConnectionString(config, _settings);
-            var repository = new FrontRestRepository(connection);
+            var connectionString = FrontRestRepository.BuildConnectionString(config, _settings);
+            var repository = new FrontRestRepository(connectionString);
 
             // The lock is rebuilt only when the connection string changes, so the same terminal
             // keeps its hold between cycles.
-            if (_lock == null || _lockConnectionString != connection)
+            if (_lock == null || _lockConnectionString != connectionString)
             {
                 if (_lock != null) _lock.Dispose();
-                _lock = new TransmitterLock(connection);
-                _lockConnectionString = connection;
+                _lock = new TransmitterLock(connectionString);
+                _lockConnectionString = connectionString;
             }
 
             // This is re-checked every cycle, so another terminal can take over when the lock
