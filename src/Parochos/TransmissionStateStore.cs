@@ -283,7 +283,7 @@ namespace IxviRo.Parochos
         {
             // Τα διαχειριστικά flags (Αποστολή/Αποκλεισμός) γράφονται σε υπάρχουσα εγγραφή μόνο
             // όταν άλλαξαν εδώ, ώστε να μην πατηθούν τιμές που ορίστηκαν στο μεταξύ αλλού.
-            bool keepFlags = original.ForceSend != record.ForceSend || original.Excluded != record.Excluded;
+            bool writeFlags = original.ForceSend != record.ForceSend || original.Excluded != record.Excluded;
             using (var connection = Open())
             using (var command = connection.CreateCommand())
             {
@@ -291,7 +291,7 @@ namespace IxviRo.Parochos
                     "UPDATE " + Table + " SET ISSUEDATE = @IssueDate, TOTAL = @Total, EXTERNALSYSTEMID = @Esid, STATUS = @Status, ATTEMPTS = @Attempts, " +
                     "RECENTSENDS = @RecentSends, LASTATTEMPT = @LastAttempt, NEXTATTEMPT = @NextAttempt, LASTERROR = @LastError, NOTES = @Notes, LASTREQUEST = @LastRequest, " +
                     "LASTRESPONSE = @LastResponse, MARK = @Mark, ASTAKEAWAY = @TakeAway, NOTIFIED = @Notified, " +
-                    (keepFlags ? "FORCESEND = @Force, EXCLUDED = @Excluded, " : string.Empty) + "TERMINAL = @Terminal, UPDATEDAT = GETDATE() " +
+                    (writeFlags ? "FORCESEND = @Force, EXCLUDED = @Excluded, " : string.Empty) + "TERMINAL = @Terminal, UPDATEDAT = GETDATE() " +
                     "WHERE FO = @Fo AND SERIE = @Serie AND NUMERO = @Numero AND N = @N;" +
                     "IF @@ROWCOUNT = 0 INSERT INTO " + Table + " (FO, SERIE, NUMERO, N, ISSUEDATE, TOTAL, EXTERNALSYSTEMID, STATUS, ATTEMPTS, RECENTSENDS, LASTATTEMPT, NEXTATTEMPT, " +
                     "LASTERROR, NOTES, LASTREQUEST, LASTRESPONSE, MARK, ASTAKEAWAY, FORCESEND, EXCLUDED, NOTIFIED, TERMINAL, UPDATEDAT) VALUES (" +
