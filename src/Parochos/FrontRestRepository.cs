@@ -24,15 +24,15 @@ namespace IxviRo.Parochos
         /// </summary>
         public static string BuildConnectionString(IcgGreciaConfig config, Settings settings)
         {
-            SqlConnectionStringBuilder b = new SqlConnectionStringBuilder();
-            b.DataSource = FirstNonEmpty(settings.DbServer, config.DbServer);
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+            builder.DataSource = FirstNonEmpty(settings.DbServer, config.DbServer);
             // Database and user prefer the config over settings, the reverse of the server order
             // above; a blank or whitespace value falls through to the next source.
-            b.InitialCatalog = FirstNonEmpty(config.DbName, settings.DbName); b.UserID = FirstNonEmpty(config.DbUser, settings.DbUsername);
-            b.Password = settings.DbPassword ?? string.Empty;
-            b.ConnectTimeout = 15;
-            b.ApplicationName = "IxviRo.Parochos";
-            return b.ConnectionString;
+            builder.InitialCatalog = FirstNonEmpty(config.DbName, settings.DbName); builder.UserID = FirstNonEmpty(config.DbUser, settings.DbUsername);
+            builder.Password = settings.DbPassword ?? string.Empty;
+            builder.ConnectTimeout = 15;
+            builder.ApplicationName = "IxviRo.Parochos";
+            return builder.ConnectionString;
         }
 
         /// <summary>
@@ -40,9 +40,9 @@ namespace IxviRo.Parochos
         /// </summary>
         public SqlConnection OpenConnection()
         {
-            SqlConnection c = new SqlConnection(_connectionString);
-            c.Open();
-            return c;
+            SqlConnection connection = new SqlConnection(_connectionString);
+            connection.Open();
+            return connection;
         }
 
         /// <summary>
@@ -124,10 +124,10 @@ namespace IxviRo.Parochos
                         CodCliente = ToInt(r["CODCLIENTE"]),
                         SalaNombre = r["SALANOMBRE"] as string
                     };
-                    int caixa;
+                    int caja;
                     // A blank or non-numeric CAJA falls back to the key's Fo, so order forms are
                     // still looked up under some register.
-                    doc.Caja = int.TryParse(Convert.ToString(r["CAJA"]).Trim(), out caixa) ? caixa : key.Fo;
+                    doc.Caja = int.TryParse(Convert.ToString(r["CAJA"]).Trim(), out caja) ? caja : key.Fo;
 
                     // Each NextResult moves to the next SELECT in the batch, so reordering the SQL
                     // would feed the wrong columns to these readers.
@@ -374,10 +374,10 @@ namespace IxviRo.Parochos
             criteria.AddRange(document.LegacyExternalSystemIds());
             // Payment signatures are de-duplicated so the same value does not produce repeated
             // predicates.
-            List<string> qrCodes = document.Payments.Select(p => p.Signature).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();
+            List<string> signatures = document.Payments.Select(p => p.Signature).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();
             // Returns early because an empty predicate list would leave a bare WHERE and invalid
             // SQL.
-            if (criteria.Count == 0 && qrCodes.Count == 0)
+            if (criteria.Count == 0 && signatures.Count == 0)
                 return;
 
             using (SqlCommand cmd = connection.CreateCommand())
@@ -388,10 +388,10 @@ namespace IxviRo.Parochos
                     predicates.Add("EXTERNALSYSTEMID = @I" + i);
                     cmd.Parameters.AddWithValue("@I" + i, criteria[i]);
                 }
-                for (int i = 0; i < qrCodes.Count; i++)
+                for (int i = 0; i < signatures.Count; i++)
                 {
                     predicates.Add("PROVIDERSSIGNATURE = @S" + i);
-                    cmd.Parameters.AddWithValue("@S" + i, qrCodes[i]);
+                    cmd.Parameters.AddWithValue("@S" + i, signatures[i]);
                 }
                 cmd.CommandText = "SELECT EXTERNALSYSTEMID, PROVIDERSSIGNATURE, COMPLETED FROM TIQUETSPRELOADED_GRECIA WITH (NOLOCK) WHERE " + string.Join(" OR ", predicates);
 
