@@ -91,7 +91,7 @@ namespace IxviRo.Parochos
                 ["currency"] = "EUR"
             };
 
-            JObject extra = new JObject
+            JObject invoice = new JObject
             {
                 ["issuer"] = this.BuildIssuer(),
                 ["counterpart"] = new JObject { ["streetNumber"] = "0" },
@@ -107,14 +107,14 @@ namespace IxviRo.Parochos
             if (sendPoS)
             {
                 header["PointOfService"] = document.PointOfService;
-                extra["correlatedInvoices"] = new JArray(document.OrderFormIds.Select(id => new JObject { ["externalSystemId"] = id }));
+                invoice["correlatedInvoices"] = new JArray(document.OrderFormIds.Select(id => new JObject { ["externalSystemId"] = id }));
             }
             else if (hasOrders && options.AsTakeAway)
             {
                 result.Notes.Add("Στάλθηκε ως take away (χωρίς το σημείο εξυπηρέτησης '" + document.PointOfService + "' και τα δελτία παραγγελίας).");
             }
-            extra["invoiceSummary"] = new JObject { ["totalValue"] = totalValue };
-            extra["delayedProcessCode"] = externalSystemId;
+            invoice["invoiceSummary"] = new JObject { ["totalValue"] = totalValue };
+            invoice["delayedProcessCode"] = externalSystemId;
 
             // This runs after the whole request body is built and checks it against the document
             // totals. Any error drops the request.
@@ -130,7 +130,7 @@ namespace IxviRo.Parochos
                 ["externalSystemId"] = externalSystemId,
                 ["transmissionType"] = 5,
                 ["identifier"] = "Parochos",
-                ["source"] = new JObject { ["invoice"] = extra }
+                ["source"] = new JObject { ["invoice"] = invoice }
             };
 
             return result;
@@ -235,7 +235,7 @@ namespace IxviRo.Parochos
                 }
             }
 
-            int line_number = 1;
+            int lineNumber = 1;
             foreach (FrontRestLine line in lines)
             {
                 int vatCategory;
@@ -261,7 +261,7 @@ namespace IxviRo.Parochos
 
                 JObject detail = new JObject
                 {
-                    ["lineNumber"] = line_number++,
+                    ["lineNumber"] = lineNumber++,
                     // Η ποσότητα στέλνεται πάντα θετική.
                     ["quantity"] = Math.Abs(line.Unidades),
                     ["entityName"] = line.Descripcion,
