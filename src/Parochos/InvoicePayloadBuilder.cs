@@ -364,10 +364,9 @@ namespace IxviRo.Parochos
                     // Marking the match as used keeps two document payments from claiming the same
                     // provider payment.
                     used.Add(providerPayment);
-                    int type = payment.IsIris ? AadeIris : AadePos;
                     methods.Add(new JObject
                     {
-                        ["type"] = type,
+                        ["type"] = payment.IsIris ? AadeIris : AadePos,
                         ["amount"] = amount,
                         ["signature"] = providerPayment.Signature,
                         ["transactionId"] = providerPayment.TransactionId,
