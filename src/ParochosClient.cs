@@ -166,24 +166,24 @@ namespace IxviRo
         /// errorMessage carries the response body or the exception message. A success response with
         /// another status returns false and leaves errorMessage null.
         /// </summary>
-        public static bool SubmitPayment(string url1, string accessToken, PreloadedPaymentCandidate c, IxviRo.EftPos.SaleResponse saleResponse, out string errorMessage)
+        public static bool SubmitPayment(string url1, string accessToken, PreloadedPaymentCandidate candidate, IxviRo.EftPos.SaleResponse saleResponse, out string errorMessage)
         {
             errorMessage = null;
 
             var payload = new
             {
-                branchId = c.ExternalSystemId,
-                mark = c.Mark,
+                branchId = candidate.ExternalSystemId,
+                mark = candidate.Mark,
                 payments = new[]
                 {
                     new
                     {
                         typePayment = InvoicePayloadBuilder.AadePos,
-                        value = c.Amount,
+                        value = candidate.Amount,
                         value2 = Convert.ToDecimal(saleResponse.tipAmount) / 100m,
                         transactionId = saleResponse.aadeTransactionId,
-                        posSignature = c.ProvidersSignature,
-                        terminalId = c.TerminalIdPadded
+                        posSignature = candidate.ProvidersSignature,
+                        terminalId = candidate.TerminalIdPadded
                     }
                 }
             };

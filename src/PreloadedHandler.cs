@@ -55,32 +55,32 @@ namespace IxviRo
 
                         // Queries the terminal for the outcome of the preloaded request identified
                         // by UIDREQPAYMENT.
-                        SaleResponse sr = EftPosFactory
+                        SaleResponse saleResponse = EftPosFactory
                             .CreateEftPosDevice(settingsTerminal, settings.IsDemo)
                             .GetPreloaded(preloadedTransaction.UIDREQPAYMENT);
 
 
                         // 9999 terminal null response, preloaded has been done already
-                        if (sr.status == "9999")
+                        if (saleResponse.status == "9999")
                         {
                             preloadedTransaction.COMPLETED = true;
                         }
-                        else if (sr.status == "00")
+                        else if (saleResponse.status == "00")
                         {
                             preloadedTransaction.COMPLETED = true;
-                            preloadedTransaction.TRANSACTIONID = sr.aadeTransactionId;
-                            preloadedTransaction.REFUNDREFERENCE = sr.refundReference;
+                            preloadedTransaction.TRANSACTIONID = saleResponse.aadeTransactionId;
+                            preloadedTransaction.REFUNDREFERENCE = saleResponse.refundReference;
                             // Terminal amounts use a dot as the decimal separator, so parsing is
                             // pinned to en-US whatever the machine culture is.
                             IFormatProvider culture = new CultureInfo("en-US", true);
-                            preloadedTransaction.AMOUNT = decimal.Parse(sr.amount, culture);
+                            preloadedTransaction.AMOUNT = decimal.Parse(saleResponse.amount, culture);
                             // TIPAMOUNT is stored unscaled, while the tip written to the ticket is
                             // divided by 100; for example tipAmount 250 gives 2.50.
-                            preloadedTransaction.TIPAMOUNT = Convert.ToDecimal(sr.tipAmount);
-                            decimal tip = (Convert.ToDecimal(sr.tipAmount) / 100);
+                            preloadedTransaction.TIPAMOUNT = Convert.ToDecimal(saleResponse.tipAmount);
+                            decimal tip = (Convert.ToDecimal(saleResponse.tipAmount) / 100);
 
                             // Add tip to the Paper ticket - Front Restaurant - TIQUETSCAB/TIQUETSPAG
-                            if (sr.tipAmount > 0)
+                            if (saleResponse.tipAmount > 0)
                             {
                                 try
                                 {

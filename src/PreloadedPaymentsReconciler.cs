@@ -64,22 +64,22 @@ namespace IxviRo
         {
             // Terminal IDs in settings are zero-padded to 8 characters, so matching uses the
             // padded form.
-            var ep = settings.EftPosSettings
+            var settingsTerminal = settings.EftPosSettings
                 .FirstOrDefault(x => x.TerminalId == candidate.TerminalIdPadded);
-            if (ep == null)
+            if (settingsTerminal == null)
             {
                 Logger.Debug($"Δεν βρέθηκαν ρυθμίσεις terminal για {candidate.TerminalIdPadded} (externalSystemId {candidate.ExternalSystemId}) — παραλείπεται.");
                 return;
             }
 
-            SaleResponse sr = EftPosFactory
-                .CreateEftPosDevice(ep, settings.IsDemo)
+            SaleResponse saleResponse = EftPosFactory
+                .CreateEftPosDevice(settingsTerminal, settings.IsDemo)
                 .GetPreloaded(candidate.UidReqPayment);
 
             // 9999 terminal null response, no transaction at the terminal for
             // this request. Mark as completed without submitting and
             // without a DB write.
-            if (sr.status == "9999")
+            if (saleResponse.status == "9999")
             {
                 // Status 9999 means no transaction at the terminal; the row is closed with ENVIADO
                 // 0, so it will not be picked up again.
@@ -88,10 +88,10 @@ namespace IxviRo
                 return;
             }
 
-            if (sr.status != "00")
+            if (saleResponse.status != "00")
             {
                 // Not successful — keep pending, retry next time
-                Logger.Debug($"Terminal response status '{sr.status}' για {candidate.ExternalSystemId} — παραμένει σε εκκρεμότητα, θα ξαναδοκιμαστεί επόμενη φορά.");
+                Logger.Debug($"Terminal response status '{saleResponse.status}' για {candidate.ExternalSystemId} — παραμένει σε εκκρεμότητα, θα ξαναδοκιμαστεί επόμενη φορά.");
                 // Rows left with COMPLETED NULL are selected again by the next run.
                 return;
             }
@@ -113,8 +113,8 @@ namespace IxviRo
                             // from the ticket total, not from the terminal amount.
                             Type = InvoicePayloadBuilder.AadePos,
                             Amount = candidate.Amount,
-                            TipAmount = Convert.ToDecimal(sr.tipAmount) / 100,
-                            TransactionId = sr.aadeTransactionId,
+                            TipAmount = Convert.ToDecimal(saleResponse.tipAmount) / 100,
+                            TransactionId = saleResponse.aadeTransactionId,
                             Signature = candidate.ProvidersSignature,
                             TerminalId = candidate.TerminalIdPadded
                         }
@@ -147,7 +147,7 @@ namespace IxviRo
 
             // The row is closed even when submission failed; ENVIADO records whether Parochos
             // accepted it.
-            PreloadedRepository.UpdateAfterTerminalResponse(settings, candidate.ExternalSystemId, sr, submitted);
+            PreloadedRepository.UpdateAfterTerminalResponse(settings, candidate.ExternalSystemId, saleResponse, submitted);
         }
     }
 }

@@ -92,7 +92,7 @@ namespace IxviRo
         /// <summary>
         /// Ενημέρωση εγγραφής μετά την απάντηση του terminal.
         /// </summary>
-        public static void UpdateAfterTerminalResponse(Settings settings, string externalSystemId, SaleResponse sr, bool submitted)
+        public static void UpdateAfterTerminalResponse(Settings settings, string externalSystemId, SaleResponse saleResponse, bool submitted)
         {
             const string sql = @"
                 UPDATE TIQUETSPRELOADED_GRECIA
@@ -113,10 +113,10 @@ namespace IxviRo
             {
                 // A missing transaction ID or refund reference is written as SQL NULL, because
                 // AddWithValue rejects a C# null.
-                cmd.Parameters.AddWithValue("@TransactionId", (object)sr.aadeTransactionId ?? System.DBNull.Value);
-                cmd.Parameters.AddWithValue("@RefundReference", (object)sr.refundReference ?? System.DBNull.Value);
-                cmd.Parameters.AddWithValue("@Amount", decimal.Parse(sr.amount, culture));
-                cmd.Parameters.AddWithValue("@TipAmount", Convert.ToDecimal(sr.tipAmount) / 100);
+                cmd.Parameters.AddWithValue("@TransactionId", (object)saleResponse.aadeTransactionId ?? System.DBNull.Value);
+                cmd.Parameters.AddWithValue("@RefundReference", (object)saleResponse.refundReference ?? System.DBNull.Value);
+                cmd.Parameters.AddWithValue("@Amount", decimal.Parse(saleResponse.amount, culture));
+                cmd.Parameters.AddWithValue("@TipAmount", Convert.ToDecimal(saleResponse.tipAmount) / 100);
                 cmd.Parameters.AddWithValue("@Submitted", submitted ? 1 : 0);
                 cmd.Parameters.AddWithValue("@Id", externalSystemId);
                 con.Open();
