@@ -166,7 +166,7 @@ namespace IxviRo
         /// errorMessage carries the response body or the exception message. A success response with
         /// another status returns false and leaves errorMessage null.
         /// </summary>
-        public static bool SubmitPayment(string url1, string accessToken, PreloadedPaymentCandidate candidate, IxviRo.EftPos.SaleResponse saleResponse, out string errorMessage)
+        public static bool SubmitPayment(string url1, string accessToken, PreloadedPaymentCandidate candidate, SaleResponse saleResponse, out string errorMessage)
         {
             errorMessage = null;
 

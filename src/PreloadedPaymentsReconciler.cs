@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using IxviRo.EftPos;
 using IxviRo.Parochos;
@@ -15,7 +16,7 @@ namespace IxviRo
         {
             var settings = Settings.Load();
 
-            System.Collections.Generic.List<PreloadedPaymentCandidate> candidates;
+            List<PreloadedPaymentCandidate> candidates;
             try
             {
                 candidates = PreloadedRepository.GetUnassociatedCandidates(settings);
@@ -60,7 +61,7 @@ namespace IxviRo
             Logger.Debug("Ολοκληρώθηκε το reconciliation preloaded πληρωμών.");
         }
 
-        private static void ProcessCandidate(IxviRo.Settings settings, PreloadedPaymentCandidate candidate, ParochosClient parochos)
+        private static void ProcessCandidate(Settings settings, PreloadedPaymentCandidate candidate, ParochosClient parochos)
         {
             // Terminal IDs in settings are zero-padded to 8 characters, so matching uses the
             // padded form.

@@ -113,8 +113,8 @@ namespace IxviRo
             {
                 // A missing transaction ID or refund reference is written as SQL NULL, because
                 // AddWithValue rejects a C# null.
-                cmd.Parameters.AddWithValue("@TransactionId", (object)saleResponse.aadeTransactionId ?? System.DBNull.Value);
-                cmd.Parameters.AddWithValue("@RefundReference", (object)saleResponse.refundReference ?? System.DBNull.Value);
+                cmd.Parameters.AddWithValue("@TransactionId", (object)saleResponse.aadeTransactionId ?? DBNull.Value);
+                cmd.Parameters.AddWithValue("@RefundReference", (object)saleResponse.refundReference ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("@Amount", decimal.Parse(saleResponse.amount, culture));
                 cmd.Parameters.AddWithValue("@TipAmount", Convert.ToDecimal(saleResponse.tipAmount) / 100);
                 cmd.Parameters.AddWithValue("@Submitted", submitted ? 1 : 0);
@@ -133,7 +133,7 @@ namespace IxviRo
         /// </summary>
         public static string BuildConnectionString(Settings s)
         {
-            return IxviRo.Parochos.FrontRestRepository
+            return FrontRestRepository
                 .BuildConnectionString(IcgGreciaConfig.Load(), s);
         }
     }

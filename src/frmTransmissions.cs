@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using IxviRo.Parochos;
@@ -18,7 +19,7 @@ namespace IxviRo
 
         private readonly Label _lblStatus = new Label();
         private readonly TabControl _tabs = new TabControl();
-        private readonly System.Collections.Generic.Dictionary<string, DataGridView> _grids = new System.Collections.Generic.Dictionary<string, DataGridView>();
+        private readonly Dictionary<string, DataGridView> _grids = new Dictionary<string, DataGridView>();
         private readonly TextBox _txtDetails = new TextBox();
         private readonly Timer _refreshTimer = new Timer { Interval = 1000 };
         private readonly CheckBox _ckbEnabled = new CheckBox();
@@ -26,7 +27,7 @@ namespace IxviRo
         private readonly CheckBox _ckbManualStart = new CheckBox();
         private readonly DateTimePicker _dtpStart = new DateTimePicker();
 
-        private System.Collections.Generic.List<TransmissionRecord> _records = new System.Collections.Generic.List<TransmissionRecord>();
+        private List<TransmissionRecord> _records = new List<TransmissionRecord>();
         private TransmissionRecord _details;
         private volatile bool _dirty = true;
         private bool _loading;

@@ -197,7 +197,7 @@ namespace IxviRo.Parochos
             sb.Append("</td></tr>");
 
             // Ομαδοποίηση ανά αιτία
-            foreach (System.Linq.IGrouping<string, TransmissionRecord> group in records.GroupBy(r => Category(r.LastError)).OrderByDescending(g => g.Count()))
+            foreach (IGrouping<string, TransmissionRecord> group in records.GroupBy(r => Category(r.LastError)).OrderByDescending(g => g.Count()))
             {
                 sb.Append("<tr><td style=\"padding:16px 24px 0 24px;\">");
                 sb.AppendFormat("<div style=\"font-size:15px;font-weight:600;color:#92400e;border-left:4px solid #d97706;padding-left:10px;\">{0} <span style=\"color:#6b7280;font-weight:400;\">({1})</span></div>", H(group.Key), group.Count());
@@ -242,7 +242,7 @@ namespace IxviRo.Parochos
             sb.AppendLine(Customer(config) + " - Υποκατάστημα " + config.Branch);
             sb.AppendLine(string.Format("Νέα: {0} - Ανοιχτά συνολικά: {1} - Τερματικό: {2}", records.Count, totalOpen, TransmissionStateStore.TerminalName));
             sb.AppendLine();
-            foreach (System.Linq.IGrouping<string, TransmissionRecord> group in records.GroupBy(r => Category(r.LastError)))
+            foreach (IGrouping<string, TransmissionRecord> group in records.GroupBy(r => Category(r.LastError)))
             {
                 sb.AppendLine(group.Key + " (" + group.Count() + ")");
                 foreach (TransmissionRecord r in group.OrderBy(x => x.IssueDate))
