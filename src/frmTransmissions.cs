@@ -298,7 +298,7 @@ namespace IxviRo
                 // BeginInvoke would throw.
                 if (!IsDisposed && IsHandleCreated)
                 {
-                    BeginInvoke((Delegate)action);
+                    BeginInvoke(action);
                 }
             }
             catch (ObjectDisposedException) { }
