@@ -124,7 +124,7 @@ namespace IxviRo
 
                 // Grecia SubmitPayment does not return a message/details field —
                 // use RawResponse as the log payload.
-            submitted = response.Status == 1;
+                submitted = response.Status == 1;
                 // Status 1 is the only value treated as an accepted submission.
                 if (!submitted)
                 {
