@@ -131,10 +131,10 @@ namespace IxviRo
         /// The connection string comes from the ICG Grecia config together with the application
         /// settings, and the config is reloaded on every call.
         /// </summary>
-        public static string BuildConnectionString(Settings s)
+        public static string BuildConnectionString(Settings settings)
         {
             return FrontRestRepository
-                .BuildConnectionString(IcgGreciaConfig.Load(), s);
+                .BuildConnectionString(IcgGreciaConfig.Load(), settings);
         }
     }
 }
