@@ -17,12 +17,12 @@ namespace IxviRo
         /// Brackets the whole run with EftActivity Begin/End so the end call still runs when
         /// processing throws.
         /// </summary>
-        public static void HandlePreloaded(string FileName)
+        public static void HandlePreloaded(string fileName)
         {
             EftActivity.Begin();
             try
             {
-                HandlePreloadedCore(FileName);
+                HandlePreloadedCore(fileName);
             }
             finally
             {
@@ -30,17 +30,17 @@ namespace IxviRo
             }
         }
 
-        private static void HandlePreloadedCore(string FileName)
+        private static void HandlePreloadedCore(string fileName)
         {
             try
             {
-                Logger.Debug($"Handling preloaded transactions from {FileName}");
+                Logger.Debug($"Handling preloaded transactions from {fileName}");
 
                 Settings settings = Settings.Load();
 
                 // The request file holds a JSON array; each element is updated in place and the
                 // same list is written back as the response.
-                var preloadedObjects = FileName.ReadWhileWritten(f => JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(f)));
+                var preloadedObjects = fileName.ReadWhileWritten(f => JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(f)));
 
                 foreach (var preloadedTransaction in preloadedObjects)
                 {
@@ -119,16 +119,16 @@ namespace IxviRo
                 }
 
                 // Serialize the updated object to JSON
-                string outFileName = FileName.Replace("REQUEST", "RESPONSE");
+                string outFileName = fileName.Replace("REQUEST", "RESPONSE");
                 // The response file is named after the request file with REQUEST replaced by
                 // RESPONSE, and the request file is deleted only after the write succeeds.
                 string jsonString = JsonConvert.SerializeObject(preloadedObjects, Formatting.Indented);
                 Logger.Debug($"Writing preloaded response: {jsonString}");
 
                 File.WriteAllText(outFileName, jsonString);
-                if (File.Exists(FileName))
+                if (File.Exists(fileName))
                 {
-                    File.Delete(FileName);
+                    File.Delete(fileName);
                 }
             }
             catch (Exception ex)

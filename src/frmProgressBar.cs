@@ -12,7 +12,7 @@ namespace IxviRo
         private ProgressPanel spinner;
         public event EventHandler CancelRequested;
 
-        public frmProgressBar(int VisibleButtonDelay) //Όσα δευτερόλεπτα 
+        public frmProgressBar(int visibleButtonDelay) //Όσα δευτερόλεπτα 
         {
             InitializeComponent();
 
@@ -43,7 +43,7 @@ namespace IxviRo
             // Interval is in milliseconds, so a delay of 5 seconds gives 5000. A delay of zero or
             // less makes the Timer constructor throw, and a very large delay can overflow the int
             // product.
-            _buttonVisibleTimer = new System.Timers.Timer(1000 * VisibleButtonDelay);
+            _buttonVisibleTimer = new System.Timers.Timer(1000 * visibleButtonDelay);
             _buttonVisibleTimer.Elapsed += _buttonVisibleTimer_Elapsed;
             // The timer fires once only, so the cancel button is shown a single time.
             _buttonVisibleTimer.AutoReset = false;
@@ -95,15 +95,15 @@ namespace IxviRo
             this.Cursor = Cursors.Default;
             base.OnClosing(e);
         }
-        public void UpdateMessage(string Message)
+        public void UpdateMessage(string message)
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(new MethodInvoker(() => UpdateMessage(Message)));
+                this.Invoke(new MethodInvoker(() => UpdateMessage(message)));
                 return;
             }
 
-            lblMessage.Text = Message;
+            lblMessage.Text = message;
         }
 
         public void ThreadSafeClose()
