@@ -17,12 +17,12 @@ namespace IxviRo
         /// Brackets the whole run with EftActivity Begin/End so the end call still runs when
         /// processing throws.
         /// </summary>
-        public static void HandlePreloaded(string FileName)
+        public static void HandlePreloaded(string fileName)
         {
             EftActivity.Begin();
             try
             {
-                HandlePreloadedCore(FileName);
+                HandlePreloadedCore(fileName);
             }
             finally
             {
@@ -30,17 +30,17 @@ namespace IxviRo
             }
         }
 
-        private static void HandlePreloadedCore(string FileName)
+        private static void HandlePreloadedCore(string fileName)
         {
             try
             {
-                Logger.Debug($"Handling preloaded transactions from {FileName}");
+                Logger.Debug($"Handling preloaded transactions from {fileName}");
 
                 Settings settings = Settings.Load();
 
                 // The request file holds a JSON array; each element is updated in place and the
                 // same list is written back as the response.
-                var preloadedObjects = FileName.ReadWhileWritten(f => JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(f)));
+                var preloadedObjects = fileName.ReadWhileWritten(f => JsonConvert.DeserializeObject<List<ICGPreloadedTransaction>>(File.ReadAllText(f)));
 
                 foreach (var preloadedTransaction in preloadedObjects)
                 {
@@ -55,32 +55,32 @@ namespace IxviRo
 
                         // Queries the terminal for the outcome of the preloaded request identified
                         // by UIDREQPAYMENT.
-                        SaleResponse sr = EftPosFactory
+                        SaleResponse saleResponse = EftPosFactory
                             .CreateEftPosDevice(settingsTerminal, settings.IsDemo)
                             .GetPreloaded(preloadedTransaction.UIDREQPAYMENT);
 
 
                         // 9999 terminal null response, preloaded has been done already
-                        if (sr.status == "9999")
+                        if (saleResponse.status == "9999")
                         {
                             preloadedTransaction.COMPLETED = true;
                         }
-                        else if (sr.status == "00")
+                        else if (saleResponse.status == "00")
                         {
                             preloadedTransaction.COMPLETED = true;
-                            preloadedTransaction.TRANSACTIONID = sr.aadeTransactionId;
-                            preloadedTransaction.REFUNDREFERENCE = sr.refundReference;
+                            preloadedTransaction.TRANSACTIONID = saleResponse.aadeTransactionId;
+                            preloadedTransaction.REFUNDREFERENCE = saleResponse.refundReference;
                             // Terminal amounts use a dot as the decimal separator, so parsing is
                             // pinned to en-US whatever the machine culture is.
                             IFormatProvider culture = new CultureInfo("en-US", true);
-                            preloadedTransaction.AMOUNT = decimal.Parse(sr.amount, culture);
+                            preloadedTransaction.AMOUNT = decimal.Parse(saleResponse.amount, culture);
                             // TIPAMOUNT is stored unscaled, while the tip written to the ticket is
                             // divided by 100; for example tipAmount 250 gives 2.50.
-                            preloadedTransaction.TIPAMOUNT = Convert.ToDecimal(sr.tipAmount);
-                            decimal tip = (Convert.ToDecimal(sr.tipAmount) / 100);
+                            preloadedTransaction.TIPAMOUNT = Convert.ToDecimal(saleResponse.tipAmount);
+                            decimal tip = (Convert.ToDecimal(saleResponse.tipAmount) / 100);
 
                             // Add tip to the Paper ticket - Front Restaurant - TIQUETSCAB/TIQUETSPAG
-                            if (sr.tipAmount > 0)
+                            if (saleResponse.tipAmount > 0)
                             {
                                 try
                                 {
@@ -119,16 +119,16 @@ namespace IxviRo
                 }
 
                 // Serialize the updated object to JSON
-                string outFileName = FileName.Replace("REQUEST", "RESPONSE");
+                string outFileName = fileName.Replace("REQUEST", "RESPONSE");
                 // The response file is named after the request file with REQUEST replaced by
                 // RESPONSE, and the request file is deleted only after the write succeeds.
                 string jsonString = JsonConvert.SerializeObject(preloadedObjects, Formatting.Indented);
                 Logger.Debug($"Writing preloaded response: {jsonString}");
 
                 File.WriteAllText(outFileName, jsonString);
-                if (File.Exists(FileName))
+                if (File.Exists(fileName))
                 {
-                    File.Delete(FileName);
+                    File.Delete(fileName);
                 }
             }
             catch (Exception ex)

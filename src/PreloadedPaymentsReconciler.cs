@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using IxviRo.EftPos;
 using IxviRo.Parochos;
@@ -15,7 +16,7 @@ namespace IxviRo
         {
             var settings = Settings.Load();
 
-            System.Collections.Generic.List<PreloadedPaymentCandidate> candidates;
+            List<PreloadedPaymentCandidate> candidates;
             try
             {
                 candidates = PreloadedRepository.GetUnassociatedCandidates(settings);
@@ -60,26 +61,26 @@ namespace IxviRo
             Logger.Debug("Ολοκληρώθηκε το reconciliation preloaded πληρωμών.");
         }
 
-        private static void ProcessCandidate(IxviRo.Settings settings, PreloadedPaymentCandidate candidate, ParochosClient parochos)
+        private static void ProcessCandidate(Settings settings, PreloadedPaymentCandidate candidate, ParochosClient parochos)
         {
             // Terminal IDs in settings are zero-padded to 8 characters, so matching uses the
             // padded form.
-            var ep = settings.EftPosSettings
+            var settingsTerminal = settings.EftPosSettings
                 .FirstOrDefault(x => x.TerminalId == candidate.TerminalIdPadded);
-            if (ep == null)
+            if (settingsTerminal == null)
             {
                 Logger.Debug($"Δεν βρέθηκαν ρυθμίσεις terminal για {candidate.TerminalIdPadded} (externalSystemId {candidate.ExternalSystemId}) — παραλείπεται.");
                 return;
             }
 
-            SaleResponse sr = EftPosFactory
-                .CreateEftPosDevice(ep, settings.IsDemo)
+            SaleResponse saleResponse = EftPosFactory
+                .CreateEftPosDevice(settingsTerminal, settings.IsDemo)
                 .GetPreloaded(candidate.UidReqPayment);
 
             // 9999 terminal null response, no transaction at the terminal for
             // this request. Mark as completed without submitting and
             // without a DB write.
-            if (sr.status == "9999")
+            if (saleResponse.status == "9999")
             {
                 // Status 9999 means no transaction at the terminal; the row is closed with ENVIADO
                 // 0, so it will not be picked up again.
@@ -88,10 +89,10 @@ namespace IxviRo
                 return;
             }
 
-            if (sr.status != "00")
+            if (saleResponse.status != "00")
             {
                 // Not successful — keep pending, retry next time
-                Logger.Debug($"Terminal response status '{sr.status}' για {candidate.ExternalSystemId} — παραμένει σε εκκρεμότητα, θα ξαναδοκιμαστεί επόμενη φορά.");
+                Logger.Debug($"Terminal response status '{saleResponse.status}' για {candidate.ExternalSystemId} — παραμένει σε εκκρεμότητα, θα ξαναδοκιμαστεί επόμενη φορά.");
                 // Rows left with COMPLETED NULL are selected again by the next run.
                 return;
             }
@@ -111,10 +112,10 @@ namespace IxviRo
                         {
                             // Type 7 identifies the payment method sent to Parochos; Amount comes
                             // from the ticket total, not from the terminal amount.
-                            Type = 7,
+                            Type = InvoicePayloadBuilder.AadePos,
                             Amount = candidate.Amount,
-                            TipAmount = Convert.ToDecimal(sr.tipAmount) / 100,
-                            TransactionId = sr.aadeTransactionId,
+                            TipAmount = Convert.ToDecimal(saleResponse.tipAmount) / 100,
+                            TransactionId = saleResponse.aadeTransactionId,
                             Signature = candidate.ProvidersSignature,
                             TerminalId = candidate.TerminalIdPadded
                         }
@@ -123,7 +124,7 @@ namespace IxviRo
 
                 // Grecia SubmitPayment does not return a message/details field —
                 // use RawResponse as the log payload.
-            submitted = response.Status == 1;
+                submitted = response.Status == 1;
                 // Status 1 is the only value treated as an accepted submission.
                 if (!submitted)
                 {
@@ -147,7 +148,7 @@ namespace IxviRo
 
             // The row is closed even when submission failed; ENVIADO records whether Parochos
             // accepted it.
-            PreloadedRepository.UpdateAfterTerminalResponse(settings, candidate.ExternalSystemId, sr, submitted);
+            PreloadedRepository.UpdateAfterTerminalResponse(settings, candidate.ExternalSystemId, saleResponse, submitted);
         }
     }
 }
