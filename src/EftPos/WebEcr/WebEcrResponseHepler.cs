@@ -20,11 +20,11 @@ namespace IxviRo.EftPos.WebEcr
             }
 
             // Both status and procCode hold the numeric Result as text, for example 3 gives "3".
-            response.status = ((int)webEcrSaleResponse.Result).ToString();
-            response.procCode = ((int)webEcrSaleResponse.Result).ToString();
+            response.status = webEcrSaleResponse.Result.ToString();
+            response.procCode = webEcrSaleResponse.Result.ToString();
             // Results 2 to 7 have specific messages; any other value, including success codes,
             // gives "unknown error".
-            switch ((int)webEcrSaleResponse.Result)
+            switch (webEcrSaleResponse.Result)
             {
                 case 2:
                     response.message = "Η συναλλαγή απορρίφθηκε από το σύστημα.";
