@@ -73,7 +73,7 @@ namespace IxviRo.EftPos
             // zeros.
             EuronetRq.SetTipAmount("000000000000"); // Required 12 bytes
             EuronetRq.SetInstallments("0000");
-            EuronetRq.SetSchemeType("0"); // Required 1 byte        
+            EuronetRq.SetSchemeType(SchemeType.FinancialTransaction); // Required 1 byte        
             EuronetRq.SetPrintReceipt("Y"); // Required 1 byte
 
             EuronetRq.SetAskForCard("1"); // Required 1 byte
