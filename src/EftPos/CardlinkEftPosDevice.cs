@@ -736,8 +736,7 @@ namespace IxviRo.EftPos
             // The round trip through int removes leading zeros, so "0042" is sent as "42". A value
             // that is not numeric, or is too large for an int, throws FormatException or
             // OverflowException before the native call.
-            int tempPid = int.Parse(Request.providerId);
-            providerId = new StringBuilder(tempPid.ToString());
+            providerId = new StringBuilder(int.Parse(Request.providerId).ToString());
             providerIdLen = providerId.Length;
             //EFT Fields
             refNum = new StringBuilder(Request.refundReference);
@@ -844,8 +843,7 @@ namespace IxviRo.EftPos
             totalDocumentValue = new StringBuilder(array[5]);
             totalDocumentValueLen = totalDocumentValue.Length;
             // The leading-zero normalisation and exceptions are the same as in Refund.
-            int tempPid = int.Parse(Request.providerId);
-            providerId = new StringBuilder(tempPid.ToString());
+            providerId = new StringBuilder(int.Parse(Request.providerId).ToString());
             providerIdLen = providerId.Length;
             //EFT Fields
             signature = new StringBuilder(Request.aadeSignaturProvider);
@@ -980,8 +978,7 @@ namespace IxviRo.EftPos
             vatLen = vat.Length;
             totalDocumentValue = new StringBuilder(array[5]);
             totalDocumentValueLen = totalDocumentValue.Length;
-            int tempPid = int.Parse(Request.providerId);
-            providerId = new StringBuilder(tempPid.ToString());
+            providerId = new StringBuilder(int.Parse(Request.providerId).ToString());
             providerIdLen = providerId.Length;
             //EFT Fields
             signature = new StringBuilder(Request.aadeSignaturProvider);
@@ -1060,8 +1057,7 @@ namespace IxviRo.EftPos
         /// </summary>
         private void generateUniquId()
 		{
-            long ticks = DateTime.UtcNow.Ticks;
-            string ticksString = ticks.ToString();
+            string ticksString = DateTime.UtcNow.Ticks.ToString();
             // A new Random is seeded from the clock on every call. Two ids made within the same
             // tick can therefore share their random tail as well as their tick prefix.
             Random random = new Random();

@@ -192,8 +192,7 @@ namespace IxviRo.EftPos
         public CardlinkSaleRequest(string SessionID, string Amount, CardlinkProviderData providerData, string NetValue, string VatValue, string TotalValue, string TerminalID)
         {
             this.SessionID = SessionID;
-            int uniqueID = this.GetUniqueID();
-            this.UniqueTxnID = uniqueID.ToString().PadLeft(32, '0');
+            this.UniqueTxnID = this.GetUniqueID().ToString().PadLeft(32, '0');
             this.Amount = Amount;
             this.NetValue = NetValue.Replace(",", "").Replace(".", "").TrimStart('0');
             this.VatValue = VatValue.Replace(",", "").Replace(".", "").TrimStart('0');

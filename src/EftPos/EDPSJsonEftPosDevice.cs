@@ -118,9 +118,7 @@ namespace IxviRo.EftPos
         public override SaleResponse Refund(SaleRequest Request)
         {
             EDPSSAleRequest request = new EDPSSAleRequest();
-            string amount = Request.amount.Replace(",", "").Replace(".", "").Replace("-", "");
-
-            request.amount = Convert.ToInt32(amount);
+            request.amount = Convert.ToInt32(Request.amount.Replace(",", "").Replace(".", "").Replace("-", ""));
             request.msgType = "TransactionRequest";
             request.ecrRefNo = Request.sessionNo;
             request.txnType = TxnType.Refund.ToString();
@@ -185,9 +183,7 @@ namespace IxviRo.EftPos
         public override SaleResponse Sale(SaleRequest Request)
         {
             EDPSSAleRequest request = new EDPSSAleRequest();
-            string amount = Request.amount.Replace(",", "").Replace(".", "");
-
-            request.amount = Convert.ToInt32(amount);
+            request.amount = Convert.ToInt32(Request.amount.Replace(",", "").Replace(".", ""));
             request.msgType = "TransactionRequest";
             request.ecrRefNo = Request.sessionNo;
             request.txnType = TxnType.Sale.ToString();

@@ -429,8 +429,7 @@ namespace IxviRo.EftPos
             // trailing ones).
             if (!string.IsNullOrEmpty(given))
             {
-                var trimmed = given.PadLeft(6, '0');
-                return trimmed.Substring(0, 6);
+                return given.PadLeft(6, '0').Substring(0, 6);
             }
             // Ranges from 000000 to 999998, so a session is always six digits.
             return new Random().Next(0, 999999).ToString("D6");
