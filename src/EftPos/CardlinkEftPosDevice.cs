@@ -718,20 +718,20 @@ namespace IxviRo.EftPos
             // timestamp, 3 as the net value, 4 as the VAT, 5 as the total, and 6 as the payable
             // amount. Fewer than 7 fields throws IndexOutOfRangeException here, outside the try
             // block, so the terminal is never called.
-            string[] array = Request.providerClearText.Split(';');
+            string[] providerParts = Request.providerClearText.Split(';');
 
             // Unlike Sale, the refund takes the document identifier from aadeProviderUid rather
             // than from field 0 of the clear text.
             documentIdentifier = new StringBuilder(Request.aadeProviderUid);
             documentIdentifierLen = documentIdentifier.Length;
-            signatureDataTime = new StringBuilder(array[2]);
-            payableAmount = new StringBuilder(array[6]);
+            signatureDataTime = new StringBuilder(providerParts[2]);
+            payableAmount = new StringBuilder(providerParts[6]);
             payableAmountLen = payableAmount.Length;
-            netValue = new StringBuilder(array[3]);
+            netValue = new StringBuilder(providerParts[3]);
             netValueLen = netValue.Length;
-            vat = new StringBuilder(array[4]);
+            vat = new StringBuilder(providerParts[4]);
             vatLen = vat.Length;
-            totalDocumentValue = new StringBuilder(array[5]);
+            totalDocumentValue = new StringBuilder(providerParts[5]);
             totalDocumentValueLen = totalDocumentValue.Length;
             // The round trip through int removes leading zeros, so "0042" is sent as "42". A value
             // that is not numeric, or is too large for an int, throws FormatException or
@@ -829,18 +829,18 @@ namespace IxviRo.EftPos
 
             // The same ';' layout as in Refund applies. Here the document identifier is field 0.
             // At least 7 fields are needed, and fewer throw before the try block.
-            string[] array = Request.providerClearText.Split(';');
+            string[] providerParts = Request.providerClearText.Split(';');
 
-            documentIdentifier = new StringBuilder(array[0]);
+            documentIdentifier = new StringBuilder(providerParts[0]);
             documentIdentifierLen = documentIdentifier.Length;
-            signatureDataTime = new StringBuilder(array[2]);
-            payableAmount = new StringBuilder(array[6]);
+            signatureDataTime = new StringBuilder(providerParts[2]);
+            payableAmount = new StringBuilder(providerParts[6]);
             payableAmountLen = payableAmount.Length;
-            netValue = new StringBuilder(array[3]);
+            netValue = new StringBuilder(providerParts[3]);
             netValueLen = netValue.Length;
-            vat = new StringBuilder(array[4]);
+            vat = new StringBuilder(providerParts[4]);
             vatLen = vat.Length;
-            totalDocumentValue = new StringBuilder(array[5]);
+            totalDocumentValue = new StringBuilder(providerParts[5]);
             totalDocumentValueLen = totalDocumentValue.Length;
             // The leading-zero normalisation and exceptions are the same as in Refund.
             providerId = new StringBuilder(int.Parse(Request.providerId).ToString());
@@ -962,21 +962,21 @@ namespace IxviRo.EftPos
 
             // This path needs only fields 0 to 5 of the clear text. Field 5 is used as both the
             // payable amount and the total document value.
-            string[] array = Request.providerClearText.Split(';');
+            string[] providerParts = Request.providerClearText.Split(';');
 
-            documentIdentifier = new StringBuilder(array[0]);
+            documentIdentifier = new StringBuilder(providerParts[0]);
             documentIdentifierLen = documentIdentifier.Length;
-            signatureDataTime = new StringBuilder(array[2]);
+            signatureDataTime = new StringBuilder(providerParts[2]);
             // The transaction time is local time, formatted as 14 digits. For example, 5 March
             // 2024 at 14:07:09 becomes "20240305140709".
             transactionDateTime = new StringBuilder(DateTime.Now.ToString("yyyyMMddHHmmss"));
-            payableAmount = new StringBuilder(array[5]);
+            payableAmount = new StringBuilder(providerParts[5]);
             payableAmountLen = payableAmount.Length;
-            netValue = new StringBuilder(array[3]);
+            netValue = new StringBuilder(providerParts[3]);
             netValueLen = netValue.Length;
-            vat = new StringBuilder(array[4]);
+            vat = new StringBuilder(providerParts[4]);
             vatLen = vat.Length;
-            totalDocumentValue = new StringBuilder(array[5]);
+            totalDocumentValue = new StringBuilder(providerParts[5]);
             totalDocumentValueLen = totalDocumentValue.Length;
             providerId = new StringBuilder(int.Parse(Request.providerId).ToString());
             providerIdLen = providerId.Length;
