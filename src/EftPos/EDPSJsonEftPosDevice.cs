@@ -51,10 +51,10 @@ namespace IxviRo.EftPos
 
             Logger.Debug("Edps pairing response: " + data);
 
-            dynamic mess = JsonConvert.DeserializeObject(data);
+            dynamic reply = JsonConvert.DeserializeObject(data);
 
 
-            return mess.tid;
+            return reply.tid;
         }
 
         private string RetrieveData()

@@ -15,24 +15,24 @@ namespace IxviRo.EftPos
         {
             // The copy is taken before the free below, so the returned struct never refers to the
             // released block.
-            SaleResponse _result = (SaleResponse)Marshal.PtrToStructure(Pointer, typeof(SaleResponse));
+            SaleResponse result = (SaleResponse)Marshal.PtrToStructure(Pointer, typeof(SaleResponse));
             if (ReleaseSourceMemory)
             {
                 Marshal.FreeHGlobal(Pointer);
             }
-            return _result;
+            return result;
         }
         /// <summary>
         /// Same contract as ToSaleResponse, for echo replies.
         /// </summary>
         public static EchoResponse ToEchoResponse(this IntPtr Pointer, bool ReleaseSourceMemory)
         {
-            EchoResponse _result = (EchoResponse)Marshal.PtrToStructure(Pointer, typeof(EchoResponse));
+            EchoResponse result = (EchoResponse)Marshal.PtrToStructure(Pointer, typeof(EchoResponse));
             if (ReleaseSourceMemory)
             {
                 Marshal.FreeHGlobal(Pointer);
             }
-            return _result;
+            return result;
         }
         /// <summary>
         /// Allocates unmanaged memory sized to the marshalled struct. The caller owns it and must
@@ -41,11 +41,11 @@ namespace IxviRo.EftPos
         /// </summary>
         public static IntPtr ToIntPtr(this object Structure)
         {
-            var _requestPointer = Marshal.AllocHGlobal(Marshal.SizeOf(Structure));
+            var pointer = Marshal.AllocHGlobal(Marshal.SizeOf(Structure));
             // fDeleteOld is false because the block is fresh, so there is no earlier content to
             // destroy.
-            Marshal.StructureToPtr(Structure, _requestPointer, false);
-            return _requestPointer;
+            Marshal.StructureToPtr(Structure, pointer, false);
+            return pointer;
         }
         #endregion
 

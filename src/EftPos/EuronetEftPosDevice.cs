@@ -66,8 +66,8 @@ namespace IxviRo.EftPos
             // reference, so 42 is sent as "00000042".
             int randomNumber = random.Next(1, 9000);
 
-            String strHashOnStr = randomNumber.ToString().PadLeft(8, '0');
-            EuronetRq.SetExternalReferenceNumber(strHashOnStr);
+            String externalReference = randomNumber.ToString().PadLeft(8, '0');
+            EuronetRq.SetExternalReferenceNumber(externalReference);
 
             // No tip is sent through this terminal; the field still has to be filled with 12
             // zeros.
