@@ -70,15 +70,15 @@ namespace IxviRo.EftPos
         public override bool CheckHealth(string message)
         {
             // X = heartbeat (host echoes X back)
-            var hi = Sanitize(message, 200);
-            Send(BuildFrame($"X/{hi}"));
+            var echoText = Sanitize(message, 200);
+            Send(BuildFrame($"X/{echoText}"));
             var r = ReceiveWithDeadline(ConfirmTimeout);
             // The reply must have the heartbeat form and echo the sanitized text exactly. Any
             // other frame, such as a stale result, counts as unhealthy, but a read timeout throws
             // instead of returning false.
             if (!r.Body.StartsWith("X/")) return false;
             var parts = r.Body.Split('/');
-            return parts.Length >= 2 && parts[1] == hi;
+            return parts.Length >= 2 && parts[1] == echoText;
         }
 
         /// <summary>
