@@ -66,14 +66,14 @@ namespace IxviRo.EftPos
             // reference, so 42 is sent as "00000042".
             int randomNumber = random.Next(1, 9000);
 
-            String strHashOnStr = randomNumber.ToString().PadLeft(8, '0');
-            EuronetRq.SetExternalReferenceNumber(strHashOnStr);
+            String externalReference = randomNumber.ToString().PadLeft(8, '0');
+            EuronetRq.SetExternalReferenceNumber(externalReference);
 
             // No tip is sent through this terminal; the field still has to be filled with 12
             // zeros.
             EuronetRq.SetTipAmount("000000000000"); // Required 12 bytes
             EuronetRq.SetInstallments("0000");
-            EuronetRq.SetSchemeType("0"); // Required 1 byte        
+            EuronetRq.SetSchemeType(SchemeType.FinancialTransaction); // Required 1 byte        
             EuronetRq.SetPrintReceipt("Y"); // Required 1 byte
 
             EuronetRq.SetAskForCard("1"); // Required 1 byte
