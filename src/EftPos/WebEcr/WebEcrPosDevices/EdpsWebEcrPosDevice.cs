@@ -31,7 +31,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             AppendSlash = false;
         }
 
-        private WebEcrSaleRequest BuildSaleBody(SaleRequest request)
+        private WebEcrSaleRequest BuildSaleBody(SelvatroCommands.SaleRequest request)
         {
             // The text needs at least seven ';'-separated fields: 0 Uid, 1 Mark, 2 signature
             // timestamp, then integers. With fewer fields this throws IndexOutOfRangeException,
@@ -78,7 +78,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return body;
         }
 
-        private WebEcrSaleRequest BuildRefundBody(SaleRequest request)
+        private WebEcrSaleRequest BuildRefundBody(SelvatroCommands.SaleRequest request)
         {
             var providerParts = request.providerClearText.Split(';');
 
@@ -117,7 +117,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return body;
         }
 
-        public override SaleResponse Sale(SaleRequest request, CancellationToken ct)
+        public override SelvatroCommands.SaleResponse Sale(SelvatroCommands.SaleRequest request, CancellationToken ct)
         {
             var body = BuildSaleBody(request);
             return ExecuteTransaction(
@@ -128,7 +128,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             );
         }
 
-        public override SaleResponse Refund(SaleRequest request, CancellationToken ct)
+        public override SelvatroCommands.SaleResponse Refund(SelvatroCommands.SaleRequest request, CancellationToken ct)
         {
             var body = BuildRefundBody(request);
             return ExecuteTransaction(body, ct, false, false);

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Threading;
+using Devices.Notifications.IoC.SelvatroCommands;
 using Newtonsoft.Json;
 
 namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
@@ -34,7 +35,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             UseV21Endpoints = false;
         }
 
-        private WebEcrSaleRequest BuildSaleBody(SaleRequest request)
+        private WebEcrSaleRequest BuildSaleBody(SelvatroCommands.SaleRequest request)
         {
             // The text needs at least seven ';'-separated fields: 0 Uid, 1 Mark, 2 signature
             // timestamp, 3 to 6 integers. Fewer fields throw IndexOutOfRangeException, and
@@ -81,7 +82,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return body;
         }
 
-        private WebEcrSaleRequest BuildRefundBody(SaleRequest request)
+        private WebEcrSaleRequest BuildRefundBody(SelvatroCommands.SaleRequest request)
         {
             var providerParts = request.providerClearText.Split(';');
 
@@ -120,7 +121,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return body;
         }
 
-        public override SaleResponse Sale(SaleRequest request, CancellationToken ct)
+        public override SelvatroCommands.SaleResponse Sale(SelvatroCommands.SaleRequest request, CancellationToken ct)
         {
             var body = BuildSaleBody(request);
             // Sale and refund both pass false for the two entry-method flags.
@@ -132,7 +133,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             );
         }
 
-        public override SaleResponse Refund(SaleRequest request, CancellationToken ct)
+        public override SelvatroCommands.SaleResponse Refund(SelvatroCommands.SaleRequest request, CancellationToken ct)
         {
             var body = BuildRefundBody(request);
             return ExecuteTransaction(body, ct, false, false);

@@ -1,4 +1,5 @@
 using System;
+using Devices.Notifications.IoC.SelvatroCommands;
 using System.Threading;
 using Newtonsoft.Json;
 
@@ -30,7 +31,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             }
         }
 
-        public override SaleResponse Sale(SaleRequest request, CancellationToken ct)
+        public override SelvatroCommands.SaleResponse Sale(SelvatroCommands.SaleRequest request, CancellationToken ct)
         {
             // The text needs at least seven ';'-separated fields: 0 Uid, 1 Mark, 2 signature
             // timestamp, 3 to 6 integers. Fewer fields throw IndexOutOfRangeException, and
@@ -77,7 +78,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return ExecuteTransaction(body, ct, false, false);
         }
 
-        public override SaleResponse Refund(SaleRequest request, CancellationToken ct)
+        public override SelvatroCommands.SaleResponse Refund(SelvatroCommands.SaleRequest request, CancellationToken ct)
         {
             var providerParts = request.providerClearText.Split(';');
 

@@ -1,4 +1,5 @@
 using System;
+using Devices.Notifications.IoC.SelvatroCommands;
 using System.Threading;
 using Newtonsoft.Json;
 
@@ -29,7 +30,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             }
         }
 
-        public override SaleResponse Sale(SaleRequest request, CancellationToken ct)
+        public override SelvatroCommands.SaleResponse Sale(SelvatroCommands.SaleRequest request, CancellationToken ct)
         {
             // The text needs at least seven ';'-separated fields: 0 Uid, 1 Mark, 2 timestamp, 3
             // net, 4 VAT, 5 total, 6 amount. Fewer fields throw IndexOutOfRangeException, and
@@ -73,7 +74,7 @@ namespace IxviRo.EftPos.WebEcr.WebEcrPosDevices
             return ExecuteTransaction(body, ct, false, false);
         }
 
-        public override SaleResponse Refund(SaleRequest request, CancellationToken ct)
+        public override SelvatroCommands.SaleResponse Refund(SelvatroCommands.SaleRequest request, CancellationToken ct)
         {
             var providerParts = request.providerClearText.Split(';');
 
