@@ -234,10 +234,10 @@ namespace IxviRo.EftPos
         {
             var dirA = Encoding.ASCII.GetBytes(Direction);
             var variantA = Encoding.ASCII.GetBytes("03"); // message variant
-            var dllV = Encoding.ASCII.GetBytes(ProtocolVersion);
+            var versionA = Encoding.ASCII.GetBytes(ProtocolVersion);
             var bodyA = Encoding.ASCII.GetBytes(bodyAscii);
 
-            int payloadLen = dirA.Length + variantA.Length + dllV.Length + bodyA.Length;
+            int payloadLen = dirA.Length + variantA.Length + versionA.Length + bodyA.Length;
             // The length prefix counts only the payload, not its own 2 bytes. For example, a
             // 4-byte body gives 3+2+2+4 = 11, sent as 0x00 0x0B. Bodies over 65528 bytes would
             // overflow the 16-bit length.
@@ -247,8 +247,8 @@ namespace IxviRo.EftPos
 
             Buffer.BlockCopy(dirA, 0, frame, 2, dirA.Length);
             Buffer.BlockCopy(variantA, 0, frame, 2 + dirA.Length, variantA.Length);
-            Buffer.BlockCopy(dllV, 0, frame, 2 + dirA.Length + variantA.Length, dllV.Length);
-            Buffer.BlockCopy(bodyA, 0, frame, 2 + dirA.Length + variantA.Length + dllV.Length, bodyA.Length);
+            Buffer.BlockCopy(versionA, 0, frame, 2 + dirA.Length + variantA.Length, versionA.Length);
+            Buffer.BlockCopy(bodyA, 0, frame, 2 + dirA.Length + variantA.Length + versionA.Length, bodyA.Length);
             return frame;
         }
 
